@@ -1,0 +1,26 @@
+using obdaLor.Model.Common;
+using obdaLor.Model.Contracts;
+using System.ServiceModel;
+using obdaLor.Database;
+using obdaLor.Model.Common.Enums;
+using System.ServiceModel.Discovery;
+using System.Windows;
+using obdaLor.Model.RemoteFileManager;
+using obdaLor.Documents;
+using System.Security.Cryptography.X509Certificates;
+
+namespace obdaLor.Model.HostService
+{
+    public class Core
+    {
+        /// <summary>
+        /// One static value shared across the whole application domain; it stays null until
+        /// something assigns it.
+        /// </summary>
+        public static string GlobalProxyAddress
+        {
+            get;
+            set;
+        }
+    }
+}

@@ -1,0 +1,17 @@
+using obdaLor.Model.Common;
+using obdaLor.Model.DataAccess;
+using obdaLor.Model.DataAccess.SqlCeData.Database.SyncLog;
+
+namespace obdaLor.Model
+{
+    /// <summary>
+    /// Observable list of sync-log entries; adds no behaviour of its own.
+    /// </summary>
+    public class UpdateItemsCollection : ExObservableCollection<SyncLog.SyncLogItem>
+    {
+        public UpdateItemsCollection()
+        {
+
+        }
+    }
+}

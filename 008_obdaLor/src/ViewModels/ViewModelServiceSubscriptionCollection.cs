@@ -1,0 +1,87 @@
+using System;
+using obdaLor.ViewModels;
+using obdaLor.Model.Common;
+
+
+namespace obdaLor.ViewModels
+{
+    public class ViewModelServiceSubscriptionCollection : ExObservableCollection<SubscriptionViewModel>
+    {
+        /// <summary>
+        /// Used to block simultaneous access to the object.
+        /// </summary>
+        private object _criticalSectionLock = new object();
+
+        public ViewModelServiceSubscriptionCollection()
+        {
+
+        }
+
+        /// <summary>
+        /// Finds Subscription View Model by Order Number.
+        /// </summary>
+        public SubscriptionViewModel Find(int orderNum)
+        {
+            return Find(orderNum, string.Empty);
+        }
+
+        /// <summary>
+        /// Finds Subscription View Model by Order Number.
+        /// </summary>
+        public SubscriptionViewModel Find(int orderNum, string driveLetter)
+        {
+            lock (_criticalSectionLock)
+            {
+                try
+                {
+                    SubscriptionViewModel vm = null;
+
+                    // Order numbers below 1 throw instead of returning null.
+                    if (orderNum < 1)
+                    {
+                        throw new InvalidOperationException("Cannot locate \"Subscription View Model\" in collection. Order number is not valid.");
+                    }
+
+                    for (int i = 0; i < Items.Count; i++)
+                    {
+                        var _vm = this[i];
+
+                        if (_vm.Model.RenewalParentOrderNum == orderNum) //Check against RenewalParentOrder
+                        {
+                            return _vm;
+                        }
+
+                        if (_vm.Order != null && _vm.Order.iNumber == orderNum) //Check against Service Order
+                        {
+                            return _vm;
+                        }
+
+                        // Throws if ServiceDatabase has no inner Database.
+                        if (_vm.Model.ServiceDatabase != null && _vm.Model.ServiceDatabase.Database.OrderNum == orderNum) //Check against embedded service database
+                        {
+                            return _vm;
+                        }
+
+                        // An empty driveLetter turns off drive matching; a null one does not, and
+                        // is compared against each drive.
+                        if (driveLetter != string.Empty && _vm.Drive != null)
+                        {
+                            if (_vm.Drive.DriveLetter == driveLetter)
+                            {
+                                return _vm;
+                            }
+                        }
+                    }
+
+                    // Always null here: no item matched.
+                    return vm;
+                }
+                catch (Exception ex)
+                {
+                    // Rethrowing with "throw ex" resets the stack trace to this point.
+                    throw ex;
+                }
+            }
+        }
+    }
+}
