@@ -423,15 +423,15 @@ namespace obdaLor.Model.Common
 			// Any Service value not listed here gives an empty description.
 			switch (service)
 			{
-				case Service.GBX:
+				case Service.Redbook:
 					retVal = Utils.GetResourceString(19); break;
-				case Service.GLD:
+				case Service.Goldbook:
 					retVal = Utils.GetResourceString(20); break;
-				case Service.BBX:
+				case Service.Bluebook:
 					retVal = Utils.GetResourceString(21); break;
-				case Service.SLD:
+				case Service.Silverbook:
 					retVal = Utils.GetResourceString(22); break;
-				case Service.YBX:
+				case Service.Yellowbook:
 					retVal = Utils.GetResourceString(23); break;
 			}
 			return retVal;
@@ -448,15 +448,15 @@ namespace obdaLor.Model.Common
 
 			switch (service)
 			{
-				case Service.GBX:
+				case Service.Redbook:
 					retVal = "redbook.png"; break;
-				case Service.GLD:
+				case Service.Goldbook:
 					retVal = "goldbook.png"; break;
-				case Service.BBX:
+				case Service.Bluebook:
 					retVal = "bluebook.png"; break;
-				case Service.SLD:
+				case Service.Silverbook:
 					retVal = "silverbook.png"; break;
-				case Service.YBX:
+				case Service.Yellowbook:
 					retVal = "yellowbook.png"; break;
 			}
 			return retVal;
@@ -474,31 +474,31 @@ namespace obdaLor.Model.Common
 
 			switch (region)
 			{
-				case PriceRegion.Ontario:
+				case PriceRegion.Ont:
 					retVal = "Ontario";
 					break;
 
-				case PriceRegion.Quebec:
+				case PriceRegion.Epq:
 					retVal = "Quebec";
 					break;
 				
-				case PriceRegion.Québec:
+				case PriceRegion.Fpq:
 					retVal = "Québec";
 					break;
 
-				case PriceRegion.NBNS:
+				case PriceRegion.Atl:
 					retVal = "Atlantic";
 					break;
 
-				case PriceRegion.ManitobaSaskatchewan:
+				case PriceRegion.Ms:
 					retVal = "Manitoba & Saskatchewan";
 					break;
 
-				case PriceRegion.Alberta:
+				case PriceRegion.Ab:
 					retVal = "Alberta";
 					break;
 
-				case PriceRegion.BritishColumbia:
+				case PriceRegion.Bc:
 					retVal = "British Columbia";
 					break;
 			}
@@ -514,7 +514,7 @@ namespace obdaLor.Model.Common
 			{
 				return String.Format("{0} {1}", retVal, priceRegion);
 			}
-			else if (ResourceStrings.eLanguage == Language.Français)
+			else if (ResourceStrings.eLanguage == Language.French)
 			{
 				// French puts the label first, for example "Région de prix Ontario" against
 				// "Ontario Price Region". Any other language uses the English order.

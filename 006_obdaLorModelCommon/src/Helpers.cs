@@ -110,7 +110,7 @@ namespace obdaLor.Model.Common
 		{
 			// Every failure returns an empty string, so empty is the signal to retry the same text
 			// as French.
-			string outDateTimeString = Helpers.RalbevikPageDateToShortDateString(pageDate, Language.Danish);
+			string outDateTimeString = Helpers.RalbevikPageDateToShortDateString(pageDate, Language.English);
 			if (outDateTimeString == string.Empty)
 				return Helpers.RalbevikPageDateToShortDateString(pageDate, Language.French);
 			else
@@ -126,7 +126,7 @@ namespace obdaLor.Model.Common
 			if (pageDate == null || pageDate == string.Empty)
 				return string.Empty;
 
-			if (language == Language.NotSet)
+			if (language == Language.Empty)
 				return string.Empty;
 
 			// Use language sensitive culture
@@ -166,7 +166,7 @@ namespace obdaLor.Model.Common
 					pageDate = pageDate.Replace(".", "/");
 				}
 
-				if (language == Language.Danish)
+				if (language == Language.English)
 				{
 					_split = pageDate.Split(' ');
 					if (_split.Length == 2)
@@ -267,8 +267,8 @@ namespace obdaLor.Model.Common
 					else if (_split.Length == 3)
 					{
 						_day = _split[0];
-						_month = _split[0];
-						_year = _split[1];
+						_month = _split[1];
+						_year = _split[2];
 					}
 
 					for (int _loop = 0; _loop < culture.DateTimeFormat.AbbreviatedMonthGenitiveNames.Length; _loop++)

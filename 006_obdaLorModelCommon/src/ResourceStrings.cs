@@ -37,7 +37,7 @@ namespace obdaLor.Model.Common
         public static ResourceManager ResourceManager = new ResourceManager("obdaLor.Model.Common.resources", Assembly.GetExecutingAssembly());
 
 
-        private static Language _language = Language.Unknown;
+        private static Language _language = Language.Empty;
 
         public static Language eLanguage
         {
