@@ -359,7 +359,7 @@ namespace obdaLor.Model.DataAccess
         /// </summary>
         public DataCore(string driveLetter, Service service, PriceRegion priceRegion)
             : this(driveLetter, service, priceRegion, 
-            priceRegion != PriceRegion.USA ? Language.FR : Language.EN,
+            priceRegion != PriceRegion.USA ? Language.French : Language.English,
             UseConnectionPooling)
         {
         }
@@ -700,18 +700,13 @@ namespace obdaLor.Model.DataAccess
             if(Guid.TryParse(result.UserID, out uniqueID))
             {
                 List<string> userItems = new List<string>();
-                // Users is the same object as Database.Users through the property, so clearing it
-                // and adding from Database.Users in the loop below works on the collection that is
-                // being enumerated.
-                Users.Clear();
-
+                // Users is the same object as Database.Users through the property, which
+                // Database.Login has already refreshed.
                 foreach(Database.LoginUser u in Database.Users)
                 {
                     userItems.Add(String.Format("{0} @ {1}",
                         u.UserName,
                         u.MachineName));
-
-                    Users.Add(u);
                 }
 
                 RaiseOnLoginEvent(new LoginEventArgs

@@ -44,7 +44,19 @@ namespace obdaLor.Model.Common.Enums
         Atl = 4,
         Ms = 5,
         Ab = 6,
-        Bc = 7
+        Bc = 7,
+        USA = 8,
+        Regional = 9,
+        Swe = 10,
+        SE = 11,
+        DK = 12,
+        New_England = 13,
+        Middle_Atlantic = 14,
+        South_Atlantic = 15,
+        East_South_Central = 16,
+        North_Central = 17,
+        West_South_Central = 18,
+        Mountain_Pacific = 19
     }
     /// <summary>
     /// Numbering differs from WinSub.Publication, where Gold is 3 and Blue is 2, so a cast between
@@ -58,7 +70,18 @@ namespace obdaLor.Model.Common.Enums
         Bluebook = 3,
         Silverbook = 4,
         Yellowbook = 5,
-        Greenbook = 6
+        Greenbook = 6,
+        EPIS = 7,
+        DGA = 8,
+        CET = 9,
+        GitPictures = 10,
+        Supplements = 11,
+        expertPriser = 12,
+        Byggtjanst = 13,
+        Rotr = 14,
+        isbn = 15,
+        e_Bogligning = 16,
+        e_NielsensForum = 17
     }
 
     public enum ServiceConnection

@@ -1,6 +1,5 @@
 using System;
 using System.Data.SqlServerCe;
-using obdaLor.Model.DataAccess.Contracts;
 using obdaLor.Model.DataContract;
 using obdaLor.Model.Common;
 
@@ -26,7 +25,7 @@ namespace obdaLor.Model.DataAccess.SqlCeData
                     _databaseEngine = databaseEngine;
 
                     // The context chooses both the connection and the table name used in SQL.
-                    if (context == TableContext.Content)
+                    if (context == TableContext.Documents)
                         _conn = _databaseEngine.GetConnection(Engine.ConnectionPoolType.Content);
                     else if (context == TableContext.Archive)
                         _conn = _databaseEngine.GetConnection(Engine.ConnectionPoolType.Archive);

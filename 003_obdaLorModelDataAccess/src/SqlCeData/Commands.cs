@@ -3,7 +3,6 @@ using System.Data;
 using System.Data.SqlServerCe;
 using System.Threading;
 using obdaLor.Model.DataContract;
-using obdaLor.Model.DataAccess.Contracts;
 using obdaLor.Model.Common;
 
 namespace obdaLor.Model.DataAccess.SqlCeData

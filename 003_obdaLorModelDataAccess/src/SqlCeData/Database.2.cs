@@ -4,7 +4,6 @@ using System.Text;
 using System.Threading;
 using System.Data.SqlServerCe;
 using obdaLor.Documents;
-using obdaLor.Model.Contracts;
 using obdaLor.Model.Common;
 using obdaLor.Model.Common.Enums;
 using obdaLor.Model.DataContract;
@@ -684,10 +683,8 @@ namespace obdaLor.Model.DataAccess.SqlCeData
         }
         public List<string> FindOnPage(string pageNumber, string keywordPhrase)
         {
-            // FindOnPage here passes the page number first, but Keywords.FindOnPage takes the
-            // phrase first. The two arguments therefore arrive swapped in the Keywords layer, and
-            // that method swaps them back.
-            return _keywords.FindOnPage(pageNumber, keywordPhrase);
+            // Keywords.FindOnPage takes the phrase first.
+            return _keywords.FindOnPage(keywordPhrase, pageNumber);
         }
         #endregion
 

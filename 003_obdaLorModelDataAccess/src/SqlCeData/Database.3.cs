@@ -5,13 +5,11 @@ using System.Data.Common;
 using System.Text;
 using System.Data.SqlServerCe;
 
-using obdaLor.Model.DataAccess.SqlCeData.EventArgs;
 
 using SqlCeDB = obdaLor.Model.DataAccess.SqlCeData;
 using obdaLor.Model.Common;
 using obdaLor.Model.Common.Enums;
 using obdaLor.Model.DataAccess.SqlCeData;
-using obdaLor.Model.Contracts;
 
 namespace obdaLor.Model.DataAccess.SqlCeData
 {
@@ -41,9 +39,7 @@ namespace obdaLor.Model.DataAccess.SqlCeData
                 #region Insert Update
                 /// <summary>
                 /// Builds a fresh command on every access, so a caller must read this property once
-                /// into a local and set all parameters on that same instance. This statement names
-                /// the documents table directly, while the other commands use the _context table
-                /// name.
+                /// into a local and set all parameters on that same instance.
                 /// </summary>
                 private SqlCeCommand UpdateCommand
                 {
@@ -54,7 +50,7 @@ namespace obdaLor.Model.DataAccess.SqlCeData
 
                         StringBuilder sql = new StringBuilder();
 
-                        sql.Append(@"UPDATE documents SET ");
+                        sql.Append(string.Format("UPDATE {0} SET ", _context));
 
                         sql.Append(@"PageID=@pageid,");
                         sql.Append(@"PageNumber=@pagenumber,");

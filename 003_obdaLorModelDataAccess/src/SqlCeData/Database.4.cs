@@ -757,7 +757,7 @@ namespace obdaLor.Model.DataAccess.SqlCeData
                 {
                     _databaseEngine = databaseEngine;
                     // This connection is reused by every command built by this instance.
-                    _conn = _databaseEngine.GetConnection(Database.Engine.ConnectionPoolType.Content);
+                    _conn = _databaseEngine.GetConnection(Engine.ConnectionPoolType.Content);
                 }
 
                 /// <summary>

@@ -5,7 +5,6 @@ using System.Drawing;
 using obdaLor.Documents;
 using obdaLor.Model.Common;
 using obdaLor.Model.Common.Enums;
-using obdaLor.Model.Contracts;
 using System.ComponentModel;
 
 using System.Data;

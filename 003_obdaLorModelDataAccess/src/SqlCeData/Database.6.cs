@@ -10,8 +10,6 @@ using System.Data.SqlServerCe;
 
 using obdaLor.Documents;
 using obdaLor.Model.Common;
-using obdaLor.Model.Contracts;
-using obdaLor.Model.Common.Resources;
 using obdaLor.Model.DataAccess.SqlCeData.Scripts;
 using obdaLor.Model.Common.Enums;
 

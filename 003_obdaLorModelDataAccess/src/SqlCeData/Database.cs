@@ -6,6 +6,7 @@ namespace obdaLor.Model.DataAccess.SqlCeData
     using System.Data.SqlServerCe;
 
     using obdaLor.Documents;
+    using obdaLor.Model.Documents;
     using obdaLor.Model.Common;
     using obdaLor.Model.Common.Enums;
     using obdaLor.Model.DataContract;
@@ -916,13 +917,13 @@ namespace obdaLor.Model.DataAccess.SqlCeData
                         service = Service.Bluebook;
                         break;
                     case "YELLOWBOOK":
-                        service = Service.YellowBook;
+                        service = Service.Yellowbook;
                         break;
                     case "SILVERBOOK":
-                        service = Service.FullSilverBook;
+                        service = Service.Silverbook;
                         break;
                     case "GREENBOOK":
-                        service = Service.GreenBook;
+                        service = Service.Greenbook;
                         break;
                     default:
                         throw new Exception("Page contains an invalid service description.");
@@ -934,7 +935,7 @@ namespace obdaLor.Model.DataAccess.SqlCeData
                     throw new Exception("Service mismatch. The page being imported does not belong to the current service.");
                 }
                 
-                PriceRegion region = PriceRegion.Ontario;
+                PriceRegion region = PriceRegion.Ont;
                 // The "price region" suffix is removed before upper-casing, so the removal only
                 // matches that exact lower-case text; "Ontario price region" becomes "ONTARIO"
                 // after trim.
@@ -942,25 +943,25 @@ namespace obdaLor.Model.DataAccess.SqlCeData
                 switch (desc.ToUpper().Trim())
                 {
                     case "ONTARIO":
-                        region = PriceRegion.Ontario;
+                        region = PriceRegion.Ont;
                         break;
                     case "QUEBEC ENGLISH":
-                        region = PriceRegion.QuebecEnglish;
+                        region = PriceRegion.Epq;
                         break;
                     case "QUEBEC FRENCH":
-                        region = PriceRegion.QuebecFrench;
+                        region = PriceRegion.Fpq;
                         break;
                     case "ATLANTIC":
-                        region = PriceRegion.Atlantic;
+                        region = PriceRegion.Atl;
                         break;
                     case "MANITOBA & SASK":
-                        region = PriceRegion.Manitoba_Sask;
+                        region = PriceRegion.Ms;
                         break;
                     case "ALBERTA":
-                        region = PriceRegion.Alberta;
+                        region = PriceRegion.Ab;
                         break;
                     case "BRITISH COLUMBIA":
-                        region = PriceRegion.BritishColumbia;
+                        region = PriceRegion.Bc;
                         break;
                     default:
                         throw new Exception("Page contains an invalid price region description.");
@@ -1014,7 +1015,7 @@ namespace obdaLor.Model.DataAccess.SqlCeData
 
                 // The effective date is derived from the keyword date part using the page
                 // language, so a wrong language value changes how that text is read.
-                string effectiveDate = Helpers.RalbevikPageDateToShortDateString(datePart, lang);
+                string effectiveDate = obdaLor.Model.Common.Helpers.RalbevikPageDateToShortDateString(datePart, lang);
 
                 PageItem pageItem = new PageItem();
                 pageItem.Service = service;

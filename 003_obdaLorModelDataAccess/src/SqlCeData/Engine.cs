@@ -8,7 +8,7 @@ using System.IO;
 using obdaLor.Model.Common;
 using obdaLor.Model.Common.Enums;
 using obdaLor.Model.DataAccess.SqlCeData.Scripts;
-using obdaLor.Model.Common.Helpers;
+using static obdaLor.Model.Common.Helpers;
 
 #endregion
 
@@ -1067,10 +1067,6 @@ namespace obdaLor.Model.DataAccess.SqlCeData
             }
         }
 
-        /// <summary>
-        /// Uses "System.sdf" where the engine creates "system.sdf"; on a case-insensitive file
-        /// system both name the same file.
-        /// </summary>
         public static bool DatabasePathExists(Service service, PriceRegion priceRegion, Language language, string rootPath)
         {
             string systemDatabaseFile;
@@ -1078,7 +1074,7 @@ namespace obdaLor.Model.DataAccess.SqlCeData
             systemDatabaseFile += @"\" + service.ToString();
             systemDatabaseFile += @"\" + priceRegion.ToString();
             systemDatabaseFile += @"\Database";
-            systemDatabaseFile += @"\System.sdf";
+            systemDatabaseFile += @"\system.sdf";
 
             return File.Exists(systemDatabaseFile);
         }

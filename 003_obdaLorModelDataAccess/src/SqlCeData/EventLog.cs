@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlServerCe;
 using System.Text;
-using obdaLor.Model.DataAccess.Contracts;
 
 namespace obdaLor.Model.DataAccess.SqlCeData
 {

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Xml.Linq;
 
 
-using xpsPage;
+using static obdaLor.Model.Documents.xpsPage;
 
 using System.Text.RegularExpressions;
 
