@@ -70,7 +70,7 @@ namespace obdaLor.Model
 
         public Uri Uri;
 
-        private RemoteFileManager _remoteFileManager;
+        private RemoteFileManager.RemoteFileManager _remoteFileManager;
 
         public WebProxy Proxy { get; set; }
 
@@ -82,7 +82,7 @@ namespace obdaLor.Model
 
         public CheckList(Service service, PriceRegion priceRegion)
         {
-            _remoteFileManager = new RemoteFileManager(service, priceRegion);
+            _remoteFileManager = new RemoteFileManager.RemoteFileManager(service, priceRegion);
             Uri = new Uri(_remoteFileManager.ChecklistUriString);
         }
 

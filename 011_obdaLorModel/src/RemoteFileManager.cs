@@ -2,7 +2,7 @@ using System;
 using obdaLor.Model.Common;
 using obdaLor.Model.Common.Enums;
 
-namespace obdaLor.Model
+namespace obdaLor.Model.RemoteFileManager
 {
     public class RemoteFileManager
     {
@@ -44,7 +44,7 @@ namespace obdaLor.Model
             {
                 // Every derived path goes through here, so all of them fail the same way when no
                 // service was chosen.
-                if (_service == Service.none)
+                if (_service == Service.Empty)
                     throw new InvalidOperationException("Service has not been set.");
                 return RootPath + _service.ToString() + "/";
             }
@@ -53,7 +53,7 @@ namespace obdaLor.Model
         {
             get
             {
-                if (_priceRegion == PriceRegion.none)
+                if (_priceRegion == PriceRegion.Empty)
                     throw new InvalidOperationException("Price Region has not been set.");
                 return ServicePath + _priceRegion + "/";
             }

@@ -9,8 +9,8 @@ using System.IO;
 using obdaLor.Model.Common;
 using obdaLor.Model.DataAccess;
 using obdaLor.Model.Common.Enums;
-using obdaLor.Model.DataAccess.SqlCeData.Database.SyncLog;
-using 
+using static obdaLor.Model.DataAccess.SqlCeData.Database.SyncLog;
+using static
     obdaLor.Model.DataAccess.SqlCeData.Database.Documents;  
 
 namespace obdaLor.Model.HostService
@@ -209,7 +209,7 @@ namespace obdaLor.Model.HostService
                     }
                     finally
                     {
-                        Thread.CurrentThread.CurrentUICulture = ci;
+                        Thread.CurrentThread.CurrentCulture = ci;
                     }
                 });
         }
@@ -274,7 +274,7 @@ namespace obdaLor.Model.HostService
             }
             finally
             {
-                Thread.CurrentThread.CurrentUICulture = ci;      
+                Thread.CurrentThread.CurrentCulture = ci;      
             }
         }
         public async Task LoadAsync()
@@ -329,7 +329,7 @@ namespace obdaLor.Model.HostService
                         SyncLogItem pendingPage = new SyncLogItem
                         {
                             FileDate = localContentPage.FileDate,
-                            Flag = SyncLogItem.SyncLogItemFlag.RemoveLocalAndGetRemote,
+                            Flag = SyncLogItem.SyncLogItemFlag.RefreshPageData,
                             ID = localContentPage.ID,
                             MailingDate = localContentPage.MailingDate,
                             MailingNumber = localContentPage.MailingNumber,
@@ -365,7 +365,7 @@ namespace obdaLor.Model.HostService
                             SyncLogItem pendingPage = new SyncLogItem
                             {
                                 FileDate = localContentPage.FileDate,
-                                Flag = SyncLogItem.SyncLogItemFlag.RemoveLocal,
+                                Flag = SyncLogItem.SyncLogItemFlag.DeletedPage,
                                 ID = localContentPage.ID,
                                 MailingDate = localContentPage.MailingDate,
                                 MailingNumber = localContentPage.MailingNumber,
@@ -402,7 +402,7 @@ namespace obdaLor.Model.HostService
                     {
                         DocumentItem localDocumentItem = savedContentPages[localPageIndex];
                         SyncLogItem.SyncLogItemFlag syncLogFlag = ApplySyncRules(localDocumentItem, checkListPageItem);
-                        if (syncLogFlag != SyncLogItem.SyncLogItemFlag.None)
+                        if (syncLogFlag != SyncLogItem.SyncLogItemFlag.Empty)
                         {
                             syncLogChange = new SyncLogItem
                             {
@@ -434,7 +434,7 @@ namespace obdaLor.Model.HostService
                         syncLogChange = new SyncLogItem
                         {
                             FileDate = checkListPageItem.FileDate,
-                            Flag = SyncLogItem.SyncLogItemFlag.DownloadForLocal,
+                            Flag = SyncLogItem.SyncLogItemFlag.NewPage,
                             ID = checkListPageItem.ID,
                             MailingDate = checkListPageItem.MailingDate,
                             MailingNumber = checkListPageItem.Mailing,
@@ -481,21 +481,21 @@ namespace obdaLor.Model.HostService
             // if remote file date is later, can get the content
             if (remotePageItem.FileDate.Date > localDocumentItem.FileDate.Date)
             {
-                return SyncLogItem.SyncLogItemFlag.FileDate;
+                return SyncLogItem.SyncLogItemFlag.FileDateNotEqual;
             }
 
             // next check the mailing date
             if (remotePageItem.MailingDate.Date > localDocumentItem.MailingDate.Date)
             {
-                return SyncLogItem.SyncLogItemFlag.ProductDate;
+                return SyncLogItem.SyncLogItemFlag.MailingDateNotEqual;
             }
 
             // last, check version
             if (remotePageItem.Version != localDocumentItem.Version)
             {
-                return SyncLogItem.SyncLogItemFlag.Version;
+                return SyncLogItem.SyncLogItemFlag.PageVersionNotEqual;
             }
-            return SyncLogItem.SyncLogItemFlag.None;
+            return SyncLogItem.SyncLogItemFlag.Empty;
         }
 
         public async Task RunAsync()
@@ -658,7 +658,7 @@ namespace obdaLor.Model.HostService
                     Count = _pendingPages.Count,
                     Counter = counter,
                     Message = string.Format("Price update aborted.  {0} errors encountered.", _errorCount),
-                    Completed = true
+                    Completed = false
                 });
             }
             else
@@ -669,7 +669,7 @@ namespace obdaLor.Model.HostService
                     OrderNumber = DataCore.OrderNum.ToString(),
                     Count = _pendingPages.Count,
                     Counter = _pendingPages.Count,
-                    Completed = false,
+                    Completed = true,
                     Message = string.Format("Price update completed.  {0} errors encountered.", _errorCount)
                 });
             }
@@ -690,10 +690,10 @@ namespace obdaLor.Model.HostService
                 if (pendingSyncLogItem.PageNumber == String.Empty)
                     return false;
 
-                if (pendingSyncLogItem.Flag == SyncLogItem.SyncLogItemFlag.None)
+                if (pendingSyncLogItem.Flag == SyncLogItem.SyncLogItemFlag.Empty)
                     return true; // nothing to do..
 
-                if (pendingSyncLogItem.Flag == SyncLogItem.SyncLogItemFlag.RemoveLocal)
+                if (pendingSyncLogItem.Flag == SyncLogItem.SyncLogItemFlag.DeletedPage)
                 {
                     // Remove this page from the local database..
                     PageItem localPageItem;
@@ -718,7 +718,7 @@ namespace obdaLor.Model.HostService
 
                 // When the pending item is a 'remove from local' and 'add from remote' setting
                 // Use the existing page to collect any missing elements needed to write the new page
-                if (pendingSyncLogItem.Flag == SyncLogItem.SyncLogItemFlag.RemoveLocalAndGetRemote)
+                if (pendingSyncLogItem.Flag == SyncLogItem.SyncLogItemFlag.RefreshPageData)
                 {
                     PageItem existingPage = DataCore.Database.GetPageItem(pendingSyncLogItem.PageNumber);
                     if (existingPage != null)
@@ -781,11 +781,11 @@ namespace obdaLor.Model.HostService
                 try
                 {
                     // DebugIgnore always fails the page, with the page number in the message.
-                    if (pendingSyncLogItem.Flag == SyncLogItem.SyncLogItemFlag.DebugIgnore)
+                    if (pendingSyncLogItem.Flag == SyncLogItem.SyncLogItemFlag.Debugging)
                     {
                         throw new Exception(string.Format("Debugging. Page {0}",pendingSyncLogItem.PageNumber));
                     }
-                    if (pendingSyncLogItem.Flag == SyncLogItem.SyncLogItemFlag.DownloadForLocal)
+                    if (pendingSyncLogItem.Flag == SyncLogItem.SyncLogItemFlag.NewPage)
                     {
                         // add this new page to the database..
                         bool success;

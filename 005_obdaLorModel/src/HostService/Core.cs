@@ -1,7 +1,5 @@
 using obdaLor.Model.Common;
-using obdaLor.Model.Contracts;
 using System.ServiceModel;
-using obdaLor.Database;
 using obdaLor.Model.Common.Enums;
 using System.ServiceModel.Discovery;
 using System.Windows;

@@ -6,8 +6,9 @@ using System.Collections.Specialized;
 using System.ServiceModel;
 using obdaLor.Model.Common;
 using obdaLor.Model.Common.Enums;
-using obdaLor.Model.Common.Helpers;
+using static obdaLor.Model.Common.Helpers;
 using obdaLor.Model.DataAccess;
+using SqlCeData = obdaLor.Model.DataAccess.SqlCeData;
 using obdaLor.Model.DataContract;
 using obdaLor.Model.welderiaWCFService;
 using obdaLor.Model.welderiaWCFService.Client;
@@ -307,9 +308,9 @@ namespace obdaLor.Model.HostService {
 
             var badSources = new List<DataCoreSource>();
             foreach (DataCoreSource source in dataCoreSources) {
-                if (source.eLanguage == Language.Default) {
-                    if (source.ePriceRegion == PriceRegion.Elvivia) {
-                        source.eLanguage = Language.Deutsch;
+                if (source.eLanguage == Language.Empty) {
+                    if (source.ePriceRegion == PriceRegion.Fpq) {
+                        source.eLanguage = Language.French;
                     }
                     else {
                         source.eLanguage = Language.English;
@@ -398,7 +399,7 @@ namespace obdaLor.Model.HostService {
                 var eServices = new List<Service>();
                 foreach (string sService in service) {
                     var eService = (Service) Enum.Parse(typeof (Service), sService);
-                    if (eService != Service.Default) {
+                    if (eService != Service.Empty) {
                         eServices.Add(eService);
                     }
                 }
@@ -407,7 +408,7 @@ namespace obdaLor.Model.HostService {
                 var ePriceRegions = new List<PriceRegion>();
                 foreach (string sPriceRegion in priceRegions) {
                     var ePriceRegion = (PriceRegion) Enum.Parse(typeof (PriceRegion), sPriceRegion);
-                    if (ePriceRegion != PriceRegion.Default) {
+                    if (ePriceRegion != PriceRegion.Empty) {
                         ePriceRegions.Add(ePriceRegion);
                     }
                 }
@@ -416,9 +417,9 @@ namespace obdaLor.Model.HostService {
                     foreach (PriceRegion ePriceRegion in ePriceRegions) {
                         string rootPath = driveLetter + @"\welderia";
 
-                        Language eLanguage = Language.Default;
-                        if (ePriceRegion == PriceRegion.Elvivia) {
-                            eLanguage = Language.Deutsch;
+                        Language eLanguage = Language.Empty;
+                        if (ePriceRegion == PriceRegion.Fpq) {
+                            eLanguage = Language.French;
                         }
                         else {
                             eLanguage = Language.English;
@@ -788,10 +789,10 @@ namespace obdaLor.Model.HostService {
                     if (core.OrderNum == 0) {
                         throw new Exception("Could not load subscription contract. Data core order number property is empty.");
                     }
-                    if(core.eService == Service.Default) {
+                    if(core.eService == Service.Empty) {
                         throw new Exception("Could not load subscription contract. Data core service property is empty.");
                     }
-                    if(core.ePriceRegion == PriceRegion.Default) {
+                    if(core.ePriceRegion == PriceRegion.Empty) {
                         throw new Exception("Could not load subscription contract. Data core price region property is empty.");
                     }
                 }
@@ -860,7 +861,7 @@ namespace obdaLor.Model.HostService {
                     else if (DateTime.Now.Date < dataCore.OrderStartDate.Date) {
                         dataCore.IsOrderValid = false;
                     }
-                    else if (serviceOrder.iStatus != (int)Common.Enums.WinSub.Status.Trans_Current) {
+                    else if (serviceOrder.iStatus != (int)Common.Enums.WinSub.Status.Active) {
                         dataCore.IsOrderValid = false;
                     }
                     else {
@@ -1005,7 +1006,7 @@ namespace obdaLor.Model.HostService {
                         if (serviceOrder.iService == (int)service && 
                             serviceOrder.iPriceRegion == (int)priceRegion &&
                             serviceOrder.sMachineID == installedMachineID &&
-                            serviceOrder.iStatus == (int)Common.Enums.WinSub.Status.Trans_Current) {
+                            serviceOrder.iStatus == (int)Common.Enums.WinSub.Status.Active) {
                             freeSOrder = serviceOrder;
                             break;
                         }
@@ -1031,7 +1032,7 @@ namespace obdaLor.Model.HostService {
                     
                     if (sOrderService == service && sOrderPriceRegion == priceRegion && 
                         serviceOrder.iNumber == dataCore.OrderNum) {
-                        if (serviceOrder.iStatus != (int) Common.Enums.WinSub.Status.Trans_Current) {
+                        if (serviceOrder.iStatus != (int) Common.Enums.WinSub.Status.Active) {
                             ServiceOrder parentOrder = FindChildOrder(serviceOrder, serviceOrders);
                             if (parentOrder != null) {
                                 activeOrder = parentOrder;
@@ -1087,7 +1088,7 @@ namespace obdaLor.Model.HostService {
                 if(serviceOrder.iService == parentServiceOrder.iService)
                     if(serviceOrder.iPriceRegion == parentServiceOrder.iPriceRegion)
                         if(serviceOrder.sMachineID == parentServiceOrder.sMachineID)
-                            if(serviceOrder.iStatus == (int)Common.Enums.WinSub.Status.Trans_Current)
+                            if(serviceOrder.iStatus == (int)Common.Enums.WinSub.Status.Active)
                                 return serviceOrder;
             }
             return null;
@@ -1108,7 +1109,7 @@ namespace obdaLor.Model.HostService {
             for (int i = 0; i < _dataCores.Count; i++) {
                 DataCore dataCore = _dataCores[i];
                 if (!dataCore.IsOrderValid) {
-                    return;
+                    continue;
                 }
                 int orderNum = dataCore.OrderNum;
 
@@ -1178,15 +1179,15 @@ namespace obdaLor.Model.HostService {
             Language eLanguage;
             try {
                 eLanguage = Language.English;
-                if(priceRegion == PriceRegion.Elvivia) {
-                    eLanguage = Language.Deutsch;
+                if(priceRegion == PriceRegion.Fpq) {
+                    eLanguage = Language.French;
                 }
                 string driveLetter = rootPath.Substring(0, 2);
 
                 var newCore = new DataCore(driveLetter,
                                     service,
                                     priceRegion,
-                                    (priceRegion == PriceRegion.Elvivia ? Language.Deutsch : Language.English),
+                                    (priceRegion == PriceRegion.Fpq ? Language.French : Language.English),
                                     UseConnectionPooling) { Database = {
                                         DatabaseEngine = {
                                             eService = service,

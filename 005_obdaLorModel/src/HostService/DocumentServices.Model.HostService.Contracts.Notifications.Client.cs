@@ -1,7 +1,6 @@
 using System;
 
 using System.ServiceModel;
-using obdaLor.Model.Contracts.Notifications;
 
 namespace obdaLor.Model.HostService
 {

@@ -2,7 +2,7 @@ namespace obdaLor.Model.HostService
 {
     using System;
     using System.ServiceModel;
-    using obdaLor.Model.Common.Helpers;
+    using static obdaLor.Model.Common.Helpers;
 
     public class HostServiceCallbackFactory : IDisposable
     {

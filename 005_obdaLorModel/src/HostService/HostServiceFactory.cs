@@ -1,7 +1,7 @@
 using System;
 using System.ServiceModel;
 using obdaLor.Model;
-using obdaLor.Model.Common.Helpers;
+using static obdaLor.Model.Common.Helpers;
 using System.ServiceModel.Discovery;
 
 namespace obdaLor.Model.HostService

@@ -5,7 +5,6 @@ using System.ServiceModel.Discovery;
 using obdaLor.Model.Common.Enums;
 using obdaLor.Model.Common;
 using obdaLor.Model.RemoteFileManager;
-using obdaLor.Database;
 using obdaLor.Model.DataContract;
 
 namespace obdaLor.Model.HostService

@@ -1,7 +1,7 @@
 namespace obdaLor.Model.HostService
 {
     using obdaLor.Model.Common;
-    using obdaLor.Model.Common.Helpers;
+    using static obdaLor.Model.Common.Helpers;
     using System.Collections.Generic;
     using System.Collections.ObjectModel;
     using System.Net;

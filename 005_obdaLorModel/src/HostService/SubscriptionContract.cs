@@ -7,7 +7,7 @@ namespace obdaLor.Model.HostService
     using System.ServiceModel.Description;
 
     using obdaLor.Model.Common;
-    using obdaLor.Model.Common.Helpers;
+    using static obdaLor.Model.Common.Helpers;
     using obdaLor.Model.Common.Enums;
     using obdaLor.Model.welderiaWCFService;
     using System.Diagnostics.CodeAnalysis;

@@ -1,6 +1,5 @@
 using System;
 using da = System.Data;
-using sql = obdaLor.Model.Common.SQL;
 using obdaLor.Model.Common;
 using System.Security.Policy;
 using obdaLor.Model.Common.Enums;
@@ -29,7 +28,7 @@ namespace obdaLor.Model.HostService
             get
             {
                 // Every path below RootPath throws while the service or price region is none.
-                if (_service == Service.none)
+                if (_service == Service.Empty)
                     throw (new InvalidOperationException("Service has not been set."));
                 return RootPath + _service.ToString() + "/";
             }
@@ -39,7 +38,7 @@ namespace obdaLor.Model.HostService
         {
             get
             {
-                if (_priceRegion == PriceRegion.none)
+                if (_priceRegion == PriceRegion.Empty)
                     throw (new InvalidOperationException("Price Region has not been set."));
                 return ServicePath + _priceRegion.ToString() + "/";
             }

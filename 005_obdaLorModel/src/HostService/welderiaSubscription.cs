@@ -6,13 +6,11 @@ namespace obdaLor.Model.HostService
     using System.Reflection;
     using System.Runtime.CompilerServices;
     using System.Threading.Tasks;
-    using AsyncCompatLibrary;
     using obdaLor.Documents;
     using obdaLor.Model.Common;
     using obdaLor.Model.Common.Enums;
     using obdaLor.Model.welderiaWCFService;
-    using obdaLor.Models.welderiaEndpoint;
-    using obdaLor.Model.Common.Models;
+    using static obdaLor.Models.welderiaEndpoint;
     using Language = obdaLor.Model.Common.Enums.Language;
     using System.ComponentModel;
 
@@ -980,7 +978,7 @@ namespace obdaLor.Model.HostService
         {
             // generate the checklist for the subscription
 
-            CheckList = new Documents.CheckList(eService, eRegion);
+            CheckList = new CheckList(eService, eRegion);
 
             await CheckList.InitializeAsync();
         }

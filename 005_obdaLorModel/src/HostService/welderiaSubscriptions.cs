@@ -235,7 +235,7 @@ namespace obdaLor.Model.HostService
                     var status = (WinSub.Status)sub.ServiceOrder.iStatus;
                     switch (status)
                     {
-                        case WinSub.Status.None:
+                        case WinSub.Status.Active:
                             if (!sub.IsUpdateAvailable) sub.Message = string.Empty;
                             sub.StatusMessage = Utils.GetResourceString(35);   //"Valid";
                             sub.LastException = null;
@@ -244,7 +244,7 @@ namespace obdaLor.Model.HostService
 
                         default:
                             sub.Message = Utils.GetResourceString(391);   //"Order is not valid! ";
-                            if (status == WinSub.Status.Suspended)
+                            if (status == WinSub.Status.welderiaSuspended)
                             {
                                 sub.StatusMessage = Utils.GetResourceString(191);  //"Invalid";
                             }

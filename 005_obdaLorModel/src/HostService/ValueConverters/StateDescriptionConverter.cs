@@ -1,4 +1,4 @@
-using welderiaSubscription;
+using static obdaLor.Model.HostService.welderiaSubscription;
 using System;
 using System.Text;
 using System.Windows.Data;

@@ -18,7 +18,7 @@ namespace obdaLor.Model.HostService.ValueConverters
             string result = string.Empty;
             // Null becomes 0 and non-numeric text throws. Both happen outside the try.
             int i = Convert.ToInt32(value);
-            PriceRegion r = PriceRegion.NotDefined;
+            PriceRegion r = PriceRegion.Empty;
             // Enum.ToObject does not reject integers without a named region. They fall through the
             // switch to an empty string.
             r = (PriceRegion)Enum.ToObject(typeof(PriceRegion),i);

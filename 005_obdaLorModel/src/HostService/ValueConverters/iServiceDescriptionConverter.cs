@@ -19,7 +19,7 @@ namespace obdaLor.Model.HostService.ValueConverters
             // Convert.ToInt32 turns null into 0 and throws on non-numeric text. Both happen before
             // the try, so such errors reach the binding.
             int i = Convert.ToInt32(value);
-            Service s = Service.None;
+            Service s = Service.Empty;
             // Enum.ToObject accepts any integer, including ones with no named member. Those fall
             // through the switch and give an empty string.
             s = (Service)Enum.ToObject(typeof(Service),i);

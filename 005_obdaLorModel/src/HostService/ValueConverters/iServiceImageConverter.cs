@@ -22,7 +22,7 @@ namespace obdaLor.Model.HostService.ValueConverters
             // Null becomes 0 and non-numeric text throws here. Integers with no named member pass
             // Enum.ToObject unchanged.
             int i = Convert.ToInt32(value);
-            Service s = Service.None;
+            Service s = Service.Empty;
             s = (Service)Enum.ToObject(typeof(Service),i);
             switch (s)
             {
