@@ -1,5 +1,8 @@
 using System;
+using System.IO;
+using System.IO.Packaging;
 using System.Linq;
+using System.Xml.Linq;
 using obdaLor.Model.Common.Enums;
 
 namespace tests
@@ -35,6 +38,28 @@ namespace tests
                 + "<mailing>" + mailing + "</mailing><mailingdate>" + mailingDate.ToString("MM/dd/yyyy") + "</mailingdate>"
                 + "<filedate>" + fileDate.ToString("MM/dd/yyyy") + "</filedate><version>1.00</version>"
                 + "<replacementdate></replacementdate></page>";
+        }
+    
+        /// <summary>
+        /// A one-page package whose page holds one phrase group per phrase.
+        /// </summary>
+        public static byte[] PagePackage(params string[] phrases)
+        {
+            var stream = new MemoryStream();
+            using (Package package = Package.Open(stream, FileMode.Create))
+            {
+                PackagePart part = package.CreatePart(PackUriHelper.CreatePartUri(new Uri("Documents/1/Pages/1.fpage", UriKind.Relative)), "text/xml");
+                package.CreateRelationship(part.Uri, TargetMode.Internal, "http://schemas.ralbevik.com/ebook/2007/ralbevik/page");
+                XNamespace ns = "http://schemas.microsoft.com/xps/2005/06";
+                var page = new XDocument(new XElement(ns + "FixedPage", new XElement(ns + "Canvas",
+                    phrases.Select((phrase, i) => new XElement(ns + "Canvas", new XElement(ns + "Canvas",
+                        new XElement(ns + "Glyphs", new XAttribute("UnicodeString", phrase), new XAttribute("Name", "g" + i))))))));
+                using (Stream partStream = part.GetStream())
+                {
+                    page.Save(partStream);
+                }
+            }
+            return stream.ToArray();
         }
     }
 }

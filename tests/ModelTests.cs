@@ -15,7 +15,7 @@ using SyncLogItemFlag = obdaLor.Model.DataAccess.SqlCeData.Database.SyncLog.Sync
 
 namespace tests
 {
-    [Collection("web")]
+    [Collection("host")]
     public class CheckListTests : IDisposable
     {
         private readonly TempFolder _root = new TempFolder();

@@ -79,7 +79,8 @@ namespace System.Data.SqlServerCe
         internal static SqliteConnection OpenNative(string path)
         {
             RegisterFunctions();
-            var native = new SqliteConnection("Data Source=" + path);
+            // SQL Server Compact takes no part in an ambient System.Transactions transaction.
+            var native = new SqliteConnection("Data Source=" + path + ";Enlist=N");
             native.Open();
             try
             {

@@ -1073,7 +1073,7 @@ namespace obdaLor.Model.HostService {
                 _dataCores[index] = dataCore;
 
                 if (dataCore.IsWebServiceRefreshed) {
-                    welderiaWCFServiceClient.RegisterMachineID(License, dataCore.OrderNum, dataCore.DeviceID);
+                    welderiaWCFServiceClient.RegisterMachineID(license, dataCore.OrderNum, dataCore.DeviceID);
                     welderiaWCFServiceClient.PingLogin(license, dataCore.OrderNum, dataCore.DeviceID);
                     return true;
                 }

@@ -111,7 +111,9 @@ namespace obdaLor.Model.HostService
                     MaxReceivedMessageSize = 512000
                 };
                 wsHttpDocumentServiceBinding.ReaderQuotas.MaxArrayLength = (int)wsHttpDocumentServiceBinding.MaxReceivedMessageSize;
-                wsHttpDocumentServiceBinding.ReliableSession.Enabled = false;
+                // Mono's NetTcpBinding has no ReliableSession (null); on .NET it is switched off.
+                if (wsHttpDocumentServiceBinding.ReliableSession != null)
+                    wsHttpDocumentServiceBinding.ReliableSession.Enabled = false;
 
                 return wsHttpDocumentServiceBinding;
 

@@ -151,7 +151,9 @@ namespace obdaLor.Model.HostService
             {
                 ServiceDiscoveryBehavior sdb = new ServiceDiscoveryBehavior();
                 host.Description.Behaviors.Add(sdb);
-                host.AddServiceEndpoint(new UdpDiscoveryEndpoint());
+                // Mono refuses the UDP discovery endpoint, so it is added on .NET only.
+                if (Type.GetType("Mono.Runtime") == null)
+                    host.AddServiceEndpoint(new UdpDiscoveryEndpoint());
             }
             catch (Exception ex)
             {

@@ -24,7 +24,8 @@ namespace obdaLor.Model.Documents
 		/// </summary>
 		public static PackagePart FixedPagePackagePart(this Package package)
 		{
-			var uriPart1 = "Documents\\1\\Pages\\1.fpage";
+			// Forward slashes: Mono's PackUriHelper keeps backslashes in a part name, .NET turns them into these.
+			var uriPart1 = "Documents/1/Pages/1.fpage";
 			const string relationshipType = "http://schemas.ralbevik.com/ebook/2007/ralbevik/page";
 
 			var uriPart = PackUriHelper.CreatePartUri(new Uri(uriPart1, UriKind.Relative));
@@ -54,7 +55,7 @@ namespace obdaLor.Model.Documents
 		/// </summary>
 		public static PackagePart FixedPageStructurePart(this Package package)
 		{
-			var uriPart2 = "Documents\\1\\Structure\\DocStructure.struct";
+			var uriPart2 = "Documents/1/Structure/DocStructure.struct";
 			const string relationshipType = "http://schemas.ralbevik.com/ebook/2007/ralbevik/pagestructure";
 
 			var uriPart = PackUriHelper.CreatePartUri(new Uri(uriPart2, UriKind.Relative));
