@@ -45,6 +45,16 @@ namespace tests
             return notice;
         }
 
+        /// <summary>
+        /// The first notice that starts with the text, passing over others.
+        /// </summary>
+        public string WaitFor(string start)
+        {
+            string notice;
+            do { notice = Next(); } while (!notice.StartsWith(start));
+            return notice;
+        }
+
         public void ConnectionPing(string machineName, DateTime time) { Notices.Add("ping " + machineName); }
         public void MachineIDRegistered(string machineName, string orderNumber, string machineID, bool result, Exception error) { Notices.Add("registered " + orderNumber + " " + machineID + " " + result + (error == null ? "" : " " + error.Message)); }
         public void DataCoreInstalled(string machineName, string rootPath, string orderNumber, bool result, Exception error) { Notices.Add("installed " + orderNumber + " " + result); }

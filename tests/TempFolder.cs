@@ -1,5 +1,10 @@
 using System;
 using System.IO;
+using Xunit;
+
+// The endpoints listen on fixed ports and the model keeps static state, so the classes run one
+// after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace tests
 {

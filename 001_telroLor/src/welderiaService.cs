@@ -37,6 +37,7 @@ namespace telroLor
     public class welderiaService : ServiceBase, IDocumentServicesNotificationsSubscriberContract
     {
         #region ctor, fields
+        public const string WindowsServiceName = "welderiadocsvc";
         private DocumentServicesNotificationsService _documentServicesNotificationService;
         private System.ComponentModel.IContainer components;
         #endregion
@@ -59,7 +60,7 @@ namespace telroLor
         private void InitializeComponent()
         {
             components = new System.ComponentModel.Container();
-            this.ServiceName = "Service1";
+            this.ServiceName = WindowsServiceName;
         }
         #endregion
 
@@ -75,6 +76,7 @@ namespace telroLor
             // The version reported by the client is the product name and file version joined by "
             // - ".
             welderiaWCFServiceClient.Version = string.Format("{0} - {1}", DeploymentManager.AssemblyProduct, DeploymentManager.AssemblyFileVersion);
+            welderiaWCFServiceClient.EndpointAddress = ServiceSettings.Default.WebServiceAddress;
 
             // init event log
             this.EventLog.Source = "welderia";
@@ -393,6 +395,16 @@ namespace telroLor
 
                 try
                 {
+                    HostServiceCallbackFactory.ShutDownHost();
+                    ServiceSettingsHost.ShutDownHost();
+                }
+                catch
+                {
+                    message += "Callback and settings service endpoints failed to shutdown properly." + Environment.NewLine;
+                }
+
+                try
+                {
                     // close all available data core files
                     DocumentDataCores.CloseDataCores();
                 }
@@ -526,6 +538,7 @@ namespace telroLor
             }
 
             MailMessage msg = new MailMessage(fromAddress, toAddress, subject, message);
+            smtpClient.Send(msg);
         }
 
         #endregion
@@ -1325,7 +1338,7 @@ namespace telroLor
         /// </summary>
         private async Task StopServiceAsync()
         {
-            await TaskEx.Run(() => StopService("ixnoTia"));           
+            await TaskEx.Run(() => StopService(this.ServiceName));           
         }
         #endregion
                 
