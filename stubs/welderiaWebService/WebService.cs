@@ -144,29 +144,6 @@ namespace welderiaWebService
             }
         }
 
-        /// <summary>
-        /// The version last recorded for the order, or null.
-        /// </summary>
-        public static string SoftwareVersion(string license, int orderNumber)
-        {
-            lock (Sync)
-            {
-                string version;
-                return SoftwareVersions.TryGetValue(Key(license) + "/" + orderNumber, out version) ? version : null;
-            }
-        }
-
-        /// <summary>
-        /// The logins accepted for the licence, oldest first.
-        /// </summary>
-        public static Login[] LoginsOf(string license)
-        {
-            lock (Sync)
-            {
-                return Logins.Where(l => string.Equals(Key(l.License), Key(license), StringComparison.OrdinalIgnoreCase)).ToArray();
-            }
-        }
-
         #endregion
 
         #region IwelderiaService: operations the project calls
