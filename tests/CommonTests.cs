@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Threading;
+using System.Threading.Tasks;
 using obdaLor.Model.Common;
 using obdaLor.Model.Common.Enums;
 using Xunit;
@@ -74,6 +76,33 @@ namespace tests
             Assert.Equal(new DateTime(2011, 1, 7).ToString("d"), Helpers.RalbevikPageDateToShortDateString("7 janv 2011"));
             Assert.Equal(string.Empty, Helpers.RalbevikPageDateToShortDateString("not a date"));
             Assert.Equal(string.Empty, Helpers.RalbevikPageDateToShortDateString("Jan 19, 2011", Language.Empty));
+        }
+    
+        [Fact]
+        public void ExCollectionRaisesChangesThroughTheContextThatMadeIt()
+        {
+            var context = new CountingContext();
+            SynchronizationContext previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(context);
+            var items = new ExObservableCollection<int>();
+            SynchronizationContext.SetSynchronizationContext(previous);
+            int changes = 0;
+            items.CollectionChanged += (s, e) => changes++;
+
+            Task.Run(() => items.Add(1)).Wait();
+            Assert.Equal(1, changes);
+            Assert.Equal(3, context.Sends);
+        }
+
+        private class CountingContext : SynchronizationContext
+        {
+            public int Sends;
+
+            public override void Send(SendOrPostCallback d, object state)
+            {
+                Sends++;
+                d(state);
+            }
         }
     }
 }

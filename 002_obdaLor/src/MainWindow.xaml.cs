@@ -10,7 +10,7 @@ using System.Reflection;
 using System.Threading.Tasks;
 using System.ComponentModel;
 using System.ServiceModel;
-using Microsoft.Windows.Controls.Ribbon;
+using System.Windows.Controls.Ribbon;
 
 using obdaLor.Properties;
 using obdaLor.Models;
@@ -20,7 +20,6 @@ using obdaLor.Model.welderiaWCFService.Client;
 using obdaLor.Model.Common;
 using obdaLor.Model.Common.Enums;
 using obdaLor.Model.HostService;
-using telroLor;
 
 namespace obdaLor
 {
@@ -266,7 +265,7 @@ namespace obdaLor
                 switch (e.PropertyName)
                 {
                     case "AutoRunUpdate":
-                    case "RemoteClientsCanRunUpdates":
+                    case "RemoteClientsCanRunUpdate":
                     case "RemoteClientsNotifiedOfUpdates":
                         saveSettings = true;
                         break;
@@ -380,7 +379,7 @@ namespace obdaLor
 
                     try
                     {
-                        sub.PriceUpdateState = welderiaSubscription.ePriceUpdateState.AbortingUpdate;
+                        sub.PriceUpdateState = welderiaSubscription.ePriceUpdateState.Aborting;
                         sub.Message = Utils.GetResourceString(93) + "...";
 
                         await System.Threading.Tasks.TaskEx.Delay(1000);
@@ -390,7 +389,7 @@ namespace obdaLor
                     }
                     catch (Exception ex)
                     {
-                        sub.PriceUpdateState = welderiaSubscription.ePriceUpdateState.OutOfDate;
+                        sub.PriceUpdateState = welderiaSubscription.ePriceUpdateState.Idle;
                         MessageBox.Show(ex.Message, Utils.GetResourceString(425), MessageBoxButton.OK, MessageBoxImage.Error);
                     }
                     finally
@@ -415,7 +414,7 @@ namespace obdaLor
                     welderiaSubscription sub = (welderiaSubscription)item;
                     try
                     {
-                        sub.PriceUpdateState = welderiaSubscription.ePriceUpdateState.CheckingForUpdates;
+                        sub.PriceUpdateState = welderiaSubscription.ePriceUpdateState.Checking;
                         sub.ProgressBarValue = 0;
                         sub.ProgressBarMaxValue = 100;
                         sub.Message = Utils.GetResourceString(143) + "...";
@@ -425,7 +424,7 @@ namespace obdaLor
                     }
                     catch (Exception ex)
                     {
-                        sub.PriceUpdateState = welderiaSubscription.ePriceUpdateState.ConnectionError;
+                        sub.PriceUpdateState = welderiaSubscription.ePriceUpdateState.CheckedErrorEncountered;
                         MessageBox.Show(ex.Message, Utils.GetResourceString(425), MessageBoxButton.OK, MessageBoxImage.Error);
                     }
                     finally
@@ -453,7 +452,7 @@ namespace obdaLor
                     {
                         sub.ProgressBarValue = 0;
                         sub.ProgressBarMaxValue = 100;
-                        sub.PriceUpdateState = welderiaSubscription.ePriceUpdateState.UpdatingOrderSubscription;
+                        sub.PriceUpdateState = welderiaSubscription.ePriceUpdateState.Running;
                         sub.Message = Utils.GetResourceString(88);
 
                         await System.Threading.Tasks.TaskEx.Delay(1000);
@@ -463,7 +462,7 @@ namespace obdaLor
                     }
                     catch (Exception ex)
                     {
-                        sub.PriceUpdateState = welderiaSubscription.ePriceUpdateState.OutOfDate;
+                        sub.PriceUpdateState = welderiaSubscription.ePriceUpdateState.Idle;
                         MessageBox.Show(ex.Message, "Connection Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     }
                     finally
@@ -836,8 +835,7 @@ namespace obdaLor
                     SelectedEndpoint.CancelPriceUpdate(serviceOrder.iNumber);
 
                     int iOrderNum = serviceOrder.iNumber;
-                    string sErrorMessage = string.Empty;
-                    welderiaWCFServiceClient.RegisterMachineID(serviceOrder.sLicense, iOrderNum, sErrorMessage);
+                    welderiaWCFServiceClient.ResetMachineID(serviceOrder.sLicense, iOrderNum);
 
                     Dispatcher.BeginInvoke(new Action(() =>
                     {
@@ -880,7 +878,7 @@ namespace obdaLor
                 {
                     if (documentCount > 0)
                     {
-                        sub.PriceUpdateState = welderiaSubscription.ePriceUpdateState.UpdateNeeded;
+                        sub.PriceUpdateState = welderiaSubscription.ePriceUpdateState.CheckedAvailable;
                         sub.IsUpdateAvailable = true;
                         sub.Message = string.Format(Utils.GetResourceString(351), documentCount);
 
@@ -893,7 +891,7 @@ namespace obdaLor
                     }
                     else
                     {
-                        sub.PriceUpdateState = welderiaSubscription.ePriceUpdateState.UpToDate;
+                        sub.PriceUpdateState = welderiaSubscription.ePriceUpdateState.CheckedNotAvailable;
                         if (error == null)
                         {
                             sub.IsUpdateAvailable = false;
@@ -946,7 +944,7 @@ namespace obdaLor
                     }
 
                     sub.IsUpdatePanelVisible = true;
-                    sub.PriceUpdateState = welderiaSubscription.ePriceUpdateState.UpdatingDocuments;
+                    sub.PriceUpdateState = welderiaSubscription.ePriceUpdateState.Running;
                     sub.ProgressBarMaxValue = count;
                     sub.ProgressBarValue = counter;
                     sub.ProgressBarMessage = string.Format(Utils.GetResourceString(256), counter, count);
@@ -986,7 +984,7 @@ namespace obdaLor
                     sub.ProgressBarValue = 0;
                     sub.ProgressBarMaxValue = 100;
                     sub.Message = Utils.GetResourceString(93);
-                    sub.PriceUpdateState = welderiaSubscription.ePriceUpdateState.OutOfDate;
+                    sub.PriceUpdateState = welderiaSubscription.ePriceUpdateState.Idle;
                 }
                 finally
                 {
@@ -1026,7 +1024,7 @@ namespace obdaLor
                     {
                         sub.Message = Utils.GetResourceString(196);
                     }
-                    sub.PriceUpdateState = welderiaSubscription.ePriceUpdateState.OutOfDate;
+                    sub.PriceUpdateState = welderiaSubscription.ePriceUpdateState.Idle;
                 }
                 finally
                 {

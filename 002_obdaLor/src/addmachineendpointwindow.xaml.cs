@@ -8,8 +8,7 @@ using System.Windows.Controls;
 using obdaLor.Model.Common;
 using obdaLor.Model.Common.Enums;
 using System.Threading;
-using static obdaLor.AdvSystemWindow;
-using obdaLor.Model.Common.Helpers;
+using static obdaLor.Model.Common.Helpers;
 using obdaLor.Model.HostService;
 using static obdaLor.Model.Common.Utils;
 using System.Windows.Input;
@@ -247,7 +246,7 @@ namespace obdaLor
             this.SaveSelectedMachineLocation();
 
             this.MachineNameResult = this._viewModel.MachineName;
-            this.Close();
+            this.DialogResult = true;
         }
         private void CloseButton_Click(object sender, RoutedEventArgs e)
         {
@@ -349,7 +348,7 @@ namespace obdaLor
 
                     this.MachineNameResult = machine.Name;
 
-                    this.Close();
+                    this.DialogResult = true;
 
                 }
             }
@@ -618,12 +617,12 @@ namespace obdaLor
                     DataCoreSources dataCoreSources = new DataCoreSources();
                     foreach (SubscriptionContract subscription in subscriptions)
                     {
-                        // Subscriptions in the France price region are shown in French; every
+                        // Subscriptions in the Fpq price region are shown in French; every
                         // other region falls back to English.
-                        Language eLanguage = Language.english;
-                        if (subscription.eRegion == PriceRegion.france)
+                        Language eLanguage = Model.Common.Enums.Language.English;
+                        if (subscription.eRegion == PriceRegion.Fpq)
                         {
-                            eLanguage = Language.french;
+                            eLanguage = Model.Common.Enums.Language.French;
 
                         }
                         DataCoreSource dataCoreSource = new DataCoreSource()

@@ -2,7 +2,7 @@ using System;
 using System.Windows.Data;
 using System.Windows;
 
-using obdaLor.Model.HostService.welderiaSubscription;
+using static obdaLor.Model.HostService.welderiaSubscription;
 namespace obdaLor.ViewModels
 {
     /// <summary>
@@ -41,7 +41,7 @@ namespace obdaLor.ViewModels
                     break;
                 // Once activated, both the progress panel and the activate button are hidden;
                 // other controls stay visible.
-                case eContentState.ContentInstalledAndActivated:
+                case eContentState.ContentInstalled:
                     if (s_parameter == "progresspanel")
                     {
                         rtnVisible = Visibility.Collapsed;
@@ -73,7 +73,7 @@ namespace obdaLor.ViewModels
                     break;
                 // During installation the progress panel shows; only the name activatepanel is
                 // hidden here.
-                case eContentState.ContentInstalling:
+                case eContentState.InstallingContent:
                     if (s_parameter == "progresspanel")
                     {
                         rtnVisible = Visibility.Visible;

@@ -72,7 +72,7 @@ namespace obdaLor.ViewModels
                 if (_Machine != value)
                 {
                     _Machine = value;
-                    RaisePropertyChanged("Endpoint");
+                    RaisePropertyChanged("Machine");
                 }
             }
         }

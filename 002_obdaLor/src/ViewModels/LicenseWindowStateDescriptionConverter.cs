@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Data;
-using obdaLor.Model.Configuration;
 using obdaLor.Resources;
 
 namespace obdaLor.ViewModels

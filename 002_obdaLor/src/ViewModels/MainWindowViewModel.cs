@@ -123,18 +123,18 @@ namespace obdaLor.ViewModels
                     newMachine.MachineName = machineName;
                     newMachine.Description = machineName;
                     // Only the local machine's service state can be checked here, so every other
-                    // machine is marked Unknown. The comparison is an exact, case-sensitive string
+                    // machine is marked RemoteEndpoint. The comparison is an exact, case-sensitive string
                     // match.
                     if (machineName == obdaLor.Model.Common.Helpers.NetworkBrowser.FullComputerName())
                     {
                         if (obdaLor.Model.Common.Helpers.IstelroLorRunning)
-                            newMachine.eHostType = welderiaEndpoint.HostType.Running;
+                            newMachine.eHostType = welderiaEndpoint.HostType.LocalWindowsServiceEndpoint;
                         else
-                            newMachine.eHostType = welderiaEndpoint.HostType.NotRunning;
+                            newMachine.eHostType = welderiaEndpoint.HostType.LocalEndpoint;
                     }
                     else
                     {
-                        newMachine.eHostType = welderiaEndpoint.HostType.Unknown;
+                        newMachine.eHostType = welderiaEndpoint.HostType.RemoteEndpoint;
                     }
 
                     // If IndexOf finds an equal endpoint already listed, it is replaced rather

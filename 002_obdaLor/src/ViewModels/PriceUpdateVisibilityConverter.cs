@@ -2,7 +2,7 @@ using System;
 using System.Windows.Data;
 using System.Windows;
 
-using obdaLor.Model.HostService.welderiaSubscription;
+using static obdaLor.Model.HostService.welderiaSubscription;
 namespace obdaLor.ViewModels
 {
     /// <summary>
@@ -33,27 +33,27 @@ namespace obdaLor.ViewModels
             Visibility rtnVisible = Visibility.Collapsed;
             switch ((ePriceUpdateState)value)
             {
-                case ePriceUpdateState.PriceUpdateEngineIsIdle:
+                case ePriceUpdateState.Idle:
                     if (s_parameter == "runupdatebuttonpanel")
                     {
                         rtnVisible = Visibility.Visible;
                     }                
                     break;
-                case ePriceUpdateState.PriceUpdateEngineHaveUpdate:
+                case ePriceUpdateState.CheckedAvailable:
                     if (s_parameter == "checkupdatebuttonpanel")
                     {
                         rtnVisible = Visibility.Visible;
                         
                     }                    
                     break;
-                case ePriceUpdateState.PriceUpdateEngineIsUpdating:
+                case ePriceUpdateState.Running:
                     if (s_parameter == "updateprogresspanel")
                     {
                         rtnVisible = Visibility.Visible;
                     }
                     break;
                 // While checking, downloading or installing, every panel stays collapsed.
-                case ePriceUpdateState.PriceUpdateEngineIsChecking:
+                case ePriceUpdateState.Checking:
 
                     break;
                 case ePriceUpdateState.PriceUpdateEngineIsDownloading:

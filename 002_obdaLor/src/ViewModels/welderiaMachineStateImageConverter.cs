@@ -2,7 +2,7 @@ using System;
 using System.Windows.Data;
 using System.Windows.Media.Imaging;
 
-using obdaLor.Models.welderiaEndpoint;
+using static obdaLor.Models.welderiaEndpoint;
 
 
 namespace obdaLor.ViewModels

@@ -957,7 +957,9 @@ namespace obdaLor.Model.HostService
             Running,
             Aborting,
             CheckedServiceOrderNotValidated,
-            CheckedErrorEncountered
+            CheckedErrorEncountered,
+            PriceUpdateEngineIsDownloading,
+            PriceUpdateEngineIsInstalling
         }
 
         public enum eContentState
@@ -966,7 +968,9 @@ namespace obdaLor.Model.HostService
             ContentNotInstalled,
             ReadyToInstallContent,
             InstallingContent,
-            ContentInstalled
+            ContentInstalled,
+            ContentFailed,
+            ContentInstalledNotActive
         }
 
         /// <summary>

@@ -36,7 +36,8 @@ namespace obdaLor.Models {
             Empty = 0,
             Connecting = 1,
             ConnectionFailed =2,
-            Connected = 3
+            Connected = 3,
+            Disconnected = 4
         }
 
         public enum eState {
@@ -46,7 +47,9 @@ namespace obdaLor.Models {
             RefreshingPurchasedUninstalledPriceGuides = 3,
             VerifyingLicense = 4,
             RegisteringMachineID = 5,
-            InstallingDataCore = 6
+            InstallingDataCore = 6,
+            IsProcessMode = 7,
+            IsRequestMode = 8
         }
 
         #endregion
