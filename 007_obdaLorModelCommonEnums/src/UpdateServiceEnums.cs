@@ -56,7 +56,8 @@ namespace obdaLor.Model.Common.Enums
         East_South_Central = 16,
         North_Central = 17,
         West_South_Central = 18,
-        Mountain_Pacific = 19
+        Mountain_Pacific = 19,
+        GreaterIreland = 20
     }
     /// <summary>
     /// Numbering differs from WinSub.Publication, where Gold is 3 and Blue is 2, so a cast between

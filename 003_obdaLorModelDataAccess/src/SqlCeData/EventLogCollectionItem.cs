@@ -12,7 +12,7 @@ namespace obdaLor.Model.DataAccess.SqlCeData
             /// <summary>
             /// Log Archive Category Enum
             /// </summary>
-            public enum EventLogCategoryID { Empty = 0, Error = 1, Info = 2 }
+            public enum EventLogCategoryID { Empty = 0, Error = 1, Info = 2, Warning = 3 }
 
             /// <summary>
             /// Record ID

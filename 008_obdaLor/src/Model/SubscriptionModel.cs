@@ -8,12 +8,11 @@ using obdaLor.Model.Common;
 using obdaLor.Model.Common.Enums;
 using obdaLor.Model.DataAccess;
 using obdaLor.Model.DataAccess.SqlCeData;
-using obdaLor.Model.DataAccess.SqlCeData.Database;
+using static obdaLor.Model.DataAccess.SqlCeData.Database;
+using static obdaLor.Model.DataAccess.SqlCeData.Database.SyncLog;
 using obdaLor.Model.welderiaWCFService;
 using obdaLor.Model.welderiaWCFService.Client;
 using obdaLor.Model.HostService;
-using obdaLor.Model.HostService.Common;
-using obdaLor.Model.Interface;
 using obdaLor.Model.LocalizeResources;
 using obdaLor.Model.Sync;
 
@@ -91,9 +90,9 @@ namespace obdaLor.Model {
 		public PriceRegion ePriceRegion { get; set; }
 
 		public Language eLanguage { 
-			// Only the NorthAmericaFrench region maps to French; every other region falls back to
+			// Only the Fpq region maps to French; every other region falls back to
 			// English.
-			get { if(ePriceRegion == PriceRegion.NorthAmericaFrench) return Language.French; else return Language.English; }
+			get { if(ePriceRegion == PriceRegion.Fpq) return Language.French; else return Language.English; }
 		}
 
 		public int OrderNumber { get { return ServiceOrder == null ? 0 : ServiceOrder.iNumber; } }

@@ -14,7 +14,7 @@
     using obdaLor.Model.Common.Enums;
     using obdaLor.Model.DataAccess;
     using obdaLor.Model.DataAccess.SqlCeData;
-    using obdaLor.Model.DataAccess.SqlCeData.Database;
+    using static obdaLor.Model.DataAccess.SqlCeData.Database;
     using obdaLor.Model.welderiaWCFService.Client;
     using obdaLor.Model.welderiaWCFService;
     using obdaLor.Model.HostService;
@@ -235,9 +235,8 @@ namespace obdaLor.Model
 
                         if (Directory.Exists(root) == true)
                         {
-                            // GreaterIreland uses Language.English. Every other region uses
-                            // Language.EnglishUK.
-                            var language = priceRegion == PriceRegion.GreaterIreland ? Language.English : Language.EnglishUK;
+                            // GreaterIreland and every other region use Language.English.
+                            var language = priceRegion == PriceRegion.GreaterIreland ? Language.English : Language.English;
                             Engine engine = new Engine(driveLetter, service, priceRegion, language, false, false, false);
                             if (engine.Exists == true)
                             {
@@ -568,7 +567,7 @@ namespace obdaLor.Model
                         var rootFolder = driveDescription.DriveLetter + @"\welderia"; ;
                         var service = (Service)s.iService;
                         var region = (PriceRegion)s.iPriceRegion;
-                        var language = Language.EnglishUK;
+                        var language = Language.English;
                         if (region == PriceRegion.GreaterIreland)
                             language = Language.English;
 
@@ -647,7 +646,7 @@ namespace obdaLor.Model
         }
 
         public BackgroundWorker LoadSubscriptionsWorker { get; set; }
-        public EventLog SubscriptionManagerEventLog { get; set; }
+        public System.Diagnostics.EventLog SubscriptionManagerEventLog { get; set; }
 
         /// <summary>
         /// Only asks for cancellation. Every loop checks CancellationPending and stops at its next

@@ -1,6 +1,7 @@
 using obdaLor.Model.Common;
 using obdaLor.Model.DataAccess;
-using obdaLor.Model.DataAccess.SqlCeData.Database.SyncLog;
+using static obdaLor.Model.DataAccess.SqlCeData.Database.SyncLog;
+using static obdaLor.Model.DataAccess.SqlCeData.Database;
 
 namespace obdaLor.Model
 {

@@ -17,14 +17,12 @@ using obdaLor.Model;
 using obdaLor.Model.welderiaWCFService;
 using obdaLor.Model.DataAccess;
 using obdaLor.Model.Common;
-using obdaLor.Model.Common.DriveMetrics;
+using static obdaLor.Model.Common.DriveMetrics;
 using obdaLor.Model.HostService;
-using obdaLor.Model.CheckList;
-using obdaLor.Model.Sync.Items;
+using static obdaLor.Model.CheckList;
 
-using obdaLor.Database;
 using obdaLor.Model.DataAccess.SqlCeData;
-using obdaLor.Model.DataAccess.SqlCeData.Database;
+using static obdaLor.Model.DataAccess.SqlCeData.Database;
 using obdaLor.Model.Common.Enums;
 
 

@@ -3,7 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using obdaLor.Model.Common;
 using obdaLor.Model.Common.Enums;
-using obdaLor.Model.DataAccess.SqlCeData.Database;
+using Enums = obdaLor.Model.Common.Enums;
+using static obdaLor.Model.DataAccess.SqlCeData.Database;
 
 namespace obdaLor.Model.DataAccess
 {

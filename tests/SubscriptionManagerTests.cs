@@ -1,0 +1,168 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.ServiceModel;
+using System.Threading;
+using obdaLor.Model;
+using obdaLor.Model.Common;
+using obdaLor.Model.Common.Enums;
+using obdaLor.Model.DataAccess;
+using obdaLor.Model.welderiaWCFService;
+using obdaLor.Model.welderiaWCFService.Client;
+using welderiaWebService;
+using Xunit;
+
+namespace tests
+{
+    /// <summary>
+    /// The local subscription manager's models, against the web-service stand-in and the test's
+    /// own check list server.
+    /// </summary>
+    [Collection("host")]
+    public class SubscriptionManagerTests : IDisposable
+    {
+        private readonly string _previousAddress = welderiaWCFServiceClient.EndpointAddress;
+        private readonly ServiceHost _host;
+        private readonly WebServer _web = new WebServer();
+        private readonly string _license = Guid.NewGuid().ToString();
+        private readonly string _drive = "/" + "zyxwvutsrq".First(c => !Directory.Exists("/" + c));
+
+        public SubscriptionManagerTests()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            WebService.Clear();
+            _host = WebService.Start("http://localhost:" + port + "/obdaLor.004/Service.svc");
+            welderiaWCFServiceClient.EndpointAddress = "http://localhost:" + port + "/obdaLor.004/Service.svc";
+            Helpers.RalbevikWebAddress = _web.Address;
+        }
+
+        public void Dispose()
+        {
+            WebService.Stop(_host);
+            welderiaWCFServiceClient.EndpointAddress = _previousAddress;
+            _web.Dispose();
+            if (Directory.Exists(_drive)) Directory.Delete(_drive, true);
+        }
+
+        private ServiceOrder Order(int number)
+        {
+            return new ServiceOrder
+            {
+                iNumber = number, sLicense = _license, sMachineID = "", iMaxUsers = 2, iStatus = (int)WinSub.Status.Active,
+                iService = (int)Service.Redbook, iPriceRegion = (int)PriceRegion.Ont,
+                dStartDate = DateTime.Today.AddDays(-1), dExpiryDate = DateTime.Today.AddDays(30)
+            };
+        }
+
+        private void ServePages(DateTime date, params string[] pages)
+        {
+            _web.Put(Feeds.ChecklistPath(Service.Redbook, PriceRegion.Ont), Feeds.Checklist(Service.Redbook, PriceRegion.Ont,
+                pages.Select(p => Feeds.Page(p, "A", "Page " + p, "M1", date, date)).ToArray()));
+            foreach (string page in pages)
+                _web.Files[Feeds.PagePath(Service.Redbook, PriceRegion.Ont, "A", page)] = Feeds.PagePackage("Valve " + page);
+        }
+
+        private static void Wait(ManualResetEventSlim done)
+        {
+            Assert.True(done.Wait(TimeSpan.FromSeconds(60)), "timed out");
+            done.Reset();
+        }
+
+        [Fact]
+        public void OrderIsActivatedCheckedUpdatedAndAborted()
+        {
+            WebService.AddPaidOrder(Order(601));
+            var model = new SubscriptionModel(_license, "", Service.Redbook, PriceRegion.Ont, welderiaWCFServiceClient.OrderInfo(_license, 601));
+            var done = new ManualResetEventSlim();
+            object activation = null;
+            model.OnEndActivation += e => { activation = e.Result; done.Set(); };
+            model.OnEndLoadChecklist += e => done.Set();
+            model.OnEndRunUpdate += e => done.Set();
+            var progress = new ConcurrentQueue<int>();
+            model.OnProgressRunUpdate += e => progress.Enqueue(e.Counter);
+
+            model.Activate(_drive, "MID-9");
+            Wait(done);
+            Assert.Equal(true, activation);
+            Assert.Equal("MID-9", welderiaWCFServiceClient.OrderInfo(_license, 601).sMachineID);
+            Assert.True(File.Exists(Path.Combine(_drive, "welderia", "Redbook", "Ont", "Database", "system.sdf")));
+
+            ServePages(new DateTime(2011, 1, 19), "100", "200", "300");
+            model.UpdateCheck();
+            Wait(done);
+            Assert.Equal(new[] { "100", "200", "300" }, model.PendingUpdateItems.Select(i => i.PageNumber).OrderBy(p => p));
+
+            model.RunUpdate();
+            Wait(done);
+            SpinWait.SpinUntil(() => progress.Count == 3, TimeSpan.FromSeconds(10));
+            Assert.Equal(new[] { 1, 2, 3 }, progress.OrderBy(c => c));
+            DataCore core = model.ServiceDatabase.Database;
+            Assert.Equal(3, core.Database.Pages().Count);
+            Assert.Equal("200", core.Find("valve 200").Single().Page.Trim());
+            Assert.True(SpinWait.SpinUntil(() => model.EventLogItems.Any(entry => entry.Description == "Update completed."), TimeSpan.FromSeconds(10)));
+
+            ServePages(new DateTime(2011, 2, 19), "100", "200", "300");
+            model.UpdateCheck();
+            Wait(done);
+            Assert.Equal(3, model.PendingUpdateItems.Count);
+            model.RunUpdate();
+            model.Sync.UpdateBackgroundWorker.CancelAsync();
+            Wait(done);
+            Assert.True(SpinWait.SpinUntil(() => model.EventLogItems.Any(entry => entry.Description == "Running update was aborted by user."), TimeSpan.FromSeconds(10)));
+            Assert.True(core.Database.Pages().Count(p => p.FileDate.Month == 2) < 3);
+        }
+
+        [Fact]
+        public void ProfileOfADataCoreAndLoaderFindings()
+        {
+            {
+                // The subscription manager takes the first two characters of a root path as its
+                // drive, so the data core sits in a folder of the file system root.
+                var core = new DataCore(_drive, Service.Goldbook, PriceRegion.Fpq, Language.French, false);
+                core.License = _license;
+                core.OrderNum = 602;
+                core.MaxUsers = 4;
+                core.OrderStartDate = DateTime.Today.AddDays(-1);
+                core.OrderExpiryDate = DateTime.Today.AddDays(9);
+                var data = new ModelServiceSubscriptionData(_license, _drive + @"\welderia", Service.Goldbook, PriceRegion.Fpq, core);
+                var profile = data.GetEmbeddedDatabaseProfile();
+                Assert.Equal(_license, profile.License);
+                Assert.Equal(602, profile.OrderNumber);
+                Assert.Equal(4, profile.MaxUsers);
+                Assert.Equal("Goldbook", profile.Service);
+                core.License = "not a licence";
+                Assert.Equal(string.Empty, data.GetEmbeddedDatabaseProfile().License);
+                core.License = _license;
+
+                // Drives are found through WMI, which Mono lacks, so the loader is tried from the
+                // point where it looks at one drive.
+                var loader = new SubscriptionModelLoader();
+                var found = new ConcurrentQueue<SubscriptionModelLoader.LoadingEventArgs>();
+                loader.OnLoading += e => found.Enqueue(e);
+                typeof(SubscriptionModelLoader).GetMethod("LoadLocalOnDevice", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(loader, new object[] { "MID-2", _drive, _license });
+                SpinWait.SpinUntil(() => found.Count > 0, TimeSpan.FromSeconds(10));
+                SubscriptionModel local = found.Single().Subscription;
+                Assert.Equal(602, local.ServiceDatabase.Database.OrderNum);
+                Assert.Equal(Service.Goldbook, local.eService);
+                Assert.Equal(Language.French, local.eLanguage);
+
+                WebService.AddPaidOrder(Order(603));
+                SubscriptionModelLoader.License = _license;
+                var done = new ManualResetEventSlim();
+                loader.OnEndLoading += e => done.Set();
+                loader.Load();
+                Wait(done);
+                SpinWait.SpinUntil(() => found.Any(e => e.Flag == SubscriptionModelLoader.LoadFlag.LoadingInactiveSubscriptions), TimeSpan.FromSeconds(10));
+                Assert.Equal(603, found.Single(e => e.Flag == SubscriptionModelLoader.LoadFlag.LoadingInactiveSubscriptions).Subscription.OrderNumber);
+            }
+        }
+    }
+}
