@@ -2,10 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
-using System.ServiceModel;
 using System.Threading;
 using obdaLor.Model;
 using obdaLor.Model.Common;
@@ -25,40 +22,26 @@ namespace tests
     [Collection("host")]
     public class SubscriptionManagerTests : IDisposable
     {
-        private readonly string _previousAddress = welderiaWCFServiceClient.EndpointAddress;
-        private readonly ServiceHost _host;
+        private readonly StandIn _standIn = new StandIn();
         private readonly WebServer _web = new WebServer();
         private readonly string _license = Guid.NewGuid().ToString();
         private readonly string _drive = "/" + "zyxwvutsrq".First(c => !Directory.Exists("/" + c));
 
         public SubscriptionManagerTests()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            WebService.Clear();
-            _host = WebService.Start("http://localhost:" + port + "/obdaLor.004/Service.svc");
-            welderiaWCFServiceClient.EndpointAddress = "http://localhost:" + port + "/obdaLor.004/Service.svc";
             Helpers.RalbevikWebAddress = _web.Address;
         }
 
         public void Dispose()
         {
-            WebService.Stop(_host);
-            welderiaWCFServiceClient.EndpointAddress = _previousAddress;
+            _standIn.Dispose();
             _web.Dispose();
             if (Directory.Exists(_drive)) Directory.Delete(_drive, true);
         }
 
         private ServiceOrder Order(int number)
         {
-            return new ServiceOrder
-            {
-                iNumber = number, sLicense = _license, sMachineID = "", iMaxUsers = 2, iStatus = (int)WinSub.Status.Active,
-                iService = (int)Service.Redbook, iPriceRegion = (int)PriceRegion.Ont,
-                dStartDate = DateTime.Today.AddDays(-1), dExpiryDate = DateTime.Today.AddDays(30)
-            };
+            return StandIn.Order(_license, number);
         }
 
         private void ServePages(DateTime date, params string[] pages)

@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.ServiceModel;
 using System.Threading.Tasks;
 using obdaLor.Model.Common.Enums;
@@ -23,26 +21,13 @@ namespace tests
     [Collection("service")]
     public class WebServiceTests : IDisposable
     {
-        private readonly string _previousAddress = welderiaWCFServiceClient.EndpointAddress;
-        private readonly ServiceHost _host;
+        private readonly StandIn _standIn = new StandIn();
         private readonly TempFolder _root = new TempFolder();
         private readonly string _license = Guid.NewGuid().ToString();
 
-        public WebServiceTests()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            WebService.Clear();
-            _host = WebService.Start("http://localhost:" + port + "/obdaLor.004/Service.svc");
-            welderiaWCFServiceClient.EndpointAddress = "http://localhost:" + port + "/obdaLor.004/Service.svc";
-        }
-
         public void Dispose()
         {
-            WebService.Stop(_host);
-            welderiaWCFServiceClient.EndpointAddress = _previousAddress;
+            _standIn.Dispose();
             foreach (DataCore core in DocumentDataCores.DataCores) core.CloseConnections();
             DocumentDataCores.DataCores.Clear();
             _root.Dispose();
@@ -50,18 +35,7 @@ namespace tests
 
         private ServiceOrder Order(int number)
         {
-            return new ServiceOrder
-            {
-                iNumber = number,
-                sLicense = _license,
-                sMachineID = "",
-                iService = (int)Service.Redbook,
-                iPriceRegion = (int)PriceRegion.Ont,
-                iStatus = (int)WinSub.Status.Active,
-                iMaxUsers = 2,
-                dStartDate = DateTime.Today.AddDays(-1),
-                dExpiryDate = DateTime.Today.AddDays(30)
-            };
+            return StandIn.Order(_license, number);
         }
 
         [Fact]

@@ -766,7 +766,7 @@ namespace telroLor
                 string message = this.EventLog.FormatMessage("Error loading data core.", e.eService, e.ePriceRegion, e.MachineID, e.DriveLetter, e.OrderNum);
                 this.EventLog.WriteServiceError(message, ex);
                 // fire error notification 
-                this._documentServicesNotificationService.PublishDataCoreInstalled(e.MachineID, e.DriveLetter, e.OrderNum.ToString(), false, ex);
+                this._documentServicesNotificationService.PublishDataCoreInstalled(e.MachineName, e.RootPath, e.OrderNum.ToString(), false, ex);
             }
         }
 
