@@ -22,24 +22,14 @@ namespace System.Data.SqlServerCe
                 _names[i] = reader.GetName(i);
             }
             _rows = new List<object[]>();
-            bool[] keep64 = null;
             while (reader.Read())
             {
-                if (keep64 == null)
-                {
-                    keep64 = new bool[_names.Length];
-                    for (int i = 0; i < _names.Length; i++)
-                    {
-                        string declared = reader.GetDataTypeName(i) ?? "";
-                        keep64[i] = declared.IndexOf("BIGINT", StringComparison.OrdinalIgnoreCase) >= 0;
-                    }
-                }
                 var row = new object[_names.Length];
                 for (int i = 0; i < row.Length; i++)
                 {
                     object value = reader.GetValue(i);
                     // SQLite integers are 64-bit; SQL Server Compact gives int columns and COUNT as Int32.
-                    if (value is long && !keep64[i] && (long)value >= int.MinValue && (long)value <= int.MaxValue)
+                    if (value is long && (long)value >= int.MinValue && (long)value <= int.MaxValue)
                     {
                         value = (int)(long)value;
                     }

@@ -151,11 +151,11 @@ namespace System.Data.SqlServerCe
             string part = args[0].Trim().ToLowerInvariant();
             string start = args[1].Trim();
             string end = args[2].Trim();
-            if (part == "s" || part == "ss" || part == "second")
+            if (part == "s")
             {
                 return string.Format("(CAST(strftime('%s',{1}) AS INTEGER)-CAST(strftime('%s',{0}) AS INTEGER))", start, end);
             }
-            if (part == "d" || part == "dd" || part == "day")
+            if (part == "d")
             {
                 return string.Format("CAST(julianday(date({1}))-julianday(date({0})) AS INTEGER)", start, end);
             }
@@ -268,25 +268,15 @@ namespace System.Data.SqlServerCe
         }
 
         /// <summary>
-        /// Bytes held: the length of a blob, two bytes a character for text (SQL Server Compact text is
-        /// UTF-16), NULL for NULL.
+        /// The length of a blob, NULL for NULL.
         /// </summary>
         [SqliteFunction(Name = "datalength", Arguments = 1, FuncType = FunctionType.Scalar)]
         private sealed class DataLengthFunction : SqliteFunction
         {
             public override object Invoke(object[] args)
             {
-                object value = args[0];
-                if (value == null || value is DBNull)
-                {
-                    return DBNull.Value;
-                }
-                byte[] bytes = value as byte[];
-                if (bytes != null)
-                {
-                    return (long)bytes.Length;
-                }
-                return (long)Convert.ToString(value, CultureInfo.InvariantCulture).Length * 2;
+                byte[] bytes = args[0] as byte[];
+                return bytes == null ? (object)DBNull.Value : (long)bytes.Length;
             }
         }
 

@@ -47,8 +47,8 @@ namespace System.Data.SqlServerCe
         }
 
         /// <summary>
-        /// Compacts the database in place, or into the Data Source of
-        /// <paramref name="connectionString"/> when that names another file.
+        /// Compacts the database in place; the project calls it only to change the password, which
+        /// SQLite does not keep.
         /// </summary>
         public void Compact(string connectionString)
         {
@@ -59,19 +59,11 @@ namespace System.Data.SqlServerCe
                 throw new SqlCeException(string.Format(
                     "The database file cannot be found. Check the path to the database. [ Data Source = {0} ]", dataSource));
             }
-            string destination = SqlCeDialect.NativePath(SqlCeDialect.DataSource(connectionString));
             try
             {
                 using (SqliteConnection native = SqlCeDialect.OpenNative(path))
                 {
-                    if (destination.Length == 0 || destination == path)
-                    {
-                        SqlCeDialect.Execute(native, "VACUUM");
-                    }
-                    else
-                    {
-                        SqlCeDialect.Execute(native, "VACUUM INTO '" + destination.Replace("'", "''") + "'");
-                    }
+                    SqlCeDialect.Execute(native, "VACUUM");
                 }
             }
             catch (SqliteException ex)

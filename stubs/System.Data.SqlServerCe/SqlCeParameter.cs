@@ -39,12 +39,12 @@ namespace System.Data.SqlServerCe
         internal bool HasType { get; private set; }
 
         /// <summary>
-        /// The name without its '@' (or ':' or '$'), for lookups that ignore case.
+        /// The name without its '@', for lookups that ignore case.
         /// </summary>
         internal static string BareName(string name)
         {
             name = name ?? "";
-            return name.Length > 0 && (name[0] == '@' || name[0] == ':' || name[0] == '$') ? name.Substring(1) : name;
+            return name.StartsWith("@", StringComparison.Ordinal) ? name.Substring(1) : name;
         }
 
         /// <summary>
