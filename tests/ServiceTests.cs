@@ -168,7 +168,7 @@ namespace tests
         }
 
         [Fact]
-        public void UpgradeCheckRaisesOnlyForANewerVersion()
+        public async System.Threading.Tasks.Task UpgradeCheckRaisesOnlyForANewerVersion()
         {
             using (var web = new WebServer())
             {
@@ -180,12 +180,12 @@ namespace tests
                 DeploymentManager.UpdateAvailableEventArgs raised = null;
                 var equal = new DeploymentManager(web.Address + "/equal.application", web.Address);
                 equal.OnUpdateAvailable += (s, e) => raised = e;
-                equal.UpdateCheckAsync().Wait();
+                await equal.UpdateCheckAsync();
                 Assert.Null(raised);
 
                 var update = new DeploymentManager(web.Address + "/newer.application", web.Address);
                 update.OnUpdateAvailable += (s, e) => raised = e;
-                update.UpdateCheckAsync().Wait();
+                await update.UpdateCheckAsync();
                 Assert.Equal(newer, raised.Version.ToString());
                 Assert.Equal(web.Address + "/newer.application", raised.UriString);
             }
