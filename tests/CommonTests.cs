@@ -79,7 +79,7 @@ namespace tests
         }
     
         [Fact]
-        public void ExCollectionRaisesChangesThroughTheContextThatMadeIt()
+        public async Task ExCollectionRaisesChangesThroughTheContextThatMadeIt()
         {
             var context = new CountingContext();
             SynchronizationContext previous = SynchronizationContext.Current;
@@ -89,7 +89,7 @@ namespace tests
             int changes = 0;
             items.CollectionChanged += (s, e) => changes++;
 
-            Task.Run(() => items.Add(1)).Wait();
+            await Task.Run(() => items.Add(1));
             Assert.Equal(1, changes);
             Assert.Equal(3, context.Sends);
         }
