@@ -3,6 +3,7 @@ using System.IO;
 using System.Reflection;
 using System.ServiceModel;
 using System.ServiceProcess;
+using System.Threading;
 using obdaLor;
 using obdaLor.Model.Common;
 using obdaLor.Model.Common.Enums;
@@ -165,6 +166,39 @@ namespace tests
                     DocumentDataCores.CheckLists.Clear();
                 }
             }
+        }
+
+        [Fact]
+        public void StartLoadsTheDataCoresOfAMountedDriveAndDeviceChangesArePublished()
+        {
+            var subscriber = new Subscriber();
+            var notifications = new TcpNotificationClient(new InstanceContext(subscriber), DocumentServiceTests.Machine);
+            notifications.Subscribe();
+            using (var drive = new Drive())
+            {
+                Assert.Equal("devices", subscriber.WaitFor("devices"));
+                var placed = new DataCore(drive.Path, Service.EPIS, PriceRegion.Ont, Language.English, false);
+                placed.OrderNum = 304;
+                placed.Database.InsertPageItem(DataAccessTests.Page("512", "Pumps", "Water pumps", "M1", DateTime.Today));
+                placed.CloseConnections();
+
+                _running.Stop();
+                notifications.Abort();
+                _running.Start();
+                Assert.True(SpinWait.SpinUntil(() => DocumentDataCores.DataCores.Count == 1, TimeSpan.FromSeconds(60)));
+                IDocumentServicesContract client = DocumentServiceTests.Client();
+                Assert.Equal(1, client.PageCount(304));
+                DocumentDataCores.DisconnectClient(client);
+                foreach (DataCore core in DocumentDataCores.DataCores) core.CloseConnections();
+                DocumentDataCores.DataCores.Clear();
+
+                subscriber = new Subscriber();
+                notifications = new TcpNotificationClient(new InstanceContext(subscriber), DocumentServiceTests.Machine);
+                notifications.Subscribe();
+            }
+            Assert.Equal("devices", subscriber.WaitFor("devices"));
+            notifications.Unsubscribe();
+            notifications.Abort();
         }
 
         [Fact]

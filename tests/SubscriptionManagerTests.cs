@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using obdaLor.Model;
 using obdaLor.Model.Common;
@@ -105,16 +104,15 @@ namespace tests
         [Fact]
         public void ProfileOfADataCoreAndLoaderFindings()
         {
+            using (var drive = new Drive())
             {
-                // The subscription manager takes the first two characters of a root path as its
-                // drive, so the data core sits in a folder of the file system root.
-                var core = new DataCore(_drive, Service.Goldbook, PriceRegion.Fpq, Language.French, false);
+                var core = new DataCore(drive.Path, Service.Goldbook, PriceRegion.Fpq, Language.French, false);
                 core.License = _license;
                 core.OrderNum = 602;
                 core.MaxUsers = 4;
                 core.OrderStartDate = DateTime.Today.AddDays(-1);
                 core.OrderExpiryDate = DateTime.Today.AddDays(9);
-                var data = new ModelServiceSubscriptionData(_license, _drive + @"\welderia", Service.Goldbook, PriceRegion.Fpq, core);
+                var data = new ModelServiceSubscriptionData(_license, drive.Path + @"\welderia", Service.Goldbook, PriceRegion.Fpq, core);
                 var profile = data.GetEmbeddedDatabaseProfile();
                 Assert.Equal(_license, profile.License);
                 Assert.Equal(602, profile.OrderNumber);
@@ -123,20 +121,11 @@ namespace tests
                 core.License = "not a licence";
                 Assert.Equal(string.Empty, data.GetEmbeddedDatabaseProfile().License);
                 core.License = _license;
+                core.CloseConnections();
 
-                // Drives are found through WMI, which Mono lacks, so the loader is tried from the
-                // point where it looks at one drive.
                 var loader = new SubscriptionModelLoader();
                 var found = new ConcurrentQueue<SubscriptionModelLoader.LoadingEventArgs>();
                 loader.OnLoading += e => found.Enqueue(e);
-                typeof(SubscriptionModelLoader).GetMethod("LoadLocalOnDevice", BindingFlags.Instance | BindingFlags.NonPublic)
-                    .Invoke(loader, new object[] { "MID-2", _drive, _license });
-                SpinWait.SpinUntil(() => found.Count > 0, TimeSpan.FromSeconds(10));
-                SubscriptionModel local = found.Single().Subscription;
-                Assert.Equal(602, local.ServiceDatabase.Database.OrderNum);
-                Assert.Equal(Service.Goldbook, local.eService);
-                Assert.Equal(Language.French, local.eLanguage);
-
                 WebService.AddPaidOrder(Order(603));
                 SubscriptionModelLoader.License = _license;
                 var done = new ManualResetEventSlim();
@@ -144,7 +133,12 @@ namespace tests
                 loader.Load();
                 Wait(done);
                 SpinWait.SpinUntil(() => found.Any(e => e.Flag == SubscriptionModelLoader.LoadFlag.LoadingInactiveSubscriptions), TimeSpan.FromSeconds(10));
+                SubscriptionModel local = found.Single(e => e.Flag == SubscriptionModelLoader.LoadFlag.LoadingLocalSubscriptions && e.Alert == null).Subscription;
+                Assert.Equal(602, local.ServiceDatabase.Database.OrderNum);
+                Assert.Equal(Service.Goldbook, local.eService);
+                Assert.Equal(Language.French, local.eLanguage);
                 Assert.Equal(603, found.Single(e => e.Flag == SubscriptionModelLoader.LoadFlag.LoadingInactiveSubscriptions).Subscription.OrderNumber);
+                local.ServiceDatabase.Database.CloseConnections();
             }
         }
     }

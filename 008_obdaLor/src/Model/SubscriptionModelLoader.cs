@@ -120,16 +120,7 @@ namespace obdaLor.Model
                     if (MasterDeviceID != string.Empty)
                         deviceID = SubscriptionModelLoader.MasterDeviceID;
 
-                    // A failure on one drive is logged, and the loop goes on to the next drive.
-                    try
-                    {
-                        LoadLocalOnDevice(deviceID, driveLetter, License);
-                    }
-                    catch (Exception ex)
-                    {
-                        var then = String.Format("Could not load welderia subscriptions on device \"{0}\", drive \"{1}\". {2}", deviceID, driveLetter, ex.Message);
-                        Extensions.WriteSubscriptionManagerError(SubscriptionManagerEventLog, then, ex);
-                    }
+                    LoadLocalOnDeviceOrLog(deviceID, driveLetter);
                 }
 
                 return tempSubs;
@@ -137,9 +128,26 @@ namespace obdaLor.Model
         }
 
         /// <summary>
-        /// Clears the earlier results, then loads every drive. Any exception ends the loop: the
-        /// drives after the failing one are not read. The error is logged and reported as a
-        /// progress item. The end-of-local-loading event is raised in every case.
+        /// A failure on one drive, such as a drive without a welderia folder, is logged, and the
+        /// caller's loop goes on to the next drive.
+        /// </summary>
+        private void LoadLocalOnDeviceOrLog(string deviceID, string driveLetter)
+        {
+            try
+            {
+                LoadLocalOnDevice(deviceID, driveLetter, License);
+            }
+            catch (Exception ex)
+            {
+                var then = String.Format("Could not load welderia subscriptions on device \"{0}\", drive \"{1}\". {2}", deviceID, driveLetter, ex.Message);
+                Extensions.WriteSubscriptionManagerError(SubscriptionManagerEventLog, then, ex);
+            }
+        }
+
+        /// <summary>
+        /// Clears the earlier results, then loads every drive; a failure on one drive is logged and
+        /// the next drive is read. Any other exception is logged and reported as a progress item.
+        /// The end-of-local-loading event is raised in every case.
         /// </summary>
         private void LoadLocalOnDevices()
         {
@@ -167,7 +175,7 @@ namespace obdaLor.Model
                     if (MasterDeviceID != string.Empty)
                         deviceID = SubscriptionModelLoader.MasterDeviceID;
 
-                    LoadLocalOnDevice(deviceID, driveLetter, License);
+                    LoadLocalOnDeviceOrLog(deviceID, driveLetter);
                 }
             }
             catch (Exception ex)
