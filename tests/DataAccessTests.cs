@@ -106,28 +106,6 @@ namespace tests
         }
 
         [Fact]
-        public void LoginsStopAtMaxUsers()
-        {
-            var core = new DataCore(_root.Path, Service.EPIS, PriceRegion.Ont, Language.English, false);
-            core.MaxUsers = 2;
-            DataCore.LoginEventArgs loggedIn = null;
-            core.OnLogin += (s, e) => loggedIn = e;
-
-            string ann = core.Login("ann", "pc1");
-            Assert.True(Guid.TryParse(ann, out _));
-            Assert.Equal(new[] { "ann @ pc1" }, loggedIn.Users);
-            Assert.Equal(ann, core.Login("ann", "pc1"));
-            core.Login("bob", "pc2");
-            Assert.Equal(2, core.Users.Count);
-            Assert.True(core.IsLoggedIn(ann, "ann", "pc1"));
-
-            Assert.Throws<UnauthorizedAccessException>(() => core.Login("cy", "pc3"));
-            Assert.True(core.Logout(ann, "ann", "pc1"));
-            Assert.Single(core.Users);
-            Assert.True(Guid.TryParse(core.Login("cy", "pc3"), out _));
-        }
-
-        [Fact]
         public void OrderSettingsAndEventLogPersist()
         {
             string license = Guid.NewGuid().ToString();

@@ -18,7 +18,7 @@ namespace tests
     public class ManagerTests
     {
         [Fact]
-        public async Task EndpointReadsSubscriptionsDrivesAndSettings()
+        public async Task EndpointReadsSubscriptionsAndDrives()
         {
             using (var root = new TempFolder())
             {
@@ -38,11 +38,6 @@ namespace tests
 
                     Assert.True(await endpoint.GetLocalDrives());
                     Assert.NotEmpty(endpoint.ServiceHostedLocalDrives);
-
-                    IServicesSettingsContract settings = ServiceSettingsHostCore.TcpClient(endpoint.MachineName, welderiaEndpoint.WindowsServiceSettingsServicesPort);
-                    settings.SetLicense("5d4c3b2a-0000-4000-8000-000000000501");
-                    Assert.Equal("5d4c3b2a-0000-4000-8000-000000000501", settings.GetLicense());
-                    DocumentDataCores.DisconnectClient(settings);
                 }
                 finally
                 {

@@ -57,6 +57,20 @@ namespace tests
             done.Reset();
         }
 
+        /// <summary>
+        /// Whether the model's log in the data core's database holds the entry, read through a
+        /// data core of its own: the model adds to its list in memory on the worker's thread.
+        /// </summary>
+        private bool Logged(string description)
+        {
+            return SpinWait.SpinUntil(() =>
+            {
+                var log = new DataCore(_drive, Service.Redbook, PriceRegion.Ont, Language.English, false);
+                log.CloseConnections();
+                return log.EventLogItems.Any(entry => entry.Description == description);
+            }, TimeSpan.FromSeconds(10));
+        }
+
         [Fact]
         public void OrderIsActivatedCheckedUpdatedAndAborted()
         {
@@ -76,29 +90,44 @@ namespace tests
             Assert.Equal("MID-9", welderiaWCFServiceClient.OrderInfo(_license, 601).sMachineID);
             Assert.True(File.Exists(Path.Combine(_drive, "welderia", "Redbook", "Ont", "Database", "system.sdf")));
 
+            // A stored page that the check list no longer holds, with an older copy in the archive:
+            // the run archives it before it deletes it, as the service's run does.
+            DataCore core = model.ServiceDatabase.Database;
+            core.Database.InsertPageItem(DataAccessTests.Page("050", "A", "Gone", "M9", new DateTime(2010, 2, 19)));
+            core.Database.InsertArchivePageItem(DataAccessTests.Page("050", "A", "Gone", "M8", new DateTime(2010, 1, 19)));
             ServePages(new DateTime(2011, 1, 19), "100", "200", "300");
             model.UpdateCheck();
             Wait(done);
-            Assert.Equal(new[] { "100", "200", "300" }, model.PendingUpdateItems.Select(i => i.PageNumber).OrderBy(p => p));
+            Assert.Equal(new[] { "050", "100", "200", "300" }, model.PendingUpdateItems.Select(i => i.PageNumber).OrderBy(p => p));
 
             model.RunUpdate();
             Wait(done);
-            SpinWait.SpinUntil(() => progress.Count == 3, TimeSpan.FromSeconds(10));
-            Assert.Equal(new[] { 1, 2, 3 }, progress.OrderBy(c => c));
-            DataCore core = model.ServiceDatabase.Database;
+            SpinWait.SpinUntil(() => progress.Count == 4, TimeSpan.FromSeconds(10));
+            Assert.Equal(new[] { 1, 2, 3, 4 }, progress.OrderBy(c => c));
             Assert.Equal(3, core.Database.Pages().Count);
+            Assert.NotEqual(Guid.Empty, core.Database.GetArchivePageMailingPageID("050", "M9"));
             Assert.Equal("200", core.Find("valve 200").Single().Page.Trim());
-            Assert.True(SpinWait.SpinUntil(() => model.EventLogItems.Any(entry => entry.Description == "Update completed."), TimeSpan.FromSeconds(10)));
+            Assert.True(Logged("Update completed."));
 
+            // A second check and run report each page once.
             ServePages(new DateTime(2011, 2, 19), "100", "200", "300");
             model.UpdateCheck();
             Wait(done);
             Assert.Equal(3, model.PendingUpdateItems.Count);
+            while (progress.TryDequeue(out _)) { }
+            model.RunUpdate();
+            Wait(done);
+            SpinWait.SpinUntil(() => progress.Count >= 3, TimeSpan.FromSeconds(10));
+            Assert.Equal(new[] { 1, 2, 3 }, progress.OrderBy(c => c));
+
+            ServePages(new DateTime(2011, 3, 19), "100", "200", "300");
+            model.UpdateCheck();
+            Wait(done);
             model.RunUpdate();
             model.Sync.UpdateBackgroundWorker.CancelAsync();
             Wait(done);
-            Assert.True(SpinWait.SpinUntil(() => model.EventLogItems.Any(entry => entry.Description == "Running update was aborted by user."), TimeSpan.FromSeconds(10)));
-            Assert.True(core.Database.Pages().Count(p => p.FileDate.Month == 2) < 3);
+            Assert.True(Logged("Running update was aborted by user."));
+            Assert.True(core.Database.Pages().Count(p => p.FileDate.Month == 3) < 3);
         }
 
         [Fact]

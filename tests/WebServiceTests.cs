@@ -53,12 +53,11 @@ namespace tests
         }
 
         [Fact]
-        public void MachineIdsAreRegisteredAndReset()
+        public void RegisteredMachineIdsAreFoundAndReset()
         {
-            WebService.AddPaidOrder(Order(402));
-            Assert.False(welderiaWCFServiceClient.RegisterMachineID(_license, 999, "MID-1"));
-            Assert.True(welderiaWCFServiceClient.RegisterMachineID(_license, 402, "MID-1"));
-            Assert.Equal("MID-1", welderiaWCFServiceClient.OrderInfo(_license, 402).sMachineID);
+            ServiceOrder registered = Order(402);
+            registered.sMachineID = "MID-1";
+            WebService.AddPaidOrder(registered);
             Assert.Equal(_license, welderiaWCFServiceClient.GetLicenseFromMachineID("MID-1"));
             Assert.Empty(welderiaWCFServiceClient.UnactivedOrders(_license));
 

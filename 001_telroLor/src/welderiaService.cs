@@ -396,11 +396,19 @@ namespace telroLor
                 try
                 {
                     HostServiceCallbackFactory.ShutDownHost();
+                }
+                catch
+                {
+                    message += "Callback service endpoint failed to shutdown properly." + Environment.NewLine;
+                }
+
+                try
+                {
                     ServiceSettingsHost.ShutDownHost();
                 }
                 catch
                 {
-                    message += "Callback and settings service endpoints failed to shutdown properly." + Environment.NewLine;
+                    message += "Settings service endpoint failed to shutdown properly." + Environment.NewLine;
                 }
 
                 try

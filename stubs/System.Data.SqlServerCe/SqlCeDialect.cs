@@ -119,6 +119,15 @@ namespace System.Data.SqlServerCe
         private static readonly Regex ConvertCall =
             new Regex(@"\bCONVERT\s*\(", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
+        private static readonly Regex CreateTable =
+            new Regex(@"^\s*CREATE\s+TABLE\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+
+        private static readonly Regex IdentityColumn =
+            new Regex(@"\bint\s+IDENTITY\s*\(\s*1\s*,\s*1\s*\)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+
+        private static readonly Regex TextColumn =
+            new Regex(@"\bn(var)?char\b(\s*\(\s*\d+\s*\))?|\bntext\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+
         private static readonly Regex TenCharText =
             new Regex(@"^\s*n?varchar\s*\(\s*10\s*\)\s*$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
@@ -131,6 +140,13 @@ namespace System.Data.SqlServerCe
             if (string.IsNullOrEmpty(sql))
             {
                 return sql;
+            }
+            if (CreateTable.IsMatch(sql))
+            {
+                // SQLite numbers an INTEGER PRIMARY KEY by itself, from 1 up, as IDENTITY(1,1) does;
+                // SQL Server Compact compares text without case.
+                sql = IdentityColumn.Replace(sql, "INTEGER");
+                sql = TextColumn.Replace(sql, "$0 COLLATE NOCASE");
             }
             sql = DeleteWithoutFrom.Replace(sql, "$1$2DELETE FROM ");
             sql = RewriteCalls(sql, DateDiffCall, DateDiff);

@@ -1,7 +1,7 @@
 // Stand-in for the maker's licence and order web service (IwelderiaService), for runs and tests on
 // this machine. It refuses every licence and holds no paid order unless a test adds one.
-// Orders, machine-ID registrations, software versions and logins are kept in memory, and only the
-// operations the project calls are served; the others throw NotSupportedException.
+// Orders and their machine-ID registrations are kept in memory, and only the operations the project
+// calls are served; the others throw NotSupportedException.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,21 +10,6 @@ using obdaLor.Model.welderiaWCFService;
 
 namespace welderiaWebService
 {
-    /// <summary>
-    /// One login the service was told about through PingLogin.
-    /// </summary>
-    public class Login
-    {
-        public string License { get; set; }
-        public int AddressNum { get; set; }
-        public int OrderNum { get; set; }
-        public string MachineID { get; set; }
-        public string UserName { get; set; }
-        public string MachineName { get; set; }
-        public string OSVersion { get; set; }
-        public string UserDomainName { get; set; }
-    }
-
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall, ConcurrencyMode = ConcurrencyMode.Multiple)]
     public class WebService : IwelderiaService
     {
@@ -34,8 +19,6 @@ namespace welderiaWebService
         private static readonly object Sync = new object();
         private static readonly List<ServiceOrder> Orders = new List<ServiceOrder>();
         private static readonly Dictionary<string, int> AddressNums = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-        private static readonly Dictionary<string, string> SoftwareVersions = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        private static readonly List<Login> Logins = new List<Login>();
 
         private static string Key(string license)
         {
@@ -110,13 +93,6 @@ namespace welderiaWebService
         /// </summary>
         public static void AddPaidOrder(ServiceOrder order)
         {
-            if (order == null)
-                throw new ArgumentNullException("order");
-            if (string.IsNullOrWhiteSpace(order.sLicense))
-                throw new ArgumentException("The order has no licence.", "order");
-            if (order.iNumber == 0)
-                throw new ArgumentException("Order number 0 means no order.", "order");
-
             lock (Sync)
             {
                 var existing = Find(order.sLicense, order.iNumber);
@@ -131,7 +107,7 @@ namespace welderiaWebService
         }
 
         /// <summary>
-        /// Forgets every order, address number, software version and login.
+        /// Forgets every order and address number.
         /// </summary>
         public static void Clear()
         {
@@ -139,8 +115,6 @@ namespace welderiaWebService
             {
                 Orders.Clear();
                 AddressNums.Clear();
-                SoftwareVersions.Clear();
-                Logins.Clear();
             }
         }
 
@@ -168,14 +142,14 @@ namespace welderiaWebService
             }
         }
 
+        /// <summary>
+        /// Answers whether the order is known; the version is not kept.
+        /// </summary>
         public bool SetSoftwareVersion(string license, int ordernum, string version)
         {
             lock (Sync)
             {
-                if (Find(license, ordernum) == null)
-                    return false;
-                SoftwareVersions[Key(license) + "/" + ordernum] = version;
-                return true;
+                return Find(license, ordernum) != null;
             }
         }
 
@@ -273,8 +247,8 @@ namespace welderiaWebService
         }
 
         /// <summary>
-        /// Records the login and answers true when it names a machine, the licence has that address
-        /// number and the order is one of its orders.
+        /// Answers true when the login names a machine, the licence has that address number and the
+        /// order is one of its orders; the login is not kept.
         /// </summary>
         public bool PingLogin(string license, int addressNum, int orderNum, string machineID, string userName, string machineName, string osVersion, string userDomainName)
         {
@@ -283,20 +257,7 @@ namespace welderiaWebService
             lock (Sync)
             {
                 int known;
-                if (!AddressNums.TryGetValue(Key(license), out known) || known != addressNum || Find(license, orderNum) == null)
-                    return false;
-                Logins.Add(new Login
-                {
-                    License = license,
-                    AddressNum = addressNum,
-                    OrderNum = orderNum,
-                    MachineID = machineID,
-                    UserName = userName,
-                    MachineName = machineName,
-                    OSVersion = osVersion,
-                    UserDomainName = userDomainName
-                });
-                return true;
+                return AddressNums.TryGetValue(Key(license), out known) && known == addressNum && Find(license, orderNum) != null;
             }
         }
 

@@ -675,6 +675,16 @@ namespace obdaLor.Model.HostService
             }
         }
         /// <summary>
+        /// Runs one pending item as a run does, downloading through the given client; the local
+        /// subscription manager hands its items here.
+        /// </summary>
+        public Task<bool> RunPageItemAsync(SyncLogItem pendingSyncLogItem, WebClient webClient)
+        {
+            _webClient = webClient;
+            return RunNextPageItemAsync(pendingSyncLogItem);
+        }
+
+        /// <summary>
         /// Returns true when the item needs no work or has been applied; on false the reason is in
         /// UpdateException when one was caught.
         /// </summary>

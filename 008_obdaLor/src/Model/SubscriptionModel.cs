@@ -507,8 +507,10 @@ namespace obdaLor.Model {
 			if(Sync.UpdateBackgroundWorker.IsBusy) return;
 			RaiseOnBeginRunUpdate(EventArgs.Empty);
 			_completedUpdateItems = new List<SyncLogItem>();
-			// Handlers are added on each call that starts a run.
+			// Sync keeps one worker for its life, so each handler is taken off before it is added.
+			Sync.UpdateBackgroundWorker.RunWorkerCompleted -= RunUpdateCompleted;
 			Sync.UpdateBackgroundWorker.RunWorkerCompleted += RunUpdateCompleted;
+			Sync.UpdateBackgroundWorker.ProgressChanged -= RunUpdateProgressChanged;
 			Sync.UpdateBackgroundWorker.ProgressChanged += RunUpdateProgressChanged;
 			Sync.UpdateBackgroundWorker.RunWorkerAsync();
 		}
@@ -567,6 +569,7 @@ namespace obdaLor.Model {
 			// Pending pages are loaded only when the checklist downloaded without error. Otherwise
 			// the end event fires with no pending items.
 			if(_checkList.LastError == null) {
+				Sync.OnPendingUpdateLoaded -= OnChecklistPendingItemsLoaded;
 				Sync.OnPendingUpdateLoaded += OnChecklistPendingItemsLoaded;
 				LoadPendingItems();
 			} else { // Unable to connect to server 

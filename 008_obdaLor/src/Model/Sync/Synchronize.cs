@@ -1,24 +1,22 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.IO;
-using System.IO.Packaging;
 using System.Net;
 
 using obdaLor.Model.DataAccess;
-using obdaLor.Model.Documents;
 using static obdaLor.Model.DataAccess.SqlCeData.Database.SyncLog;
 
 namespace obdaLor.Model.Sync
 {
     /// <summary>
     /// Brings a local data core up to date with a check list: finds the pages that differ and, in
-    /// its background worker, downloads and stores them.
+    /// its background worker, hands each to the service's check list, which downloads and stores it.
     /// </summary>
     public class Synchronize
     {
         private readonly DataCore _dataCore;
         private List<SyncLogItem> _syncLogItems = new List<SyncLogItem>();
+        private HostService.CheckList _serviceCheckList;
 
         public Synchronize(DataCore dataCore)
         {
@@ -57,6 +55,7 @@ namespace obdaLor.Model.Sync
             compare.CheckListPages.AddRange(checkList.Pages);
             compare.LoadAsync().Wait();
             _syncLogItems = compare.PendingPages;
+            _serviceCheckList = compare;
 
             PendingUpdateLoadedEventHandler handler = OnPendingUpdateLoaded;
             if (handler != null)
@@ -66,13 +65,13 @@ namespace obdaLor.Model.Sync
         }
 
         /// <summary>
-        /// Downloads and stores each pending page; a cancelled run ends with an
+        /// Runs each pending page as the service's update does: a page that fails keeps its error in
+        /// UpdateException and the run goes on. A cancelled run ends with an
         /// OperationCanceledException.
         /// </summary>
         private void UpdateDoWork(object sender, DoWorkEventArgs e)
         {
             var worker = (BackgroundWorker)sender;
-            var remoteFiles = new RemoteFileManager.RemoteFileManager(_dataCore.eService, _dataCore.ePriceRegion);
             using (var client = new WebClient { Proxy = Proxy })
             {
                 for (int i = 0; i < _syncLogItems.Count; i++)
@@ -82,56 +81,13 @@ namespace obdaLor.Model.Sync
                         throw new OperationCanceledException();
                     }
                     SyncLogItem item = _syncLogItems[i];
-                    if (item.Flag == SyncLogItem.SyncLogItemFlag.DeletedPage)
-                    {
-                        _dataCore.Database.DeletePage(item.PageNumber);
-                        _dataCore.Database.DeleteKeywords(item.PageNumber);
-                    }
-                    else if (item.Flag != SyncLogItem.SyncLogItemFlag.Empty)
-                    {
-                        PageItem page = item.Flag == SyncLogItem.SyncLogItemFlag.RefreshPageData
-                            ? _dataCore.Database.GetPageItem(item.PageNumber)
-                            : item.PageItem;
-                        page.DocData = client.DownloadData(remoteFiles.PageUri(item.PageNumber, item.Section));
-                        StorePage(item, page);
-                    }
+                    _serviceCheckList.RunPageItemAsync(item, client).Wait();
                     worker.ReportProgress(100 * (i + 1) / _syncLogItems.Count,
                         new RunEventArgs { Count = _syncLogItems.Count, Counter = i + 1, Item = item });
                 }
             }
             _dataCore.LastUpdate = DateTime.Now;
             _dataCore.PagesCache.Clear();
-        }
-
-        /// <summary>
-        /// Inserts a new page, or archives the stored one once per mailing and updates it; then
-        /// indexes the page's phrases as its keywords.
-        /// </summary>
-        private void StorePage(SyncLogItem item, PageItem page)
-        {
-            if (item.Flag == SyncLogItem.SyncLogItemFlag.NewPage)
-            {
-                _dataCore.Database.InsertPageItem(page, page.DocData);
-            }
-            else
-            {
-                PageItem stored = _dataCore.Database.GetPageItem(item.PageNumber);
-                if (stored != null && _dataCore.Database.GetArchivePageMailingPageID(stored.Page, stored.Mailing) == Guid.Empty)
-                {
-                    _dataCore.Database.InsertArchivePageItem(stored);
-                }
-                _dataCore.Database.UpdatePageItem(page, page.DocData);
-            }
-
-            _dataCore.Database.DeleteKeywords(item.PageNumber);
-            using (var stream = new MemoryStream(page.DocData))
-            using (Package package = Package.Open(stream, FileMode.Open, FileAccess.Read))
-            {
-                foreach (xpsPage.xpsPagePhrase phrase in package.FixedPagePhrases(item.PageNumber))
-                {
-                    _dataCore.Database.InsertKeyword(item.PageNumber, phrase.Content.Trim());
-                }
-            }
         }
     }
 }
