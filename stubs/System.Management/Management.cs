@@ -5,7 +5,6 @@
 // Win32_DeviceChangeEvent when that list of drives changes. A query for any other class throws, as
 // WMI does for an unknown class. It is put on MONO_PATH for the service's runs, and the tests copy
 // it beside themselves; nothing references it at build time.
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -157,10 +156,7 @@ namespace System.Management
 
         public void Get()
         {
-            ManagementObject found = Win32Classes.Instances(Class).FirstOrDefault(instance => instance._path == _path);
-            if (found == null)
-                throw new InvalidOperationException(string.Format("Not found: {0}.", _path));
-            Values = found.Values;
+            Values = Win32Classes.Instances(Class).First(instance => instance._path == _path).Values;
         }
 
         public void Dispose()
@@ -196,7 +192,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection
     {
         private readonly List<ManagementObject> _instances;
 
@@ -215,12 +211,7 @@ namespace System.Management
             return new ManagementObjectEnumerator(_instances.GetEnumerator());
         }
 
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
-        }
-
-        public class ManagementObjectEnumerator : IEnumerator, IDisposable
+        public class ManagementObjectEnumerator : IDisposable
         {
             private List<ManagementObject>.Enumerator _enumerator;
 
@@ -234,19 +225,9 @@ namespace System.Management
                 get { return _enumerator.Current; }
             }
 
-            object IEnumerator.Current
-            {
-                get { return Current; }
-            }
-
             public bool MoveNext()
             {
                 return _enumerator.MoveNext();
-            }
-
-            public void Reset()
-            {
-                throw new NotSupportedException();
             }
 
             public void Dispose()
