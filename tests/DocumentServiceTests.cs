@@ -158,6 +158,9 @@ namespace tests
             Assert.Equal(2, client.PageCount(101));
             Assert.Equal(2, client.MaxUsers(101));
             Assert.NotEmpty(client.Drives());
+            IDocumentServicesContract portless = HostServiceFactory.TcpDocumentServiceClient(Machine, 0);
+            Assert.True(portless.PingHost());
+            DocumentDataCores.DisconnectClient(portless);
 
             client.LoadSubscriptions();
             Assert.Equal(101, client.Subscriptions().Single().OrderNumber);
@@ -188,6 +191,12 @@ namespace tests
         [Fact]
         public void SubscriberReceivesPublishedNotices()
         {
+            DropFactories();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            IDocumentServicesContract client = Client();
+            Assert.True(client.PingHost());
+            DocumentDataCores.DisconnectClient(client);
             var subscriber = new Subscriber();
             var notifications = new TcpNotificationClient(new InstanceContext(subscriber), Machine);
             notifications.Subscribe();
@@ -197,6 +206,30 @@ namespace tests
             Assert.Equal("login 7 ann", subscriber.Next());
             notifications.Unsubscribe();
             notifications.Abort();
+
+            int handlers = PingHandlers();
+            var dropped = new TcpNotificationClient(new InstanceContext(new Subscriber()), Machine);
+            dropped.Subscribe();
+            Assert.Equal(handlers + 1, PingHandlers());
+            dropped.Abort();
+            Assert.True(SpinWait.SpinUntil(() => PingHandlers() == handlers, TimeSpan.FromSeconds(30)));
+
+            var unreachable = new TcpNotificationClient(new InstanceContext(subscriber), HostServiceCallbackFactory.NetTcpDocumentServiceBinding,
+                new EndpointAddress(HostServiceCallbackFactory.NetTcpServiceAddress(Machine, 9599)));
+            Assert.ThrowsAny<Exception>(() => unreachable.Subscribe());
+        }
+
+        private static void DropFactories()
+        {
+            new HostServiceFactory();
+            new HostServiceCallbackFactory();
+        }
+
+        private static int PingHandlers()
+        {
+            var handler = (Delegate)typeof(DocumentServicesNotificationsService).GetField("OnConnectionPing",
+                System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            return handler == null ? 0 : handler.GetInvocationList().Length;
         }
 
         [Fact]

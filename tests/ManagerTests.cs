@@ -38,12 +38,32 @@ namespace tests
 
                     Assert.True(await endpoint.GetLocalDrives());
                     Assert.NotEmpty(endpoint.ServiceHostedLocalDrives);
+
+                    var context = new ErrorRecorder();
+                    SynchronizationContext.SetSynchronizationContext(context);
+                    try { new welderiaEndpoint("no such host").RefreshSubscriptionServiceOrder(501); }
+                    finally { SynchronizationContext.SetSynchronizationContext(null); }
+                    Assert.Null(context.Error);
                 }
                 finally
                 {
                     foreach (var core in DocumentDataCores.DataCores) core.CloseConnections();
                     DocumentDataCores.DataCores.Clear();
                 }
+            }
+        }
+
+        /// <summary>
+        /// Runs what an async void method posts, keeping the exception it throws.
+        /// </summary>
+        private sealed class ErrorRecorder : SynchronizationContext
+        {
+            public Exception Error;
+
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                try { d(state); }
+                catch (Exception e) { Error = e; }
             }
         }
 

@@ -65,6 +65,12 @@ namespace tests
             var missing = new obdaLor.Model.HostService.CheckList(Service.Goldbook, PriceRegion.Ont, core);
             Assert.False(await missing.InitializeAsync());
             Assert.Contains("was not downloaded", missing.LastError.Message);
+
+            _web.Put(Feeds.ChecklistPath(Service.Redbook, PriceRegion.Ont), Feeds.Checklist(Service.Redbook, PriceRegion.Ont,
+                Feeds.Page("300", "A", "Page 300", "M1", January, January),
+                "<page number=\"600\"><title>no section</title></page>"));
+            Assert.False(await checkList.InitializeAsync());
+            Assert.Contains("600", checkList.LastError.Message);
         }
 
         [Fact]

@@ -159,8 +159,7 @@ namespace obdaLor.Model.HostService
                     LastError = new Exception(String.Format("Checklist {0} was downloaded but contents could not be read.{1}{2}", this.Uri.AbsoluteUri, Environment.NewLine, ex.Message));
                     return false;
                 }
-                // True once the header has been read; the page list is whatever
-                // LoadPageItemsFromCheckListXML built.
+                // True once the header and every page have been read.
                 return await LoadCheckListPageItemsAsync();
             }
             finally
@@ -198,7 +197,8 @@ namespace obdaLor.Model.HostService
                         
                         // The header fields above are set before this call because each page item
                         // copies eService and eRegion.
-                        LoadPageItemsFromCheckListXML(_xDocument);
+                        if (!LoadPageItemsFromCheckListXML(_xDocument))
+                            return false;
 
                         return true;
                     }
@@ -219,7 +219,7 @@ namespace obdaLor.Model.HostService
         /// </summary>
         private bool LoadPageItemsFromCheckListXML(XDocument xDocument)
         {
-            ci = Thread.CurrentThread.CurrentCulture;
+            var ci = Thread.CurrentThread.CurrentCulture;
             Thread.CurrentThread.CurrentCulture = CultureManagement.DefaultCultureInfo;
             try
             {
@@ -523,6 +523,7 @@ namespace obdaLor.Model.HostService
             }
             finally
             {
+                Thread.CurrentThread.CurrentCulture = ci;
                 eState = CheckList.State.Empty;   //we are done, but may not be happy...
             }
         }

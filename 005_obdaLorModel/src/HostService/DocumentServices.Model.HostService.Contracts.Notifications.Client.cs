@@ -19,18 +19,17 @@ namespace obdaLor.Model.HostService
         { 
         }
         /// <summary>
-        /// The address comes from the same NetServiceEndpoint call the TCP client uses, so only the
-        /// binding separates the two transports for a given machine.
+        /// Pairs the WS HTTP binding with the host's HTTP address for the named machine; the two
+        /// must agree on transport or the channel cannot open.
         /// </summary>
         public HttpNotificationClient(InstanceContext callbackInstance, string machineName)
-            : this(callbackInstance, HostServiceCallbackFactory.WSHttpDocumentServiceBinding, HostServiceCallbackFactory.NetServiceEndpoint(machineName))
+            : this(callbackInstance, HostServiceCallbackFactory.WSHttpDocumentServiceBinding, new EndpointAddress(HostServiceCallbackFactory.NetHttpServiceAddress(machineName, HostServiceCallbackFactory.ServiceHttpHostPort)))
         { 
         }
         
         #region Network Service Connectivity
         /// <summary>
-        /// Unlike TcpNotificationClient, exceptions from the channel reach the caller here, so
-        /// callers that treat both clients alike must handle this one throwing.
+        /// As in TcpNotificationClient, exceptions from the channel reach the caller.
         /// </summary>
         public void Subscribe()
         {
@@ -108,7 +107,7 @@ namespace obdaLor.Model.HostService
     }
     /// <summary>
     /// Same contract and pass-through calls as HttpNotificationClient, but over the net.tcp
-    /// binding. Only Subscribe and Unsubscribe differ, by catching every exception.
+    /// binding. Only Unsubscribe differs, by catching every exception.
     /// </summary>
     public class TcpNotificationClient : DuplexClientBase<IDocumentServicesNotificationsPublisherContract>, IDocumentServicesNotificationsPublisherContract
     {
@@ -129,20 +128,15 @@ namespace obdaLor.Model.HostService
         
         #region Network Service Connectivity
         /// <summary>
-        /// Any exception from the subscribe call is caught and discarded, so the caller gets no
-        /// sign that the subscription did not take effect. The HTTP client's Subscribe lets the
-        /// same failure propagate.
+        /// An exception from the subscribe call reaches the caller, so a subscription that did
+        /// not take effect is not taken for one that did.
         /// </summary>
         public void Subscribe()
         {
-            try
-            {
-                this.Channel.Subscribe();
-            }                
-            catch { }
+            this.Channel.Subscribe();
         }
         /// <summary>
-        /// Failures here are swallowed too, so Unsubscribe can be called on a channel that is
+        /// Failures here are swallowed, so Unsubscribe can be called on a channel that is
         /// already closed or faulted without throwing.
         /// </summary>
         public void Unsubscribe()
@@ -158,7 +152,7 @@ namespace obdaLor.Model.HostService
         #region IDocumentServicesNotificationsPublisher Members
         /// <summary>
         /// Publish calls here are not wrapped in try/catch, so a faulted TCP channel throws from
-        /// these methods even though Subscribe stayed silent.
+        /// these methods as it does from Subscribe.
         /// </summary>
         public void PublishConnectionPing(string machineName, DateTime time)
         {

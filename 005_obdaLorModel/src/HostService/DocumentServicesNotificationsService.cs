@@ -96,6 +96,10 @@ namespace obdaLor.Model.HostService {
             // therefore be reached as a duplex operation call, or there is no callback channel to
             // capture.
             callback = OperationContext.Current.GetCallbackChannel<IDocumentServicesNotificationsSubscriberContract>();
+            // A client that drops without calling Unsubscribe ends its session; its handlers are
+            // detached then.
+            OperationContext.Current.InstanceContext.Closed += delegate { Unsubscribe(); };
+            OperationContext.Current.InstanceContext.Faulted += delegate { Unsubscribe(); };
             machineIDRegisteredHandler = new MachineIDRegisteredEventHandler(MachineIDRegisteredHandler);
             DocumentServicesNotificationsService.OnMachineIDRegistered += machineIDRegisteredHandler;
 
@@ -141,9 +145,8 @@ namespace obdaLor.Model.HostService {
 
         /// <summary>
         /// This is safe to call before Subscribe, because every field is still null and removing
-        /// null changes nothing. A client that drops without calling this stays attached to every
-        /// event. Each later publish still invokes its handler, which then fails inside its own
-        /// try.
+        /// null changes nothing. It also runs when the session's instance closes or faults, so a
+        /// client that drops without calling this does not stay attached.
         /// </summary>
         public void Unsubscribe() {
             try {
@@ -183,9 +186,7 @@ namespace obdaLor.Model.HostService {
 
             // Raising the event runs every subscribed session's handler in turn on the publisher's
             // thread. The publish call returns only after all of them have been called.
-            if (OnMachineIDRegistered != null) {
-                OnMachineIDRegistered(this, eventArgs);
-            }
+            OnMachineIDRegistered?.Invoke(this, eventArgs);
         }
 
         /// <summary>
@@ -214,9 +215,7 @@ namespace obdaLor.Model.HostService {
                 Error = error
             };
 
-            if (OnDataCoreInstalled != null) {
-                OnDataCoreInstalled(this, eventArgs);
-            }
+            OnDataCoreInstalled?.Invoke(this, eventArgs);
         }
 
         public void DataCoreInstalledHandler(object sender, DataCoreInstalledEventArgs e) {
@@ -241,9 +240,7 @@ namespace obdaLor.Model.HostService {
                 Error = error
             };
             
-            if (OnPriceUpdateAvailable != null) {
-                OnPriceUpdateAvailable(this, eventArgs);
-            }
+            OnPriceUpdateAvailable?.Invoke(this, eventArgs);
         }
 
         public void PriceUpdateAvailableHandler(object sender, CheckedPriceUpdateAvailableEventArgs e) {
@@ -269,9 +266,7 @@ namespace obdaLor.Model.HostService {
                 Error = error
             };
 
-            if (OnPriceUpdateProgress != null) {
-                OnPriceUpdateProgress(this, eventArgs);
-            }
+            OnPriceUpdateProgress?.Invoke(this, eventArgs);
         }
 
         public void PriceUpdateProgressHandler(object sender, PriceUpdateProgressEventArgs e) {
@@ -295,9 +290,7 @@ namespace obdaLor.Model.HostService {
                 Message = message
             };
 
-            if (OnPriceUpdateAborted != null) {
-                OnPriceUpdateAborted(this, eventArgs);
-            }
+            OnPriceUpdateAborted?.Invoke(this, eventArgs);
         }
 
         public void PriceUpdateAbortedHandler(object sender, PriceUpdateProgressEventArgs e) {
@@ -320,9 +313,7 @@ namespace obdaLor.Model.HostService {
                 Message = message
             };
 
-            if (OnPriceUpdateCompleted != null) {
-                OnPriceUpdateCompleted(this, eventArgs);
-            }
+            OnPriceUpdateCompleted?.Invoke(this, eventArgs);
         }
 
         public void PriceUpdateCompletedHandler(object sender, PriceUpdateProgressEventArgs e) {
@@ -339,9 +330,7 @@ namespace obdaLor.Model.HostService {
                 Time = time
             };
 
-            if (OnConnectionPing != null) {
-                OnConnectionPing(this, eventArgs);
-            }
+            OnConnectionPing?.Invoke(this, eventArgs);
         }
 
         public void ConnectionPingHandler(object sender, ConnectionPingEventArgs e) {
@@ -359,9 +348,7 @@ namespace obdaLor.Model.HostService {
         public void PublishAttachedDevicesChanged() {
             EventArgs eventArgs = EventArgs.Empty;
 
-            if (OnAttachedDevicesChanged != null) {
-                OnAttachedDevicesChanged(this, eventArgs);
-            }
+            OnAttachedDevicesChanged?.Invoke(this, eventArgs);
         }
 
         public void AttachedDevicesChangedHandler(object sender, EventArgs e) {
@@ -381,9 +368,7 @@ namespace obdaLor.Model.HostService {
                 EndpointUri = endpointUri
             };
 
-            if (OnEndpointShutdown != null) {
-                OnEndpointShutdown(this, eventArgs);
-            }
+            OnEndpointShutdown?.Invoke(this, eventArgs);
         }
 
         public void EndpointShutdownHandler(object sender, EndpointShutdownEventArgs e) {
@@ -401,9 +386,7 @@ namespace obdaLor.Model.HostService {
                 Message = message
             };
 
-            if (OnRemoteConnectionsTestCompleted != null) {
-                OnRemoteConnectionsTestCompleted(this, eventArgs);
-            }
+            OnRemoteConnectionsTestCompleted?.Invoke(this, eventArgs);
         }
 
         public void RemoteConnectionsTestCompletedHandler(object sender, RemoteConnectionsTestCompletedEventArgs e) {
@@ -420,9 +403,7 @@ namespace obdaLor.Model.HostService {
                 OrderNumber = orderNumber
             };
 
-            if (OnServiceOrderRefreshed != null) {
-                OnServiceOrderRefreshed(this, eventArgs);
-            }
+            OnServiceOrderRefreshed?.Invoke(this, eventArgs);
         }
 
         public void ServiceOrderRefreshedHandler(object sender, ServiceOrderRefreshedEventArgs e) {
@@ -446,9 +427,7 @@ namespace obdaLor.Model.HostService {
                 Path = path
             };
 
-            if (OnWindowsServiceUpgradeAvailable != null) {
-                OnWindowsServiceUpgradeAvailable(this, eventArgs);
-            }
+            OnWindowsServiceUpgradeAvailable?.Invoke(this, eventArgs);
         }
 
         public void WindowsServiceUpgradeAvailableHandler(object sender, WindowsServiceUpgradeAvailableEventArgs e) {
@@ -473,9 +452,7 @@ namespace obdaLor.Model.HostService {
                 LoginDate = time
             };
 
-            if (OnUserLogin != null) {
-                OnUserLogin(this, eventArgs);
-            }
+            OnUserLogin?.Invoke(this, eventArgs);
         }
 
         public void UserLoginHandler(object sender, UserLoginEventArgs e) {
@@ -500,9 +477,7 @@ namespace obdaLor.Model.HostService {
                 LoginDate = time
             };
 
-            if (OnUserLogout != null) {
-                OnUserLogout(this, eventArgs);
-            }
+            OnUserLogout?.Invoke(this, eventArgs);
         }
 
         /// <summary>

@@ -49,7 +49,7 @@ namespace obdaLor.Model.HostService
         /// </summary>
         public bool Equals(DriveInfoContract other)
         {
-            return string.Equals(this.Name, other.Name);
+            return other != null && string.Equals(this.Name, other.Name);
         }
     }
 }

@@ -15,7 +15,7 @@ namespace obdaLor.Model.HostService
 
         ~HostServiceCallbackFactory()
         {
-            Dispose();
+            Dispose(false);
         }
 
         public enum HostTransport
@@ -142,7 +142,7 @@ namespace obdaLor.Model.HostService
         {
             var communicationObject = (ICommunicationObject)sender;
             communicationObject.Abort();
-            throw new Exception("Host faulted. " + sender.ToString());
+            System.Diagnostics.Trace.TraceError("Host faulted. " + sender.ToString());
         }
 
 
@@ -283,9 +283,8 @@ namespace obdaLor.Model.HostService
                 if (disposing)
                 {
                     if (Host != null) ShutDownHost();
+                    Host = null;
                 }
-
-                Host = null;
 
                 _disposed = true;
             }

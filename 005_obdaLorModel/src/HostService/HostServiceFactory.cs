@@ -31,7 +31,7 @@ namespace obdaLor.Model.HostService
 
 #region constructor/destructor
 
-        ~HostServiceFactory() { Dispose(); }
+        ~HostServiceFactory() { Dispose(false); }
 
 #endregion
 
@@ -54,7 +54,7 @@ namespace obdaLor.Model.HostService
         {
             if (port < 1)
             {
-                string obj0 = String.Format("net.tcp://{0}/{1}", machineName, ServiceEndpointName);
+                string obj0 = String.Format("net.tcp://{0}:{1}/{2}", machineName, _tcpServiceHostPort, ServiceEndpointName);
                 return obj0;
             }
             else
@@ -331,8 +331,8 @@ namespace obdaLor.Model.HostService
                 {
                     // We must gain access to important data structures so that we can free them in this method
                     if (Host != null) ShutDownHost();
+                    Host = null;
                 }
-                Host = null;
                 _disposed = true;
             }
         }

@@ -57,6 +57,7 @@ namespace obdaLor.Model.HostService
         imageSource.BeginInit();
         var ms = new MemoryStream();
         lImage.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+        ms.Position = 0;
         imageSource.StreamSource = ms;
         imageSource.EndInit();
 

@@ -50,6 +50,7 @@ namespace obdaLor.Model.HostService.ValueConverters
             // System.Drawing.Bitmap directly.
             MemoryStream ms = new MemoryStream();
             bmp.Save(ms, ImageFormat.Png);
+            ms.Position = 0;
             bmi.StreamSource = ms;
             bmi.EndInit();
 

@@ -53,6 +53,7 @@ namespace obdaLor.Model.HostService.ValueConverters
             // The PNG round trip turns the System.Drawing bitmap into a WPF image source.
             MemoryStream ms = new MemoryStream();
             bmp.Save(ms, ImageFormat.Png);
+            ms.Position = 0;
             bmi.StreamSource = ms;
             bmi.EndInit();
 

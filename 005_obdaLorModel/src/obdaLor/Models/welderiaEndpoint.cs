@@ -1106,13 +1106,14 @@ namespace obdaLor.Models {
 
         /// <summary>
         /// This is async void, so callers cannot await it or see its exceptions; every failure is
-        /// swallowed here. The client is created before the awaits and is closed only after the
+        /// swallowed here. The client is created inside the try and is closed only after the
         /// request is sent. The request is sent even when no installed subscription has this order
         /// number.
         /// </summary>
         public async void RefreshSubscriptionServiceOrder(int orderNum) {
-            IDocumentServicesContract client = HostServiceFactory.TcpDocumentServiceClient(MachineName, WindowsServiceDocumentServicesPort);
+            IDocumentServicesContract client = null;
             try {
+                client = HostServiceFactory.TcpDocumentServiceClient(MachineName, WindowsServiceDocumentServicesPort);
                 int index = InstalledSubscriptions.FindSubscriptionIndex(orderNum);
                 if (index > -1) {
                     welderiaSubscription subscription = InstalledSubscriptions.FindSubscription(orderNum);

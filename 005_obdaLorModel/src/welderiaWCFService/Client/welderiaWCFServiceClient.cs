@@ -70,7 +70,7 @@ public class welderiaWCFServiceClient
             else
             {
                 var proxyAddress = Core.GlobalProxyAddress;
-                if (!proxyAddress.ToUpper().Contains("HTTP://"))
+                if (!proxyAddress.Contains("://"))
                     proxyAddress = "http://" + proxyAddress;
                 binding.ProxyAddress = new Uri(proxyAddress);
                 binding.UseDefaultWebProxy = false;
@@ -100,7 +100,6 @@ public class welderiaWCFServiceClient
                 binding.ProxyAddress = new Uri(Core.GlobalProxyAddress);
                 binding.UseDefaultWebProxy = false;
             }
-            binding.UseDefaultWebProxy = true;
 
             return binding;
         }
