@@ -70,6 +70,15 @@ namespace tests
             Assert.Equal(new[] { "Water pumps" }, core.SectionPageTitles("Pumps"));
             Assert.Equal(new[] { "612" }, core.PageNumbers("Valves", "Ball valves").Select(p => p.Trim()));
             Assert.Equal(new[] { "B", "W" }, core.Index);
+            Assert.Equal(new[] { "VALVE" }, core.FindOnPage("612", "valve").Select(k => k.ToUpper()));
+            Assert.Equal("512", core.Find(" pump  valve ").Single().Page.Trim());
+
+            Assert.True(core.Database.InsertPageItem(Page("A12", "Valves", "Ball valves", "M1", mailing)));
+            Assert.True(core.Database.InsertPageItem(Page("12A", "Valves", "Gate valves", "M1", mailing)));
+            Assert.True(core.Database.InsertPageItem(Page("90", "Valves", "Gate valves", "M1", mailing)));
+            core.PagesCache.Clear();
+            Assert.Equal(new[] { "612", "A12" }, core.PageNumbers("Valves", "Ball valves").Select(p => p.Trim()));
+            Assert.Equal(new[] { "90", "612", "12A", "A12" }, core.SectionPages("Valves").Keys.Select(p => p.Trim()));
 
             Assert.Equal(new byte[] { 1, 2, 3 }, core.DocumentBytes("512"));
             Assert.True(core.SetDocumentBytes(new byte[] { 9 }, "512"));
@@ -92,10 +101,14 @@ namespace tests
             Assert.Equal(new[] { "M2", "M1" }, mailings.Select(m => m.Number));
             Assert.Equal(2, mailings[1].PageCount);
 
+            var older = Page("512", "Pumps", "Oldest pumps", "M0", first.AddMonths(-1));
+            older.DocData = new byte[] { 8 };
+            Assert.True(core.Database.InsertArchivePageItem(older));
+
             var items = core.MailingItems("M1");
             Assert.Equal(new[] { "0512", "0612" }, items.Select(i => i.PageNumber));
             Assert.Equal(obdaLor.Model.DataContract.MailingItem.eContentSource.Archive, items[0].ContentSource);
-            Assert.Equal(2, core.PageMailingItems("512").Count);
+            Assert.Equal(3, core.PageMailingItems("512").Count);
             Assert.Equal(new byte[] { 7 }, core.ArchiveDocumentBytes("512", "M1"));
 
             archived.Title = "Older pumps";
@@ -103,6 +116,19 @@ namespace tests
             Assert.True(archive.Update(archived));
             Assert.Equal("Older pumps", core.Database.GetArchivePageItem("512").Title);
             Assert.Equal("Water pumps", core.Database.GetPageItem("512").Title);
+            Assert.Equal(new byte[] { 8 }, core.ArchiveDocumentBytes("512", "M0"));
+
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("fr-FR");
+            try
+            {
+                Assert.True(core.Database.InsertSyncLogItem(new Database.SyncLog.SyncLogItem { PageNumber = "512", Section = "Pumps", PageTitle = "", PageDate = "", ReplacementDate = "", PageComment = "", MailingNumber = "M2", MailingDate = second, FileDate = second, SyncDate = second.AddDays(1) }));
+                Assert.Equal(new[] { second.AddDays(1) }, core.Database.SyncLogDates());
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]

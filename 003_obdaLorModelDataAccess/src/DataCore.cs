@@ -627,14 +627,13 @@ namespace obdaLor.Model.DataAccess
         {
             public int Compare(MailingItem x, MailingItem y)
             {
-                // Pads the page number in place, so sorting rewrites PageNumber on the caller's
-                // items. Only one "0" is added per call, so "7" becomes "07" and "07" becomes
-                // "007" on a later comparison, which lets a number grow across repeated compares.
-                // With padding, "0999" sorts before "1000" as text.
+                // Pads the page number in place to four digits, so sorting rewrites PageNumber on
+                // the caller's items; "7" becomes "0007". With padding, "0999" sorts before "1000"
+                // as text.
                 if(x != null && x.PageNumber.Length < 4)
-                    x.PageNumber = "0" + x.PageNumber;
+                    x.PageNumber = x.PageNumber.PadLeft(4, '0');
                 if(y != null && y.PageNumber.Length < 4)
-                    y.PageNumber = "0" + y.PageNumber;
+                    y.PageNumber = y.PageNumber.PadLeft(4, '0');
 
                 // The text comparison needs both numbers padded to the same width; an item left
                 // with a null PageNumber throws here, since only the padding step checks for null.

@@ -373,13 +373,13 @@ namespace obdaLor.Model.DataAccess
         }
 
         /// <summary>
-        /// Orders page numbers by the first character of x only. A letter means string order, and a
-        /// digit means both strings are parsed as integers, so a digit x against a non-numeric y
-        /// throws. Anything else compares as equal.
+        /// Orders page numbers by their first characters. A letter in either means string order,
+        /// and two digits mean both strings are parsed as integers. Anything else compares as
+        /// equal.
         /// </summary>
         private static int ComparePages(string x, string y)
         {
-            if (char.IsLetter(x, 0))
+            if (char.IsLetter(x, 0) || char.IsLetter(y, 0))
             {
                 return string.Compare(x, y);
             }
@@ -468,8 +468,8 @@ namespace obdaLor.Model.DataAccess
                 return 1;
             }
 
-            // The numeric path depends only on x's Number. If y's Number is not all digits,
-            // Convert.ToInt32 throws. An empty x Number counts as all digits and also throws.
+            // The numeric path needs both Numbers all digits; an all-digit Number sorts before one
+            // that is not. An empty Number counts as all digits and throws.
             bool digits = true;
 
             for (int i=0; i < x.Number.Length;i++ )
@@ -479,6 +479,22 @@ namespace obdaLor.Model.DataAccess
                     digits = false;
                     break; // out of for loop
                 }
+            }
+
+            bool yDigits = true;
+
+            for (int i=0; i < y.Number.Length;i++ )
+            {
+                if (!char.IsDigit(y.Number,i))
+                {
+                    yDigits = false;
+                    break; // out of for loop
+                }
+            }
+
+            if (digits != yDigits)
+            {
+                return digits ? -1 : 1;
             }
 
             // Any non-digit makes the comparison ordinal-by-culture string order, so "10A" sorts

@@ -64,10 +64,10 @@ namespace obdaLor.Model.DataAccess.SqlCeData
                         sql.Append(@"DocVersion=@docversion,");
                         sql.Append(@"MailingNumber=@mailingnumber,");
                         sql.Append(@"MailingDate=@mailingdate ");
-                        // Matches every row with this page number, whatever its mailing, so one
-                        // call overwrites all mailings of a page with the same values, including
-                        // PageID.
+                        // Documents holds a page once; the archive holds it once per mailing, so
+                        // there the row is picked by its PageID too.
                         sql.Append(@"WHERE pagenumber=@pagenumber");
+                        if (_context == TableContext.Archive) sql.Append(@" AND PageID=@pageid");
 
                         command.CommandText = sql.ToString();
 

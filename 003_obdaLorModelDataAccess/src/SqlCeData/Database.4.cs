@@ -908,11 +908,9 @@ namespace obdaLor.Model.DataAccess.SqlCeData
                         var retVal = new List<DateTime>();
                         while (resultSet.Read())
                         {
-                            // Convert.ToDateTime uses the current culture. The stored mm/dd/yyyy
-                            // text parses correctly only under a month-first culture. Under other
-                            // cultures the day and month can swap, or parsing can fail and give an
-                            // empty list.
-                            var date = Convert.ToDateTime(resultSet.GetString(resultSet.GetOrdinal("Date")));
+                            // The stored mm/dd/yyyy text is read with the invariant culture, which
+                            // is month-first whatever the machine's culture.
+                            var date = Convert.ToDateTime(resultSet.GetString(resultSet.GetOrdinal("Date")), System.Globalization.CultureInfo.InvariantCulture);
                             retVal.Add(date);
                         }
 

@@ -333,13 +333,15 @@ namespace obdaLor.Model.DataAccess.SqlCeData
                         return false;
 
                     SqlCeConnection conn = _databaseEngine.GetConnection( Engine.ConnectionPoolType.System );
+                    SqlCeTransaction tx = null;
+                    SqlCeResultSet rs = null;
                     try
                     {
                         if ( !_databaseEngine.UseConnectionPooling )
                             conn.Open();
                         // The existence check and the write that follows run in one transaction,
                         // so the insert-or-update choice is made inside the same unit of work.
-                        SqlCeTransaction tx = conn.BeginTransaction( IsolationLevel.ReadCommitted );
+                        tx = conn.BeginTransaction( IsolationLevel.ReadCommitted );
                         SqlCeCommand cmd = new SqlCeCommand();
                         cmd.Connection = conn;
                         cmd.Transaction = tx;
@@ -350,7 +352,7 @@ namespace obdaLor.Model.DataAccess.SqlCeData
                         cmd.Parameters.Add( new SqlCeParameter( "@property", SqlDbType.Int ) );
                         cmd.Parameters["@property"].Value = (int)settingProperty;
 
-                        SqlCeResultSet rs = cmd.ExecuteResultSet( ResultSetOptions.None );
+                        rs = cmd.ExecuteResultSet( ResultSetOptions.None );
                         rs.Read();
                         // COUNT always returns one row, so Read is expected to succeed; zero means
                         // the key is new and must be inserted, anything else means update.
@@ -408,8 +410,11 @@ namespace obdaLor.Model.DataAccess.SqlCeData
                     catch ( Exception ex )
                     {
                         // The message is built but not used; the method only reports failure
-                        // through the false return value.
+                        // through the false return value, after closing the result set and
+                        // rolling back, so a pooled connection keeps no open transaction.
                         String errMesg = String.Format( "Could not save \"{1}\" setting value into \"{0}\" system database property. " + ex.Message, settingProperty, settingValue );
+                        if ( rs != null ) rs.Close();
+                        try { if ( tx != null ) tx.Rollback(); } catch { }
                         return false;
                     }
                     finally

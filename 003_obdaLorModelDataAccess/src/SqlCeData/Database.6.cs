@@ -184,6 +184,7 @@ namespace obdaLor.Model.DataAccess.SqlCeData
                         catch
                         {
                             transaction.Rollback();
+                            throw;
                         }
                     }
                     finally

@@ -427,6 +427,7 @@ namespace obdaLor.Model.DataAccess.SqlCeData
                         entries.Add(entry);
                     }
 
+                    results.Close();
                     return entries;
                 }
 
