@@ -545,8 +545,11 @@ namespace telroLor
                     dataCore.eService, dataCore.ePriceRegion, e.OrderNumber, Environment.MachineName);
             }
 
-            MailMessage msg = new MailMessage(fromAddress, toAddress, subject, message);
-            smtpClient.Send(msg);
+            using (smtpClient)
+            using (MailMessage msg = new MailMessage(fromAddress, toAddress, subject, message))
+            {
+                smtpClient.Send(msg);
+            }
         }
 
         #endregion
@@ -860,6 +863,7 @@ namespace telroLor
                     // If the order is already pooled, the stored entry is kept as it was. A newer
                     // DocumentCount from this check does not replace it until progress on the
                     // order removes the entry.
+                    lock (this._updateAvailableNotifications)
                     if 
                     (!(this._updateAvailableNotifications.Contains(notification)))
                     {
@@ -903,6 +907,7 @@ namespace telroLor
                     // compares OrderNum alone. The first progress event for an order removes its
                     // entry, so the 30 second timer stops announcing it. Later progress events
                     // find nothing to remove.
+                    lock (this._updateAvailableNotifications)
                     if (this._updateAvailableNotifications.Contains(notification))
                         this._updateAvailableNotifications.Remove(notification);
 
@@ -1454,7 +1459,9 @@ namespace telroLor
             /// </summary>
             public void FireNotifications()
             {
-                // this might be an issue in a synching sense. if not fired immediately then fires the next go round.
+                // The pool is locked while it is read, as the check and progress handlers lock it
+                // to add and remove entries.
+                lock (this)
                 foreach (UpdateAvailableNotification notification in this.Items)
                 {
                     // Each entry is published in its own try, so a failure for one order does not
