@@ -240,8 +240,11 @@ namespace obdaLor
                 ViewModel.ProgressBarValue = 0;                
                 Endpoint.RunPriceUpdate(ViewModel.Order.iNumber);
             }
-            else ViewModel.Message = Utils.GetResourceString(433);
-            Close();
+            else
+            {
+                ViewModel.Message = Utils.GetResourceString(433);
+                Close();
+            }
         }
 
         public void PriceUpdateProgress(string machineName, string orderNumber, int counter, int count, string page, string message, Exception error)

@@ -795,7 +795,8 @@ namespace obdaLor
 
                 if ((result == true) && (matchIndex > -1))
                 {
-                    SelectedEndpoint.PurchasedServiceOrders.RemoveAt(matchIndex);
+                    // The callback arrives off the UI thread; the bound list is changed on it.
+                    Dispatcher.Invoke(new Action(() => SelectedEndpoint.PurchasedServiceOrders.RemoveAt(matchIndex)));
                     if (SelectedEndpoint.PurchasedServiceOrders.Count == 0)
                     {
                         // if none left, collapse IGUI list

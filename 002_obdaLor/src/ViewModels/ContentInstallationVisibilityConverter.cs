@@ -71,14 +71,14 @@ namespace obdaLor.ViewModels
                         rtnVisible = Visibility.Visible;
                     }                    
                     break;
-                // During installation the progress panel shows; only the name activatepanel is
+                // During installation the progress panel shows; only the activate button is
                 // hidden here.
                 case eContentState.InstallingContent:
                     if (s_parameter == "progresspanel")
                     {
                         rtnVisible = Visibility.Visible;
                     }
-                    else if (s_parameter == "activatepanel")
+                    else if (s_parameter == "activatebutton")
                     {
                         rtnVisible = Visibility.Collapsed;
                     }
