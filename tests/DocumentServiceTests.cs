@@ -241,13 +241,13 @@ namespace tests
             _web.Put(Feeds.ChecklistPath(Service.EPIS, PriceRegion.Ont), Feeds.Checklist(Service.EPIS, PriceRegion.Ont,
                 pages.Select(p => Feeds.Page(p, "A", "Page " + p, "M2", February, February)).ToArray()));
             foreach (string page in pages)
-                _web.Files[Feeds.PagePath(Service.EPIS, PriceRegion.Ont, "A", page)] = Feeds.PagePackage("Valve " + page, "12");
+                _web.Files[Feeds.PagePath(Service.EPIS, PriceRegion.Ont, "A", page)] = Feeds.PagePackage("Val|ve " + page + "|", "12");
 
             IDocumentServicesContract client = Client();
             client.RequestCheckUpdate(103, Machine);
             Assert.Equal("checked 5", NextEvent());
             Assert.Equal(5, client.ChecklistPages(103).Count);
-            Assert.Equal(Feeds.PagePackage("Valve 201", "12").Length, client.ChecklistPendingPagePackage(103, "A", "201").Length);
+            Assert.Equal(Feeds.PagePackage("Val|ve 201|", "12").Length, client.ChecklistPendingPagePackage(103, "A", "201").Length);
 
             client.RequestRunUpdate(103, Machine);
             for (int i = 1; i <= 5; i++)

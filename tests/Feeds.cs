@@ -41,7 +41,9 @@ namespace tests
         }
     
         /// <summary>
-        /// A one-page package whose page holds one phrase group per phrase.
+        /// A one-page package whose page holds one phrase group per phrase. Each '|' in a phrase
+        /// starts a glyph one line lower; the page lists a group's glyphs bottom line first, and
+        /// an empty piece is a glyph with indices only, no text and no name.
         /// </summary>
         public static byte[] PagePackage(params string[] phrases)
         {
@@ -53,7 +55,10 @@ namespace tests
                 XNamespace ns = "http://schemas.microsoft.com/xps/2005/06";
                 var page = new XDocument(new XElement(ns + "FixedPage", new XElement(ns + "Canvas",
                     phrases.Select((phrase, i) => new XElement(ns + "Canvas", new XElement(ns + "Canvas",
-                        new XElement(ns + "Glyphs", new XAttribute("UnicodeString", phrase), new XAttribute("Name", "g" + i))))))));
+                        phrase.Split('|').Select((text, j) => text.Length == 0
+                            ? new XElement(ns + "Glyphs", new XAttribute("OriginY", j), new XAttribute("Indices", "1"))
+                            : new XElement(ns + "Glyphs", new XAttribute("OriginY", j), new XAttribute("UnicodeString", text), new XAttribute("Name", "g" + i + "_" + j)))
+                        .Reverse()))))));
                 using (Stream partStream = part.GetStream())
                 {
                     page.Save(partStream);

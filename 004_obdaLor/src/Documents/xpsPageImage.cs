@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Packaging;
 using System.Linq;
@@ -77,6 +78,7 @@ namespace obdaLor.Documents
 
 		private string page;
 		private Package package;
+		private Uri packageUri;
 		private Format _format;
 		private Quality _quality;
 		private System.Windows.Xps.Packaging.XpsDocument _document;
@@ -120,6 +122,13 @@ namespace obdaLor.Documents
 			{
 				_document.Close();
 			}
+
+			// The package leaves the global store; it is not closed, which would write the
+			// revealed prices back into the caller's fixed-size byte array.
+			if (packageUri != null)
+			{
+				PackageStore.RemovePackage(packageUri);
+			}
 		}
 
 
@@ -145,7 +154,7 @@ namespace obdaLor.Documents
 				// Each instance registers under a unique pack URI so several pages can be open in
 				// PackageStore together.
 				var packageUriString = string.Concat(@"pack://", Guid.NewGuid(), @".xps");
-				var packageUri = new System.Uri(packageUriString);
+				packageUri = new System.Uri(packageUriString);
 
 				PackageStore.AddPackage(packageUri, package);
 
@@ -250,8 +259,8 @@ namespace obdaLor.Documents
 				{
 					XNamespace ns = _fixedPageNamespace;
 					// Only glyphs whose text contains "." are treated as prices; a glyph with no
-					// UnicodeString makes the query throw when it is enumerated.
-					var query = _xDocument.Root.Descendants(ns + "Glyphs").Where(element => element.Attribute("UnicodeString").Value.Contains("."));
+					// UnicodeString is not.
+					var query = _xDocument.Root.Descendants(ns + "Glyphs").Where(element => ((string)element.Attribute("UnicodeString") ?? "").Contains("."));
 
 					return query;
 				}
@@ -311,19 +320,19 @@ namespace obdaLor.Documents
 				{
 					var unicodeString = element.Attribute("UnicodeString").Value;
 					decimal price;
-					// Parsing uses the current culture, so whether "." counts as a decimal
-					// separator depends on the machine locale.
-					if (decimal.TryParse(unicodeString, out price))
+					// Parsing and writing use the invariant culture, so "." is the decimal
+					// separator whatever the machine locale.
+					if (decimal.TryParse(unicodeString, NumberStyles.Number, CultureInfo.InvariantCulture, out price))
 					{
 						var fontRenderingEmSizeString = element.Attribute("FontRenderingEmSize").Value;
-						var fontHeight = Convert.ToDecimal(fontRenderingEmSizeString);
+						var fontHeight = Convert.ToDecimal(fontRenderingEmSizeString, CultureInfo.InvariantCulture);
 
 						// Text smaller than 1 em is treated as hidden and enlarged 100 times, e.g.
 						// 0.12 becomes 12.00. Sizes of 1 or more are left alone.
 						if (fontHeight < 1)
 						{
 							fontHeight *= 100;
-							element.Attribute("FontRenderingEmSize").Value = fontHeight.ToString();
+							element.Attribute("FontRenderingEmSize").Value = fontHeight.ToString(CultureInfo.InvariantCulture);
 						}
 					}
 				}

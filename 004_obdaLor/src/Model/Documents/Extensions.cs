@@ -148,7 +148,7 @@ namespace obdaLor.Model.Documents
 				exceptions.Add(new Regex(@"^\(-?\d{1,4}\)?$", RegexOptions.ExplicitCapture));																										//(123   -123
 				exceptions.Add(new Regex(@"^\(.\)$", RegexOptions.ExplicitCapture));																												//(&)
 				exceptions.Add(new Regex(@"\d+(/\d+)?\u0022?\s[xX]$", RegexOptions.ExplicitCapture));																												// 1 {space} x
-				exceptions.Add(new Regex(@"^\d+(/\d+)?\s[xX&-à]\s\d+(/\d+)?\u0022?$", RegexOptions.ExplicitCapture));																								// 1 {space} x {space} 1
+				exceptions.Add(new Regex(@"^\d+(/\d+)?\s[xX&\-à]\s\d+(/\d+)?\u0022?$", RegexOptions.ExplicitCapture));																								// 1 {space} x {space} 1
 				exceptions.Add(new Regex(@"^All Taxes Extra$", RegexOptions.ExplicitCapture));
 				exceptions.Add(new Regex(@"^Suggested resale prices$", RegexOptions.ExplicitCapture));
 				exceptions.Add(new Regex(@"^Suggested trade prices$", RegexOptions.ExplicitCapture));
@@ -192,20 +192,20 @@ namespace obdaLor.Model.Documents
 				foreach (var element in result)
 				{
 					var matches = element.Descendants(ns + "Glyphs");
-					// Orders by the OriginY attribute object, which only works when every glyph
-					// has OriginY; without it comparing XAttribute values throws.
-					var groupResults = matches.OrderBy(element1 => element1.Attribute(ns + "OriginY"));
+					// Orders the glyphs top to bottom by their OriginY value; glyphs on one line
+					// keep page order, and a glyph without OriginY comes first.
+					var groupResults = matches.OrderBy(element1 => (double?)element1.Attribute("OriginY"));
 
 					var newPhrase = new xpsPagePhrase();
 					foreach (var glyph in groupResults)
 					{
-						// Throws if a glyph has no UnicodeString or Name attribute. An empty
-						// UnicodeString makes Substring throw.
-						var temp = glyph.Attribute("UnicodeString").Value;
+						// A glyph with no UnicodeString (indices only) adds no text, and one with no
+						// Name adds no name.
+						var temp = (string)glyph.Attribute("UnicodeString") ?? "";
 
 						// Text starting with "." that has more than one dot is skipped, so dot
 						// leaders do not join the phrase while ".95" is kept.
-						if(temp.Substring(0,1)==".")
+						if(temp.StartsWith("."))
 						{
 							if (temp.Count(c => c == '.') > 1)
 							{
@@ -214,7 +214,10 @@ namespace obdaLor.Model.Documents
 						}
 
 						newPhrase.Content += temp;
-						newPhrase.Names.Add(glyph.Attribute("Name").Value);
+						if (glyph.Attribute("Name") != null)
+						{
+							newPhrase.Names.Add(glyph.Attribute("Name").Value);
+						}
 					}
 
 					// Cleanup runs before the length and exception tests so that "-12" and "12"

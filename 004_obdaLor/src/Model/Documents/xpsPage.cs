@@ -111,10 +111,25 @@ namespace obdaLor.Model.Documents
         {
             get { return _buffer; }
             // Assigning new bytes rebuilds the package from them under a new pack URI and enlarges
-            // prices again.
+            // prices again; the document, package and rendering of the old bytes are released.
             set
             {
                 _buffer = value;
+                if (_document != null)
+                {
+                    _document.Close();
+                    _document = null;
+                }
+                if (_package != null)
+                {
+                    PackageStore.RemovePackage(_fixedPagePackagePartUri);
+                    _package.Close();
+                }
+                if (_bitmapMemoryStream != null)
+                {
+                    _bitmapMemoryStream.Close();
+                    _bitmapMemoryStream = null;
+                }
                 InitPagePackage();
             }
         }
@@ -303,8 +318,9 @@ namespace obdaLor.Model.Documents
                     manager.SaveAsXaml(document);
                     manager.Commit();
                 }
-                return ms.ToArray();
             }
+            // Taken once the package is closed and has written all of itself into ms.
+            return ms.ToArray();
         }
 
         private PackagePart PackagePart
@@ -332,8 +348,8 @@ namespace obdaLor.Model.Documents
                     XNamespace page = _fixedPageNamespace;
                     // The query is deferred. It runs when the caller enumerates it, so an error
                     // during enumeration is not wrapped by this try block. Every Glyphs element
-                    // whose text contains "." is a candidate.
-                    IEnumerable<XElement> priceGlyphs = _xDocument.Root.Descendants(page + "Glyphs").Where(element => element.Attribute("UnicodeString").Value.Contains("."));
+                    // whose text contains "." is a candidate; one without text is not.
+                    IEnumerable<XElement> priceGlyphs = _xDocument.Root.Descendants(page + "Glyphs").Where(element => ((string)element.Attribute("UnicodeString") ?? "").Contains("."));
                     return priceGlyphs;
                 }
                 catch (Exception ex)
@@ -477,10 +493,13 @@ namespace obdaLor.Model.Documents
 
         #region Constructors
 
+        /// <summary>
+        /// A page with no package, known by its number alone.
+        /// </summary>
         public xpsPage(string page)
-            : this( page,
-                    new byte[] { })
-        { }
+        {
+            PageNumber = page;
+        }
 
         public xpsPage(string page, Uri uri, byte[] buffer)
         {
@@ -643,8 +662,9 @@ namespace obdaLor.Model.Documents
                 // The page is reloaded from the part so that _xDocument matches exactly what was
                 // written.
                 _xDocument = XDocument.Load(PackagePart.GetStream(FileMode.Open, FileAccess.ReadWrite));
-                // DocumentData returns this snapshot of the package's backing stream, taken after
-                // each edit.
+                // DocumentData returns this snapshot of the package's backing stream, flushed and
+                // taken after each edit.
+                _package.Flush();
                 _buffer = _stream.ToArray();
                 return true;
             }
@@ -714,7 +734,7 @@ namespace obdaLor.Model.Documents
                         // Every name in Names must match a Glyphs element under this Canvas that
                         // has a Fill attribute. Otherwise First() or the attribute access throws,
                         // and the whole call fails.
-                        glyphs = root.Descendants(page + "Glyphs").Where(element2 => element2.Attribute("Name").Value == name);
+                        glyphs = root.Descendants(page + "Glyphs").Where(element2 => (string)element2.Attribute("Name") == name);
                         element = glyphs.First();
                         if (colour == Colour.Black)
                         {
@@ -916,6 +936,7 @@ namespace obdaLor.Model.Documents
                     }
                     if (_package != null)
                     {
+                        PackageStore.RemovePackage(_fixedPagePackagePartUri);
                         _package.Close();
                     }
                     if (_stream != null)
