@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Specialized;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -25,7 +27,14 @@ namespace tests
                 DocumentServiceTests.LoadCore(root.Path, Service.EPIS, 501, 3);
                 try
                 {
-                    var endpoint = new welderiaEndpoint(DocumentServiceTests.Machine);
+                    // Only a process named as the manager runs; the service does not.
+                    File.Copy("/bin/sleep", Path.Combine(root.Path, "welderiaDocSvcsMgr"));
+                    welderiaEndpoint endpoint;
+                    using (Process manager = Process.Start(Path.Combine(root.Path, "welderiaDocSvcsMgr"), "30"))
+                    {
+                        endpoint = new welderiaEndpoint(DocumentServiceTests.Machine);
+                        manager.Kill();
+                    }
                     Assert.Equal(welderiaEndpoint.HostType.LocalEndpoint, endpoint.eHostType);
                     Assert.True(await endpoint.PingMachine());
 

@@ -135,6 +135,8 @@ namespace tests
         {
             using (var drive = new Drive())
             {
+                // The root's own disk gives its type, not the mounted drive's disk listed after it.
+                Assert.Equal(DriveMetrics.DriveTypeID.SCSI, DriveMetrics.GetDriveDescription(new DriveInfo("/")).DriveTypeID);
                 var core = new DataCore(drive.Path, Service.Goldbook, PriceRegion.Fpq, Language.French, false);
                 core.License = _license;
                 core.OrderNum = 602;

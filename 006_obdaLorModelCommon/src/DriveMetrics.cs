@@ -246,11 +246,9 @@ namespace obdaLor.Model.Common
 
 							if (driveLetter != driveMapLetter) continue; // not for us
 
-							// Every physical disk is visited, and the assignments below run for
-							// each one. The else branch fires for any disk that does not match. If
-							// a later non-matching disk is enumerated after the right one, it
-							// overwrites the type and serial. The values kept are those of the
-							// last disk enumerated.
+							// Every physical disk is visited, but only the one behind this drive
+							// sets the type and serial. The last branch takes that disk when no
+							// other branch, the SD one included, has.
 							ManagementObjectSearcher physicalDiskQueryResults = new ManagementObjectSearcher("SELECT * FROM Win32_DiskDrive");
 							foreach (ManagementObject physDisk in physicalDiskQueryResults.Get())
 							{
@@ -265,11 +263,9 @@ namespace obdaLor.Model.Common
 
 										string physicalDriveDeviceID = physDisk["PNPDeviceID"] == null ? "" : physDisk["PNPDeviceID"].ToString();
 
-										// The non-short-circuit '&' means Substring runs even when
-										// the device ID is empty, and then it throws. That
-										// exception is caught below, and the whole description is
-										// returned with Error set.
-										if ((physicalDriveDeviceID != "" && physicalDriveName == "\\\\.\\PHYSICALDRIVE" + driveNum) & physicalDriveDeviceID.Substring(0, 2).ToUpper() == "SD")
+										// Substring runs only for a non-empty device ID of the
+										// matching disk.
+										if ((physicalDriveDeviceID != "" && physicalDriveName == "\\\\.\\PHYSICALDRIVE" + driveNum) && physicalDriveDeviceID.Substring(0, 2).ToUpper() == "SD")
 										{
 											driveDescription.DriveTypeID = DriveTypeID.SD;
 											driveDescription.DriveSerialNumber = parseSerialFromSDDeviceID(physicalDriveDeviceID);
@@ -302,7 +298,7 @@ namespace obdaLor.Model.Common
 											driveDescription.DriveSerialNumber = DriveVolitileSerialNumber(driveLetter);
 
 										}
-										else
+										else if (physicalDriveName == "\\\\.\\PHYSICALDRIVE" + driveNum && driveDescription.DriveTypeID != DriveTypeID.SD)
 										{
 											driveDescription.DriveTypeID = DriveTypeID.SD;
 											driveDescription.DriveSerialNumber = DriveVolitileSerialNumber(driveLetter);

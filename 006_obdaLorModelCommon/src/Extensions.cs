@@ -167,11 +167,9 @@ namespace obdaLor.Model.Common
 					+ Environment.NewLine;
 				expandedMsg = expandedMsg + warningMessage;
 
-				// In the admin branch only the bare warning is written, without the service and
-				// region header that the other branch adds.
 				if (Security.InAdminRole)
 				{
-					eventLog.WriteEntry(warningMessage, EventLogEntryType.Warning);
+					eventLog.WriteEntry(expandedMsg, EventLogEntryType.Warning);
 				}
 				else
 				{
@@ -253,9 +251,7 @@ namespace obdaLor.Model.Common
 
 				if (Security.InAdminRole)
 				{
-					// As in the update warning, the admin branch leaves out the "welderia
-					// Subscription Loader" header.
-					eventLog.WriteEntry(warningMessage, EventLogEntryType.Warning);
+					eventLog.WriteEntry(expandedMsg, EventLogEntryType.Warning);
 				}
 				else
 				{

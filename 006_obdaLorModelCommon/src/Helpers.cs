@@ -427,11 +427,9 @@ namespace obdaLor.Model.Common
 						// ProcessName can throw for a process that exits during enumeration. Such
 						// a process is skipped.
 						string s = p.ProcessName;
-						// The match is a case-insensitive substring, so "welderiaDocSvc" also
-						// matches a process named "welderiaDocSvcsMgr".
-						// IstelroLorRunning is therefore true when only the manager
-						// runs.
-						if (s.ToUpper().Contains(processName.ToUpper()))
+						// The whole name must match, ignoring case, so the manager
+						// "welderiaDocSvcsMgr" does not count as the service "welderiaDocSvc".
+						if (s.ToUpper() == processName.ToUpper())
 							return true;
 					}
 					catch { }
@@ -454,7 +452,7 @@ namespace obdaLor.Model.Common
 					try
 					{
 						string s = p.ProcessName;
-						// Unlike IsProcessRunning, this needs an exact case-insensitive name. Only
+						// Like IsProcessRunning, this needs an exact case-insensitive name. Only
 						// the first matching process is asked to close, and true means the request
 						// was sent, not that the process exited.
 						if (s.ToUpper() == processName.ToUpper())

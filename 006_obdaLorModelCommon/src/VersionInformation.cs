@@ -223,7 +223,7 @@ namespace obdaLor.Model.Common
         {
             get{
                 ApplicationDeployment ad = CurrentDeployment;
-                return ad == null ? "Unpublished" : ad.UpdatedVersion.ToString();
+                return ad == null ? "Unpublished" : ad.CurrentVersion.ToString();
             }
         }
 
