@@ -170,6 +170,11 @@ namespace tests
                 Assert.Equal(Language.French, local.eLanguage);
                 Assert.Equal(603, found.Single(e => e.Flag == SubscriptionModelLoader.LoadFlag.LoadingInactiveSubscriptions).Subscription.OrderNumber);
                 local.ServiceDatabase.Database.CloseConnections();
+
+                SubscriptionModel again = loader.LoadLocalAsync(CancellationToken.None).Result.Single();
+                Assert.Equal(602, again.ServiceDatabase.Database.OrderNum);
+                again.ServiceDatabase.Database.CloseConnections();
+                Assert.Null(loader.LoadLocalAsync(new CancellationToken(true)).Result);
             }
         }
     }

@@ -82,12 +82,10 @@ namespace obdaLor.Model
         /// </summary>
         public async Task<List<SubscriptionModel>> LoadLocalAsync(CancellationToken ct)
         {
-            var cts = new CancellationTokenSource();
-
             RaiseOnBeginLocalLoading(EventArgs.Empty);
             
 
-            List<SubscriptionModel> subscriptions = await LoadLocalAsyncWorker(cts.Token);
+            List<SubscriptionModel> subscriptions = await LoadLocalAsyncWorker(ct);
 
             RaiseOnEndLocalLoading(EventArgs.Empty);
             
@@ -98,6 +96,8 @@ namespace obdaLor.Model
             return await TaskEx.Run(()  =>
             {
                 var tempSubs = new List<SubscriptionModel>();
+                // As in LoadLocalOnDevices, each drive's subscriptions are gathered in localSubs.
+                localSubs.Clear();
 
                 // A null licence and an empty licence both throw before any drive is read.
                 if (License == null)
@@ -123,6 +123,7 @@ namespace obdaLor.Model
                     LoadLocalOnDeviceOrLog(deviceID, driveLetter);
                 }
 
+                tempSubs.AddRange(localSubs);
                 return tempSubs;
             });
         }

@@ -546,12 +546,12 @@ namespace obdaLor.ViewModels
         }
 
         /// <summary>
-        /// This calls the model directly, so none of the guards in UpdateCheck apply, and the timer
-        /// keeps running through the check.
+        /// The tick goes through UpdateCheck, so its guards apply and the timer stops for the
+        /// check.
         /// </summary>
         private void OnUpdateTimerTick(object sender, EventArgs e)
         {
-            Model.UpdateCheck();
+            UpdateCheck();
 
         }
         #endregion
