@@ -92,6 +92,11 @@ namespace tests
             Load(checkList);
             Assert.Contains("200", checkList.LastError.Message);
             Assert.Empty(checkList.Pages);
+
+            _web.Put(Feeds.ChecklistPath(Service.Goldbook, PriceRegion.Fpq), Feeds.Checklist(Service.Goldbook, PriceRegion.Fpq,
+                Feeds.Page("100", "A", "Page 100", "M1", January, January)));
+            Load(checkList);
+            Assert.Null(checkList.LastError);
         }
 
         private static void Load(obdaLor.Model.CheckList checkList)

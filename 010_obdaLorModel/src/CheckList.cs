@@ -88,11 +88,12 @@ namespace obdaLor.Model
 
         /// <summary>
         /// Returns at once; the download runs asynchronously. Pages is replaced with an empty list
-        /// first, so it stays empty until parsing succeeds.
+        /// and the last error cleared first, so Pages stays empty until parsing succeeds.
         /// </summary>
         public void Load()
         {
             _pages = new List<PageItem>();
+            LastError = null;
             var client = new WebClient();
             client.Proxy = Proxy;
             client.DownloadStringCompleted += ChecklistDownloadCompleted;
