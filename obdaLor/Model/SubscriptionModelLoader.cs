@@ -140,8 +140,8 @@ namespace obdaLor.Model
             }
             catch (Exception ex)
             {
-                var then = String.Format("Could not load welderia subscriptions on device \"{0}\", drive \"{1}\". {2}", deviceID, driveLetter, ex.Message);
-                Extensions.WriteSubscriptionManagerError(SubscriptionManagerEventLog, then, ex);
+                var message = String.Format("Could not load welderia subscriptions on device \"{0}\", drive \"{1}\". {2}", deviceID, driveLetter, ex.Message);
+                Extensions.WriteSubscriptionManagerError(SubscriptionManagerEventLog, message, ex);
             }
         }
 
@@ -181,16 +181,16 @@ namespace obdaLor.Model
             }
             catch (Exception ex)
             {
-                var then = String.Format(Utils.GetResourceString(378) + " {0}", ex.Message);
-                Extensions.WriteSubscriptionManagerError(SubscriptionManagerEventLog, then, ex);
+                var message = String.Format(Utils.GetResourceString(378) + " {0}", ex.Message);
+                Extensions.WriteSubscriptionManagerError(SubscriptionManagerEventLog, message, ex);
 
                 LoadSubscriptionsWorker.ReportProgress(0, new LoadingEventArgs()
                 {
                     Flag = LoadFlag.LoadingLocalSubscriptions,
-                    EventLogItem = new EventLogCollectionItem() { Exception = new Exception(then) },
+                    EventLogItem = new EventLogCollectionItem() { Exception = new Exception(message) },
 
-                    Alert = then,
-                    Message = then
+                    Alert = message,
+                    Message = message
                 });
             }
             finally
@@ -323,16 +323,16 @@ namespace obdaLor.Model
                                 }
                                 catch (Exception ex)
                                 {
-                                    var then = String.Format(Utils.GetResourceString(380) + Environment.NewLine + "{1}",
+                                    var message = String.Format(Utils.GetResourceString(380) + Environment.NewLine + "{1}",
                                             engine.DatabasePath, ex.Message);
 
-                                    Extensions.WriteSubscriptionManagerWarning(SubscriptionManagerEventLog, then);
+                                    Extensions.WriteSubscriptionManagerWarning(SubscriptionManagerEventLog, message);
 
                                     LoadSubscriptionsWorker.ReportProgress(0,
                                             new LoadingEventArgs()
                                             {
                                                 Flag = LoadFlag.LoadingLocalSubscriptions,
-                                                Alert = then,
+                                                Alert = message,
                                                 Subscription = subscription
                                             }
                                         );
@@ -469,16 +469,16 @@ namespace obdaLor.Model
                             {
                                 subscription.IsOrderValid = false;
 
-                                var thenX = String.Format(Utils.GetResourceString(390) + " {0} {1}", subscription.Description, ex.Message);
+                                var message = String.Format(Utils.GetResourceString(390) + " {0} {1}", subscription.Description, ex.Message);
 
                                 LoadSubscriptionsWorker.ReportProgress(0,
                                     new LoadingEventArgs()
                                     {
                                         Flag = LoadFlag.RefreshingLocalSubscriptions,
                                         Subscription = subscription,
-                                        EventLogItem = new EventLogCollectionItem() { Description = thenX, Exception = ex },
-                                        Alert = thenX,
-                                        Message = thenX
+                                        EventLogItem = new EventLogCollectionItem() { Description = message, Exception = ex },
+                                        Alert = message,
+                                        Message = message
                                     }
                                 );
                             }
@@ -535,14 +535,14 @@ namespace obdaLor.Model
                     }
                     catch (Exception ex)
                     {
-                        var then = String.Format(Utils.GetResourceString(390) + " {0} {1}", subscription.Description, ex.Message);
-                        Extensions.WriteSubscriptionManagerError(SubscriptionManagerEventLog, then, ex);
+                        var message = String.Format(Utils.GetResourceString(390) + " {0} {1}", subscription.Description, ex.Message);
+                        Extensions.WriteSubscriptionManagerError(SubscriptionManagerEventLog, message, ex);
 
                         LoadSubscriptionsWorker.ReportProgress(0,
                             new LoadingEventArgs()
                             {
                                 Flag = LoadFlag.LoadingLocalSubscriptions,
-                                Alert = then,
+                                Alert = message,
                                 Subscription = subscription
                             });
                     }
@@ -550,8 +550,8 @@ namespace obdaLor.Model
             }
             catch (Exception exe)
             {
-                var then = String.Format(Utils.GetResourceString(389) + " {0}", exe.Message);
-                Extensions.WriteSubscriptionManagerError(SubscriptionManagerEventLog, then, exe);
+                var message = String.Format(Utils.GetResourceString(389) + " {0}", exe.Message);
+                Extensions.WriteSubscriptionManagerError(SubscriptionManagerEventLog, message, exe);
             }
         }
         /// <summary>
@@ -598,14 +598,14 @@ namespace obdaLor.Model
                         subscription.IsInstalled = false;
                         subscription.ServiceOrder = s;
 
-                        var then = "";
+                        var message = "";
 
                         LoadSubscriptionsWorker.ReportProgress(0,
                             new LoadingEventArgs()
                             {
                                 Flag = LoadFlag.LoadingUninstalledActiveSubscriptions,
                                 Subscription = subscription,
-                                Alert = then,
+                                Alert = message,
                                 Tag = rootFolder
                             });
                     }
@@ -633,13 +633,13 @@ namespace obdaLor.Model
                         subscription.IsActivated = false;
                         subscription.ServiceOrder = s;
 
-                        var then = subscription.Description + " " + Utils.GetResourceString(392);
+                        var message = subscription.Description + " " + Utils.GetResourceString(392);
                         LoadSubscriptionsWorker.ReportProgress(0,
                             new LoadingEventArgs()
                             {
                                 Flag = LoadFlag.LoadingInactiveSubscriptions,
                                 Subscription = subscription,
-                                Alert = then
+                                Alert = message
                             }
                         );
 
