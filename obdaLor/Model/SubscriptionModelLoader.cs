@@ -43,7 +43,7 @@ namespace obdaLor.Model
             LoadSubscriptionsWorker.WorkerReportsProgress = true;
             LoadSubscriptionsWorker.WorkerSupportsCancellation = true;
             LoadSubscriptionsWorker.ProgressChanged += new ProgressChangedEventHandler(LoadSubscriptionsWorker_ProgressChanged);
-            LoadSubscriptionsWorker.DoWork += new DoWorkEventHandler(LoadSubscriptionWorker_DoWork);
+            LoadSubscriptionsWorker.DoWork += new DoWorkEventHandler(LoadSubscriptionsWorker_DoWork);
             LoadSubscriptionsWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(LoadSubscriptionsWorker_RunWorkerCompleted);
         }
 
@@ -52,7 +52,7 @@ namespace obdaLor.Model
         /// the local subscriptions to match. Any exception that reaches here is swallowed, and the
         /// completed event still fires.
         /// </summary>
-        private void LoadSubscriptionWorker_DoWork(object sender, DoWorkEventArgs e)
+        private void LoadSubscriptionsWorker_DoWork(object sender, DoWorkEventArgs e)
         {
             try
             {
@@ -710,8 +710,7 @@ namespace obdaLor.Model
                 {
                     if (kvp.Key == driveLetter)
                     {
-                        var did = kvp.Value;
-                        return did;
+                        return kvp.Value;
                     }
                  }
                 return "";
@@ -733,8 +732,7 @@ namespace obdaLor.Model
                 {
                     if (kvp.Value == deviceID)
                     {
-                        var dl = kvp.Key;
-                        return dl;
+                        return kvp.Key;
                     }
                 }
                 return "";
