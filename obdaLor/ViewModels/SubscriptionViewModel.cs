@@ -686,7 +686,7 @@ namespace obdaLor.ViewModels
             {
                 if (_UriString != value)
                 {
-                    _UriString = (String)(value);
+                    _UriString = value;
                     RaisePropertyChanged("UriString");
                 }
             }
@@ -702,7 +702,7 @@ namespace obdaLor.ViewModels
             {
                 if (_ConnectionsCount != value)
                 {
-                    _ConnectionsCount = (int)(value);
+                    _ConnectionsCount = value;
                     RaisePropertyChanged("ConnectionsCount");
                 }
             }
@@ -718,7 +718,7 @@ namespace obdaLor.ViewModels
             {
                 if (_UpdateItemIndex != value)
                 {
-                    _UpdateItemIndex = (int)(value);
+                    _UpdateItemIndex = value;
                     RaisePropertyChanged("UpdateItemIndex");
                 }
             }
@@ -734,7 +734,7 @@ namespace obdaLor.ViewModels
             {
                 if (_TabIndex != value)
                 {
-                    _TabIndex = (int)(value);
+                    _TabIndex = value;
                     RaisePropertyChanged("TabIndex");
                 }
             }
@@ -750,7 +750,7 @@ namespace obdaLor.ViewModels
             {
                 if (_OrderNumber != value)
                 {
-                    _OrderNumber = (int)(value);
+                    _OrderNumber = value;
                     RaisePropertyChanged("OrderNumber");
                 }
             }
@@ -766,7 +766,7 @@ namespace obdaLor.ViewModels
             {
                 if (_RootPath != value)
                 {
-                    _RootPath = (String)(value);
+                    _RootPath = value;
                     RaisePropertyChanged("RootPath");
                 }
             }
@@ -782,7 +782,7 @@ namespace obdaLor.ViewModels
             {
                 if (_InstallMessage != value)
                 {
-                    _InstallMessage = (String)(value);
+                    _InstallMessage = value;
                     RaisePropertyChanged("InstallMessage");
                 }
             }
@@ -798,7 +798,7 @@ namespace obdaLor.ViewModels
             {
                 if (_ProgressBarMessage != value)
                 {
-                    _ProgressBarMessage = (String)(value);
+                    _ProgressBarMessage = value;
                     RaisePropertyChanged("ProgressBarMessage");
                 }
             }
@@ -814,7 +814,7 @@ namespace obdaLor.ViewModels
             {
                 if (_ProgressBarMaxValue != value)
                 {
-                    _ProgressBarMaxValue = (int)(value);
+                    _ProgressBarMaxValue = value;
                     RaisePropertyChanged("ProgressBarMaxValue");
                 }
             }
@@ -830,7 +830,7 @@ namespace obdaLor.ViewModels
             {
                 if (_ProgressBarValue != value)
                 {
-                    _ProgressBarValue = (int)(value);
+                    _ProgressBarValue = value;
                     RaisePropertyChanged("ProgressBarValue");
                 }
             }
@@ -846,7 +846,7 @@ namespace obdaLor.ViewModels
             {
                 if (_State != value)
                 {
-                    _State = (SubscriptionViewModel.eState)(value);
+                    _State = value;
                     RaisePropertyChanged("State");
                 }
             }
@@ -862,7 +862,7 @@ namespace obdaLor.ViewModels
             {
                 if (_Exception != value)
                 {
-                    _Exception = (Exception)(value);
+                    _Exception = value;
                     RaisePropertyChanged("Exception");
                 }
             }
@@ -878,7 +878,7 @@ namespace obdaLor.ViewModels
             {
                 if (_LastUpdateCheck != value)
                 {
-                    _LastUpdateCheck = (DateTime)(value);
+                    _LastUpdateCheck = value;
                     RaisePropertyChanged("LastUpdateCheck");
                 }
             }
@@ -894,7 +894,7 @@ namespace obdaLor.ViewModels
             {
                 if (_LastUpdate != value)
                 {
-                    _LastUpdate = (DateTime)(value);
+                    _LastUpdate = value;
                     RaisePropertyChanged("LastUpdate");
                 }
             }
@@ -910,7 +910,7 @@ namespace obdaLor.ViewModels
             {
                 if (_PageCount != value)
                 {
-                    _PageCount = (int)(value);
+                    _PageCount = value;
                     RaisePropertyChanged("PageCount");
                 }
             }
@@ -926,7 +926,7 @@ namespace obdaLor.ViewModels
             {
                 if (_StateMessage != value)
                 {
-                    _StateMessage = (String)(value);
+                    _StateMessage = value;
                     RaisePropertyChanged("StateMessage");
                 }
             }
@@ -942,7 +942,7 @@ namespace obdaLor.ViewModels
             {
                 if (_StartDate != value)
                 {
-                    _StartDate = (DateTime)(value);
+                    _StartDate = value;
                     RaisePropertyChanged("StartDate");
                 }
             }
@@ -958,7 +958,7 @@ namespace obdaLor.ViewModels
             {
                 if (_ExpiryDate != value)
                 {
-                    _ExpiryDate = (DateTime)(value);
+                    _ExpiryDate = value;
                     RaisePropertyChanged("ExpiryDate");
                 }
             }
@@ -974,7 +974,7 @@ namespace obdaLor.ViewModels
             {
                 if (_UserCount != value)
                 {
-                    _UserCount = (int)(value);
+                    _UserCount = value;
                     RaisePropertyChanged("UserCount");
                 }
             }
@@ -990,7 +990,7 @@ namespace obdaLor.ViewModels
             {
                 if (_MaxUsers != value)
                 {
-                    _MaxUsers = (int)(value);
+                    _MaxUsers = value;
                     RaisePropertyChanged("MaxUsers");
                 }
             }
@@ -1006,7 +1006,7 @@ namespace obdaLor.ViewModels
             {
                 if (_UpdateItems != value)
                 {
-                    _UpdateItems = (UpdateItemsCollection)(value);
+                    _UpdateItems = value;
                     RaisePropertyChanged("UpdateItems");
                 }
             }
@@ -1022,7 +1022,7 @@ namespace obdaLor.ViewModels
             {
                 if (_UpdateItemsCount != value)
                 {
-                    _UpdateItemsCount = (int)(value);
+                    _UpdateItemsCount = value;
                     RaisePropertyChanged("UpdateItemsCount");
                 }
             }
@@ -1038,7 +1038,7 @@ namespace obdaLor.ViewModels
             {
                 if (_UseProxy != value)
                 {
-                    _UseProxy = (bool)(value);
+                    _UseProxy = value;
                     CreateProxy();
                     RaisePropertyChanged("UseProxy");
                 }
@@ -1059,7 +1059,7 @@ namespace obdaLor.ViewModels
             {
                 if (_ProxyAddress != value)
                 {
-                    _ProxyAddress = (String)(value);
+                    _ProxyAddress = value;
                     CreateProxy();
                     RaisePropertyChanged("ProxyAddress");
                 }
@@ -1076,7 +1076,7 @@ namespace obdaLor.ViewModels
             {
                 if (_ProxyPort != value)
                 {
-                    _ProxyPort = (String)(value);
+                    _ProxyPort = value;
                     CreateProxy();
                     RaisePropertyChanged("ProxyPort");
                 }
@@ -1093,7 +1093,7 @@ namespace obdaLor.ViewModels
             {
                 if (_ProxyUsername != value)
                 {
-                    _ProxyUsername = (String)(value);
+                    _ProxyUsername = value;
                     CreateProxy();
                     RaisePropertyChanged("ProxyUsername");
                 }
@@ -1110,7 +1110,7 @@ namespace obdaLor.ViewModels
             {
                 if (_ProxyPassword != value)
                 {
-                    _ProxyPassword = (String)(value);
+                    _ProxyPassword = value;
                     CreateProxy();
                     RaisePropertyChanged("ProxyPassword");
                 }
@@ -1127,7 +1127,7 @@ namespace obdaLor.ViewModels
             {
                 if (_UseProxyAuthorization != value)
                 {
-                    _UseProxyAuthorization = (bool)(value);
+                    _UseProxyAuthorization = value;
                     CreateProxy();
                     RaisePropertyChanged("UseProxyAuthorization");
                 }
@@ -1144,7 +1144,7 @@ namespace obdaLor.ViewModels
             {
                 if (_AutoRunUpdate != value)
                 {
-                    _AutoRunUpdate = (bool)(value);
+                    _AutoRunUpdate = value;
                     RaisePropertyChanged("AutoRunUpdate");
                 }
             }
@@ -1160,7 +1160,7 @@ namespace obdaLor.ViewModels
             {
                 if (_ActiveUsers != value)
                 {
-                    _ActiveUsers = (List<string>)(value);
+                    _ActiveUsers = value;
                     RaisePropertyChanged("ActiveUsers");
                 }
             }
