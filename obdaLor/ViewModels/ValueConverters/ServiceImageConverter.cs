@@ -19,28 +19,28 @@ namespace obdaLor.ViewModels.ValueConverters
 			System.Globalization.CultureInfo culture)
 		{
 			const string PACK_URI = "/views/images/";
-			string subDir = "";
+			string fileName = "";
 
 			switch (value.ToString())
 			{
 				case "Redbook":
-					subDir = "redbook.png";
+					fileName = "redbook.png";
 					break;
 				case "Bluebook":
-					subDir = "bluebook.png";
+					fileName = "bluebook.png";
 					break;
 				case "Goldbook":
-					subDir = "goldbook.png";
+					fileName = "goldbook.png";
 					break;
 				case "Silverbook":
 					// Silverbook is shown with the grey icon file.
-					subDir = "greybook.png";
+					fileName = "greybook.png";
 					break;
 				case "Yellowbook":
-					subDir = "yellowbook.png";
+					fileName = "yellowbook.png";
 					break;
 			}
-			Uri uri = new Uri(PACK_URI + subDir, UriKind.Relative);
+			Uri uri = new Uri(PACK_URI + fileName, UriKind.Relative);
 			BitmapImage bitmapImage = new BitmapImage();
 			bitmapImage.BeginInit();
 			bitmapImage.UriSource = uri;

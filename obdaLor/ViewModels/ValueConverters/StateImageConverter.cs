@@ -17,27 +17,27 @@ namespace obdaLor.ViewModels.ValueConverters
 			System.Globalization.CultureInfo culture)
 		{
 			const string PACK_URI = "/views/images/";
-			string subDir = "";
+			string fileName = "";
 
 			switch ((SubscriptionViewModel.eState)value)
 			{
 				case SubscriptionViewModel.eState.PriceUpdateAvailable:
-					subDir = "yellowflag.png";
+					fileName = "yellowflag.png";
 					break;
 				case SubscriptionViewModel.eState.InstallationRequired:
-					subDir = "redflag.png";
+					fileName = "redflag.png";
 					break;
 				case SubscriptionViewModel.eState.SubscriptionLoadedValidOrder:
-					subDir = "greenflag.png";
+					fileName = "greenflag.png";
 					break;
 				case SubscriptionViewModel.eState.SubscriptionLoadedInValidOrder:
-					subDir = "redflag.png";
+					fileName = "redflag.png";
 					break;
 			}
 			// Every other state returns null, so the bound image shows nothing.
-			if (subDir == "") return null;
+			if (fileName == "") return null;
 
-			Uri uri = new Uri(PACK_URI + subDir, UriKind.Relative);
+			Uri uri = new Uri(PACK_URI + fileName, UriKind.Relative);
 			BitmapImage bitmapImage = new BitmapImage();
 			bitmapImage.BeginInit();
 			bitmapImage.UriSource = uri;
