@@ -44,31 +44,31 @@ namespace obdaLor.ViewModels
 
                     for (int i = 0; i < Items.Count; i++)
                     {
-                        var _vm = this[i];
+                        var item = this[i];
 
-                        if (_vm.Model.RenewalParentOrderNum == orderNum) //Check against RenewalParentOrder
+                        if (item.Model.RenewalParentOrderNum == orderNum) //Check against RenewalParentOrder
                         {
-                            return _vm;
+                            return item;
                         }
 
-                        if (_vm.Order != null && _vm.Order.iNumber == orderNum) //Check against Service Order
+                        if (item.Order != null && item.Order.iNumber == orderNum) //Check against Service Order
                         {
-                            return _vm;
+                            return item;
                         }
 
                         // Throws if ServiceDatabase has no inner Database.
-                        if (_vm.Model.ServiceDatabase != null && _vm.Model.ServiceDatabase.Database.OrderNum == orderNum) //Check against embedded service database
+                        if (item.Model.ServiceDatabase != null && item.Model.ServiceDatabase.Database.OrderNum == orderNum) //Check against embedded service database
                         {
-                            return _vm;
+                            return item;
                         }
 
                         // An empty driveLetter turns off drive matching; a null one does not, and
                         // is compared against each drive.
-                        if (driveLetter != string.Empty && _vm.Drive != null)
+                        if (driveLetter != string.Empty && item.Drive != null)
                         {
-                            if (_vm.Drive.DriveLetter == driveLetter)
+                            if (item.Drive.DriveLetter == driveLetter)
                             {
-                                return _vm;
+                                return item;
                             }
                         }
                     }

@@ -293,13 +293,13 @@ namespace obdaLor.Model.DataAccess
         /// </summary>
         private void OnLogout(object sender, DataCore.LoginEventArgs e)
         {
-            var _e = new OnDatabaseLogoutEventArgs();
-            _e.Users = new List<string>();
+            var args = new OnDatabaseLogoutEventArgs();
+            args.Users = new List<string>();
             foreach (var user  in Database.Database.Users)
             {
-                _e.Users.Add(string.Format("{0} @ {1}", user.UserName, user.MachineName));
+                args.Users.Add(string.Format("{0} @ {1}", user.UserName, user.MachineName));
             }
-            RaiseOnDatabaseLogout(_e);
+            RaiseOnDatabaseLogout(args);
         }
 
         /// <summary>
@@ -308,13 +308,13 @@ namespace obdaLor.Model.DataAccess
         /// </summary>
         private void OnLogin(object sender, DataCore.LoginEventArgs e)
         {
-            var _e = new OnDatabaseLoginEventArgs();
-            _e.Users = new List<string>();
+            var args = new OnDatabaseLoginEventArgs();
+            args.Users = new List<string>();
             foreach (var user in Database.Database.Users)
             {
-                _e.Users.Add(string.Format("{0} @ {1}", user.UserName, user.MachineName));
+                args.Users.Add(string.Format("{0} @ {1}", user.UserName, user.MachineName));
             }
-            RaiseOnDatabaseLogin(_e);
+            RaiseOnDatabaseLogin(args);
         }
 
         /// <summary>
