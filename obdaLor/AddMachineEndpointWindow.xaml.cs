@@ -297,10 +297,9 @@ namespace obdaLor
             Button button = sender as Button;
             if (button != null)
             {
-                Button b = button as Button;
-                if (b.DataContext is NetworkMachine)
+                if (button.DataContext is NetworkMachine)
                 {
-                    NetworkMachine machine = (NetworkMachine)b.DataContext;
+                    NetworkMachine machine = (NetworkMachine)button.DataContext;
                     if (machine != null)
                     {
                         machine.TestResultMessage = Utils.GetResourceString(278);
@@ -337,10 +336,9 @@ namespace obdaLor
             Button button = sender as Button;
             if (button != null)
             {
-                Button b = button as Button;
-                if (b.DataContext is NetworkMachine)
+                if (button.DataContext is NetworkMachine)
                 {
-                    NetworkMachine machine = (NetworkMachine)b.DataContext;
+                    NetworkMachine machine = (NetworkMachine)button.DataContext;
 
                     this._viewModel.MachineName = machine.Name;
 
@@ -591,9 +589,9 @@ namespace obdaLor
             {
                 try
                 {
-                    IDocumentServicesContract documentEngineerContract = HostServiceFactory.TcpDocumentServiceClient(machineName, welderiaEndpoint.WindowsServiceDocumentServicesPort);
-                    documentEngineerContract.PingHost();
-                    return (Exception)null;
+                    IDocumentServicesContract client = HostServiceFactory.TcpDocumentServiceClient(machineName, welderiaEndpoint.WindowsServiceDocumentServicesPort);
+                    client.PingHost();
+                    return null;
                 }
                 catch (Exception exception)
                 {
@@ -612,8 +610,8 @@ namespace obdaLor
             {
                 try
                 {
-                    IDocumentServicesContract documentEngineerContract = HostServiceFactory.TcpDocumentServiceClient(machineName, welderiaEndpoint.WindowsServiceDocumentServicesPort);
-                    List<SubscriptionContract> subscriptions = documentEngineerContract.Subscriptions();
+                    IDocumentServicesContract client = HostServiceFactory.TcpDocumentServiceClient(machineName, welderiaEndpoint.WindowsServiceDocumentServicesPort);
+                    List<SubscriptionContract> subscriptions = client.Subscriptions();
                     DataCoreSources dataCoreSources = new DataCoreSources();
                     foreach (SubscriptionContract subscription in subscriptions)
                     {
