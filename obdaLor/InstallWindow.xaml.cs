@@ -259,7 +259,7 @@ namespace obdaLor
                 var messages = new List<string>();
                 Utils.ExpandExceptionMsg(ref messages, error);
                 string errMsg = Utils.GetResourceString(432) + Environment.NewLine;
-                foreach (var messagex in messages) { errMsg += messagex + Environment.NewLine; }
+                foreach (var exceptionMessage in messages) { errMsg += exceptionMessage + Environment.NewLine; }
                 MessageBox.Show(errMsg, Title, MessageBoxButton.OK, MessageBoxImage.Error);
                 ViewModel.Message = "";
                 return;

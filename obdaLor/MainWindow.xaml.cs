@@ -541,10 +541,10 @@ namespace obdaLor
                 {
                     if (client is ICommunicationObject)
                     {
-                        ICommunicationObject cd = client as ICommunicationObject;
-                        if ((cd != null) && (cd.State == CommunicationState.Opened))
+                        ICommunicationObject communicationObject = client as ICommunicationObject;
+                        if ((communicationObject != null) && (communicationObject.State == CommunicationState.Opened))
                         {
-                            cd.Close();
+                            communicationObject.Close();
                         }
                     }
                 }
@@ -719,7 +719,7 @@ namespace obdaLor
         {
             Func<bool> func = delegate
             {
-                if (ServiceNotificationsClient != null && ServiceNotificationsClient != null)
+                if (ServiceNotificationsClient != null)
                 {
                     ServiceNotificationsClient.Unsubscribe();
                 }
@@ -747,7 +747,7 @@ namespace obdaLor
         {
             Action action = delegate
             {
-                if (ServiceNotificationsClient != null && ServiceNotificationsClient != null)
+                if (ServiceNotificationsClient != null)
                 {
                     ServiceNotificationsClient.Unsubscribe();
                 }
