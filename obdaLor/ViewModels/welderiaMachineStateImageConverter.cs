@@ -19,14 +19,14 @@ namespace obdaLor.ViewModels
         object IValueConverter.Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             // The unboxing cast throws if the bound value is null or not an eState.
-            eState eMachineTypeValue = (eState)value; //convert to type definition
-            System.Drawing.Bitmap bitMachineTypeImage = null;
+            eState eMachineStateValue = (eState)value; //convert to type definition
+            System.Drawing.Bitmap bitMachineStateImage = null;
 
             BitmapImage bmp= new BitmapImage();
             // StreamSource only takes effect when set between BeginInit and EndInit.
             bmp.BeginInit();
             var ms = new System.IO.MemoryStream();
-            bitMachineTypeImage.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+            bitMachineStateImage.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
             bmp.StreamSource = ms;
             bmp.EndInit();
 
