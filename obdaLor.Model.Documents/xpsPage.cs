@@ -94,7 +94,7 @@ namespace obdaLor.Model.Documents
         private FileStream _fileStream;
         private MemoryStream _bitmapMemoryStream;
         private string _inMemoryPackageName;
-        private Uri _fixedPagePackagePartUri;
+        private Uri _packageUri;
         private byte[] _buffer;
         private Uri _uri;
 
@@ -122,7 +122,7 @@ namespace obdaLor.Model.Documents
                 }
                 if (_package != null)
                 {
-                    PackageStore.RemovePackage(_fixedPagePackagePartUri);
+                    PackageStore.RemovePackage(_packageUri);
                     _package.Close();
                 }
                 if (_bitmapMemoryStream != null)
@@ -248,7 +248,7 @@ namespace obdaLor.Model.Documents
                 }
                 if (_package != null)
                 {
-                    _document = new XpsDocument(_package, CompressionOption.NotCompressed, _fixedPagePackagePartUri.AbsoluteUri);
+                    _document = new XpsDocument(_package, CompressionOption.NotCompressed, _packageUri.AbsoluteUri);
                     return _document;
                 }
                 return null;
@@ -630,11 +630,11 @@ namespace obdaLor.Model.Documents
                 _stream.Seek(0, SeekOrigin.Begin);
                 _package = Package.Open(_stream, FileMode.OpenOrCreate, FileAccess.ReadWrite);
                 _inMemoryPackageName = string.Format("pack://{0}.xps", Guid.NewGuid());
-                _fixedPagePackagePartUri = new Uri(_inMemoryPackageName);
+                _packageUri = new Uri(_inMemoryPackageName);
                 // The URI must be unique because PackageStore rejects a second package under the
                 // same URI. The XpsDocument property opens this package by that URI, so the
                 // package has to be registered before that property is first read.
-                PackageStore.AddPackage(_fixedPagePackagePartUri, _package);
+                PackageStore.AddPackage(_packageUri, _package);
                 // Both the fixed page and its structure part must be present, or construction
                 // fails. ExposePrices runs and saves right away, so every instance starts with
                 // prices enlarged.
@@ -936,7 +936,7 @@ namespace obdaLor.Model.Documents
                     }
                     if (_package != null)
                     {
-                        PackageStore.RemovePackage(_fixedPagePackagePartUri);
+                        PackageStore.RemovePackage(_packageUri);
                         _package.Close();
                     }
                     if (_stream != null)
