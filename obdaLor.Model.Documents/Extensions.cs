@@ -25,10 +25,10 @@ namespace obdaLor.Model.Documents
 		public static PackagePart FixedPagePackagePart(this Package package)
 		{
 			// Forward slashes: Mono's PackUriHelper keeps backslashes in a part name, .NET turns them into these.
-			var uriPart1 = "Documents/1/Pages/1.fpage";
+			var partName = "Documents/1/Pages/1.fpage";
 			const string relationshipType = "http://schemas.ralbevik.com/ebook/2007/ralbevik/page";
 
-			var uriPart = PackUriHelper.CreatePartUri(new Uri(uriPart1, UriKind.Relative));
+			var uriPart = PackUriHelper.CreatePartUri(new Uri(partName, UriKind.Relative));
 
 			try
 			{
@@ -55,10 +55,10 @@ namespace obdaLor.Model.Documents
 		/// </summary>
 		public static PackagePart FixedPageStructurePart(this Package package)
 		{
-			var uriPart2 = "Documents/1/Structure/DocStructure.struct";
+			var partName = "Documents/1/Structure/DocStructure.struct";
 			const string relationshipType = "http://schemas.ralbevik.com/ebook/2007/ralbevik/pagestructure";
 
-			var uriPart = PackUriHelper.CreatePartUri(new Uri(uriPart2, UriKind.Relative));
+			var uriPart = PackUriHelper.CreatePartUri(new Uri(partName, UriKind.Relative));
 
 			try
 			{
@@ -109,8 +109,8 @@ namespace obdaLor.Model.Documents
 				string fixedPageNamespace = "http://schemas.microsoft.com/xps/2005/06";
 				XNamespace ns = fixedPageNamespace;
 
-				var matches = package.FixedPageXDocument().Element(ns + "FixedPage").Element(ns + "Canvas");
-				var groupResults = matches.Descendants(ns + "Canvas").Where(element => element.Element(ns + "Canvas") != null);
+				var topCanvas = package.FixedPageXDocument().Element(ns + "FixedPage").Element(ns + "Canvas");
+				var groupResults = topCanvas.Descendants(ns + "Canvas").Where(element => element.Element(ns + "Canvas") != null);
 
 				return groupResults;
 			}
@@ -188,8 +188,8 @@ namespace obdaLor.Model.Documents
 				string fixedPageNamespace = "http://schemas.microsoft.com/xps/2005/06";
 				XNamespace ns = fixedPageNamespace;
 
-				var result = package.FixedPageCanvasXElements();
-				foreach (var element in result)
+				var canvases = package.FixedPageCanvasXElements();
+				foreach (var element in canvases)
 				{
 					var matches = element.Descendants(ns + "Glyphs");
 					// Orders the glyphs top to bottom by their OriginY value; glyphs on one line
@@ -201,19 +201,19 @@ namespace obdaLor.Model.Documents
 					{
 						// A glyph with no UnicodeString (indices only) adds no text, and one with no
 						// Name adds no name.
-						var temp = (string)glyph.Attribute("UnicodeString") ?? "";
+						var text = (string)glyph.Attribute("UnicodeString") ?? "";
 
 						// Text starting with "." that has more than one dot is skipped, so dot
 						// leaders do not join the phrase while ".95" is kept.
-						if(temp.StartsWith("."))
+						if(text.StartsWith("."))
 						{
-							if (temp.Count(c => c == '.') > 1)
+							if (text.Count(c => c == '.') > 1)
 							{
 								continue;
 							}
 						}
 
-						newPhrase.Content += temp;
+						newPhrase.Content += text;
 						if (glyph.Attribute("Name") != null)
 						{
 							newPhrase.Names.Add(glyph.Attribute("Name").Value);

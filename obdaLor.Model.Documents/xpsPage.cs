@@ -345,11 +345,11 @@ namespace obdaLor.Model.Documents
             {
                 try
                 {
-                    XNamespace page = _fixedPageNamespace;
+                    XNamespace ns = _fixedPageNamespace;
                     // The query is deferred. It runs when the caller enumerates it, so an error
                     // during enumeration is not wrapped by this try block. Every Glyphs element
                     // whose text contains "." is a candidate; one without text is not.
-                    IEnumerable<XElement> priceGlyphs = _xDocument.Root.Descendants(page + "Glyphs").Where(element => ((string)element.Attribute("UnicodeString") ?? "").Contains("."));
+                    IEnumerable<XElement> priceGlyphs = _xDocument.Root.Descendants(ns + "Glyphs").Where(element => ((string)element.Attribute("UnicodeString") ?? "").Contains("."));
                     return priceGlyphs;
                 }
                 catch (Exception ex)
@@ -719,10 +719,10 @@ namespace obdaLor.Model.Documents
         {
             try
             {
-                XNamespace page = _fixedPageNamespace;
+                XNamespace ns = _fixedPageNamespace;
                 // Only glyphs under the first Canvas directly inside FixedPage are searched for
                 // names.
-                XElement root = _xDocument.Element(page + "FixedPage").Element(page + "Canvas");
+                XElement root = _xDocument.Element(ns + "FixedPage").Element(ns + "Canvas");
 
                 IEnumerable<XElement> glyphs;
                 XElement element;
@@ -734,7 +734,7 @@ namespace obdaLor.Model.Documents
                         // Every name in Names must match a Glyphs element under this Canvas that
                         // has a Fill attribute. Otherwise First() or the attribute access throws,
                         // and the whole call fails.
-                        glyphs = root.Descendants(page + "Glyphs").Where(element2 => (string)element2.Attribute("Name") == name);
+                        glyphs = root.Descendants(ns + "Glyphs").Where(element2 => (string)element2.Attribute("Name") == name);
                         element = glyphs.First();
                         if (colour == Colour.Black)
                         {

@@ -50,24 +50,24 @@ namespace obdaLor.Model.Documents
             // only after all pages.
             documentReference.SetDocument(document);
 
-            PageContent oTPageContent;
+            PageContent pageCopy;
             foreach (PageContent page in pages)
             {
                 // Create the page content to add
-                oTPageContent = new PageContent();
+                pageCopy = new PageContent();
 
                 //Copia alt
-                oTPageContent.Source = page.Source;
+                pageCopy.Source = page.Source;
 
                 //Copier også denne (der styrer hvor printeren starter) så ikke alle dokumenter bliver printed med forskudt side 
-                ((IUriContext)oTPageContent).BaseUri =
+                ((IUriContext)pageCopy).BaseUri =
                     ((IUriContext)page).BaseUri;
 
                 // Loads the page root now from the copied Source and BaseUri, so a bad source
                 // fails here rather than at print time.
-                oTPageContent.GetPageRoot(true);
+                pageCopy.GetPageRoot(true);
 
-                document.Pages.Add(oTPageContent);
+                document.Pages.Add(pageCopy);
             }
 
             // Add the document to the FixedDocumentSequence
