@@ -110,9 +110,7 @@ namespace obdaLor.Model.Documents
 				XNamespace ns = fixedPageNamespace;
 
 				var topCanvas = package.FixedPageXDocument().Element(ns + "FixedPage").Element(ns + "Canvas");
-				var groupResults = topCanvas.Descendants(ns + "Canvas").Where(element => element.Element(ns + "Canvas") != null);
-
-				return groupResults;
+				return topCanvas.Descendants(ns + "Canvas").Where(element => element.Element(ns + "Canvas") != null);
 			}
 			catch (Exception ex)
 			{

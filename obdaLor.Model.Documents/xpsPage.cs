@@ -314,8 +314,7 @@ namespace obdaLor.Model.Documents
                     XpsSerializationManager manager = new XpsSerializationManager(new XpsPackagingPolicy(xpsDoc), false);
                     // Serializes the current in-memory page, including any enlarged sizes and
                     // colours.
-                    IDocumentPaginatorSource document = XpsDocumentPaginatorSource;
-                    manager.SaveAsXaml(document);
+                    manager.SaveAsXaml(XpsDocumentPaginatorSource);
                     manager.Commit();
                 }
             }
@@ -349,8 +348,7 @@ namespace obdaLor.Model.Documents
                     // The query is deferred. It runs when the caller enumerates it, so an error
                     // during enumeration is not wrapped by this try block. Every Glyphs element
                     // whose text contains "." is a candidate; one without text is not.
-                    IEnumerable<XElement> priceGlyphs = _xDocument.Root.Descendants(ns + "Glyphs").Where(element => ((string)element.Attribute("UnicodeString") ?? "").Contains("."));
-                    return priceGlyphs;
+                    return _xDocument.Root.Descendants(ns + "Glyphs").Where(element => ((string)element.Attribute("UnicodeString") ?? "").Contains("."));
                 }
                 catch (Exception ex)
                 {

@@ -28,9 +28,7 @@ namespace obdaLor.Model.Documents
                 // Passing false reuses an already loaded document instead of forcing a fresh load.
                 var document = reference.GetDocument(false);
 
-                PageContent page = document.Pages[0];
-
-                pages.Add(page);
+                pages.Add(document.Pages[0]);
             }
 
             return Create(pages);

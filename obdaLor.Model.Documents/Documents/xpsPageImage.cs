@@ -68,7 +68,6 @@ namespace obdaLor.Documents
 		{
 			get
 			{
-				var image = new Image();
 				FixedDocumentSequence docSeq = _document.GetFixedDocumentSequence();
 				DocumentPage docPage = docSeq.DocumentPaginator.GetPage(0);
 
@@ -260,9 +259,7 @@ namespace obdaLor.Documents
 					XNamespace ns = _fixedPageNamespace;
 					// Only glyphs whose text contains "." are treated as prices; a glyph with no
 					// UnicodeString is not.
-					var query = _xDocument.Root.Descendants(ns + "Glyphs").Where(element => ((string)element.Attribute("UnicodeString") ?? "").Contains("."));
-
-					return query;
+					return _xDocument.Root.Descendants(ns + "Glyphs").Where(element => ((string)element.Attribute("UnicodeString") ?? "").Contains("."));
 				}
 				catch (Exception ex)
 				{
