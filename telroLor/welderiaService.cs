@@ -157,7 +157,7 @@ namespace telroLor
                 try
                 {
                     // device state changed detection
-                    this._devicesChangedDetection = new DevicesStateChangedDectection();
+                    this._devicesChangedDetection = new DevicesStateChangedDetection();
                     this._devicesChangedDetection.USBManagementEventWatcher.EventArrived +=
                           new EventArrivedEventHandler(this.DevicesChanged);
                     this._devicesChangedDetection.USBManagementEventWatcher.Start();
@@ -1540,7 +1540,7 @@ namespace telroLor
         private UpdateAvailableNotifications _updateAvailableNotifications = new UpdateAvailableNotifications();
         #endregion
 
-        private DevicesStateChangedDectection _devicesChangedDetection;
+        private DevicesStateChangedDetection _devicesChangedDetection;
 
 
     }

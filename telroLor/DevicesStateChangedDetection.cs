@@ -5,11 +5,11 @@ namespace telroLor
     /// <summary>
     /// Watches WMI for devices being attached to or removed from this machine.
     /// </summary>
-    public class DevicesStateChangedDectection
+    public class DevicesStateChangedDetection
     {
         public ManagementEventWatcher USBManagementEventWatcher { get; private set; }
 
-        public DevicesStateChangedDectection()
+        public DevicesStateChangedDetection()
         {
             USBManagementEventWatcher = new ManagementEventWatcher(new WqlEventQuery("SELECT * FROM Win32_DeviceChangeEvent"));
         }
