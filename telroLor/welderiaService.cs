@@ -678,8 +678,8 @@ namespace telroLor
                 if (e.ServiceOrder != null)
                 {
                     // load created data core
-                    Service service = (Service)(int)e.ServiceOrder.iService;
-                    PriceRegion ePriceRegion = (PriceRegion)(int)e.ServiceOrder.iPriceRegion;
+                    Service service = (Service)e.ServiceOrder.iService;
+                    PriceRegion ePriceRegion = (PriceRegion)e.ServiceOrder.iPriceRegion;
 
                     // The installation runs on a pool thread and is awaited, so clients are
                     // notified only after it has finished.
@@ -807,7 +807,7 @@ namespace telroLor
                 if (dataCore == null)
                     return;
                 message += this.EventLog.FormatMessage("Price update check completed.",
-                (Service)dataCore.eService, dataCore.ePriceRegion,
+                dataCore.eService, dataCore.ePriceRegion,
                 dataCore.DeviceID, dataCore.DriveLetter, dataCore.OrderNum);
                 if (e.Error != null)
                 {
