@@ -1144,8 +1144,7 @@ namespace telroLor
         private async Task LoadLocalDataCoreSourcesAsync()
         {
             // Wraps the blocking load so that OnStart can await it off the calling thread.
-            Action actionLoadLocalDataCoreSources = LoadLocalDataCoreSources;
-            await TaskEx.Run(() => actionLoadLocalDataCoreSources());
+            await TaskEx.Run(() => LoadLocalDataCoreSources());
         }
 
         /// <summary>
@@ -1173,8 +1172,7 @@ namespace telroLor
 
         private async Task LoadDataCoresAsync(StringCollection strDataCoreSources)
         {
-            Action actionLoadDataCores = delegate() { this.LoadDataCores(strDataCoreSources); };
-            await TaskEx.Run(() => actionLoadDataCores());
+            await TaskEx.Run(() => this.LoadDataCores(strDataCoreSources));
         }
         /// <summary>
         /// Same rule as LoadLocalDataCoreSources, but the load starts from the given source
@@ -1207,8 +1205,7 @@ namespace telroLor
 
         private async Task InsertDataCore(string rootPath, ServiceOrder serviceOrder)
         {
-            Func<bool> InstallDataCore = delegate() { return DocumentDataCores.InstallDataCore(rootPath, serviceOrder); };
-            await TaskEx.Run(() => InstallDataCore());
+            await TaskEx.Run(() => DocumentDataCores.InstallDataCore(rootPath, serviceOrder));
         }
 
 
@@ -1224,8 +1221,7 @@ namespace telroLor
         /// </summary>
         private async Task AutoCheckUpdates()
         {
-            Action CheckForUpdates = delegate() { DocumentDataCores.CheckUpdates(); };
-            await TaskEx.Run(() => CheckForUpdates());
+            await TaskEx.Run(() => DocumentDataCores.CheckUpdates());
         }
 
         /// <summary>
@@ -1234,8 +1230,7 @@ namespace telroLor
         /// </summary>
         private async Task RunUpdate(int orderNum)
         {
-            Action RunUpdate = delegate() { DocumentDataCores.RunUpdate(orderNum); };
-            await TaskEx.Run(() => RunUpdate());
+            await TaskEx.Run(() => DocumentDataCores.RunUpdate(orderNum));
         }       
 
         #endregion
