@@ -19,11 +19,11 @@ namespace cyraRio
                 process.StartInfo.UseShellExecute = false;
                 try
                 {
-                    string programFilesX86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + "\\ralbevik limited\\welderia evranix\\";
+                    string programFolder = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + "\\ralbevik limited\\welderia evranix\\";
                     // This changes the working directory of the whole setup process, and the
                     // change persists after return. It throws if the folder is missing, which here
                     // becomes the returned failure message.
-                    Directory.SetCurrentDirectory(programFilesX86);
+                    Directory.SetCurrentDirectory(programFolder);
                     // No path is given, so the file is looked up through the search path rather
                     // than in the working directory set above.
                     process.StartInfo.FileName = "installutil.exe";
@@ -67,8 +67,8 @@ namespace cyraRio
                 process.StartInfo.UseShellExecute = false;
                 try
                 {
-                    string programFilesX86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + "\\ralbevik limited\\welderia evranix\\";
-                    Directory.SetCurrentDirectory(programFilesX86);
+                    string programFolder = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + "\\ralbevik limited\\welderia evranix\\";
+                    Directory.SetCurrentDirectory(programFolder);
                     process.StartInfo.FileName = "installutil.exe";
                     process.StartInfo.Arguments = "/u welderiadocsvc.exe";
                     process.StartInfo.CreateNoWindow = true;
@@ -102,8 +102,8 @@ namespace cyraRio
                 process.StartInfo.UseShellExecute = false;
                 try
                 {
-                    string programFilesX86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + "\\ralbevik limited\\welderia evranix\\";
-                    Directory.SetCurrentDirectory(programFilesX86);
+                    string programFolder = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + "\\ralbevik limited\\welderia evranix\\";
+                    Directory.SetCurrentDirectory(programFolder);
                     process.StartInfo.FileName = "sc.exe";
                     process.StartInfo.Arguments = "start welderiadocsvc";
                     process.StartInfo.CreateNoWindow = true;
@@ -134,8 +134,8 @@ namespace cyraRio
                 process.StartInfo.UseShellExecute = false;
                 try
                 {
-                    string programFilesX86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + "\\ralbevik limited\\welderia evranix\\";
-                    Directory.SetCurrentDirectory(programFilesX86);
+                    string programFolder = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + "\\ralbevik limited\\welderia evranix\\";
+                    Directory.SetCurrentDirectory(programFolder);
                     process.StartInfo.FileName = "sc.exe";
                     process.StartInfo.Arguments = "stop welderiadocsvc";
                     process.StartInfo.CreateNoWindow = true;
@@ -166,8 +166,8 @@ namespace cyraRio
                 process.StartInfo.UseShellExecute = false;
                 try
                 {
-                    string programFilesX86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + "\\ralbevik limited\\welderia evranix\\";
-                    Directory.SetCurrentDirectory(programFilesX86);
+                    string programFolder = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + "\\ralbevik limited\\welderia evranix\\";
+                    Directory.SetCurrentDirectory(programFolder);
                     process.StartInfo.FileName = "sc.exe";
                     process.StartInfo.Arguments = "delete welderiadocsvc";
                     process.StartInfo.CreateNoWindow = true;
@@ -194,7 +194,7 @@ namespace cyraRio
         /// </summary>
         public static bool DeleteFirewall()
         {
-            string programFilesX86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + "\\ralbevik limited\\welderia evranix\\epriserdocsvc.exe";
+            string servicePath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + "\\ralbevik limited\\welderia evranix\\epriserdocsvc.exe";
             try
             {
                 FirewallXP Fw = new FirewallXP();
@@ -204,10 +204,10 @@ namespace cyraRio
                 // Loops until the executable is no longer allowed, so more than one matching rule
                 // gets removed. Deleting by rule name while checking by path means the loop never
                 // ends if the permission comes from a rule with a different name.
-                while (Fw.IsApplicationAllowed(programFilesX86))
+                while (Fw.IsApplicationAllowed(servicePath))
                 {
-                    Firewall fireWallEnabler = new Firewall();
-                    fireWallEnabler.DeleteRule("welderia EvraNix");
+                    Firewall firewall = new Firewall();
+                    firewall.DeleteRule("welderia EvraNix");
                 }
                 return true;
             }
@@ -215,7 +215,7 @@ namespace cyraRio
             {
                 // Wraps the whole exception text, including the stack trace, and the "firewall is
                 // not on" case too.
-                throw new Exception(String.Format("Failed to delete firewall rule for {0}. {1}", programFilesX86, ex));
+                throw new Exception(String.Format("Failed to delete firewall rule for {0}. {1}", servicePath, ex));
             }
         }
     }
