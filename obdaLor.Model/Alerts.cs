@@ -118,13 +118,13 @@ namespace obdaLor.Model
 
                 var alerts = _xDocument.Root.Descendants(welderiaXMLNamespace + "alert").Where(
                     eAlert =>
-                    (eAlert.Attribute("service").Value).ToString() == strService &&
-                    (eAlert.Attribute("region").Value).ToString() == strRegion);
+                    eAlert.Attribute("service").Value == strService &&
+                    eAlert.Attribute("region").Value == strRegion);
                 foreach (var alert in alerts)
                 {
                     // Pubdate is parsed with the default culture explicitly, so it does not depend
                     // on the thread culture.
-                    var pubdate = Convert.ToDateTime((alert.Attribute("pubdate").Value).ToString(), Common.CultureManagement.DefaultCultureInfo);
+                    var pubdate = Convert.ToDateTime(alert.Attribute("pubdate").Value, Common.CultureManagement.DefaultCultureInfo);
                     var title = (string)alert.Descendants(welderiaXMLNamespace + "title").Select(el => el).First();
                     var description = (string)alert.Descendants(welderiaXMLNamespace + "description").Select(el => el).First();
                     var heading = string.Format("{0} - {1}", pubdate.ToString("D"), title);

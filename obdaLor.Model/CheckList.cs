@@ -215,7 +215,7 @@ namespace obdaLor.Model
                 {
                     // A page without a number attribute throws a NullReferenceException here,
                     // outside the inner try, so no page number appears in that error.
-                    var strpage = (page.Attribute("number").Value).ToString();
+                    var strpage = page.Attribute("number").Value;
                     try
                     {
                         var pageItem = new PageItem();
