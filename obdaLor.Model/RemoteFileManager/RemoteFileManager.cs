@@ -15,8 +15,8 @@ namespace obdaLor.Model.RemoteFileManager
         #region Constructors
         /// <summary>
         /// Byggtjanst and Rotr always use the national region Swe. expertPriser keeps Regional and
-        /// maps any other value, including none, to Swe. Other services keep the region given, so
-        /// none can still reach PriceRegionPath and throw there.
+        /// maps any other value, including Empty, to Swe. Other services keep the region given, so
+        /// Empty can still reach PriceRegionPath and throw there.
         /// </summary>
         public RemoteFileManager(Service service, PriceRegion priceRegion)
         {
