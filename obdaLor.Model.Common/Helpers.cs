@@ -141,7 +141,7 @@ namespace obdaLor.Model.Common
 			}
 			else
 			{
-				// The Danish path parses with the en-US culture, because every language other than
+				// The English path parses with the en-US culture, because every language other than
 				// French lands here.
 				culture = new CultureInfo("en-US", false);
 				dateTimeFormatString = "d"; // "MM/dd/yyyy";

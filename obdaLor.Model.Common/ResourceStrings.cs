@@ -45,7 +45,7 @@ namespace obdaLor.Model.Common
             set
             {
                 _language = value;
-                // Only English and French change the culture. Any other value, including Unknown,
+                // Only English and French change the culture. Any other value, including Empty,
                 // is stored but keeps the previous culture.
                 if (_language == Language.English)
                     CultureInfo = new System.Globalization.CultureInfo("en-US", false);
