@@ -83,14 +83,12 @@ namespace obdaLor.Model.Common
 			ContentPresenter templateParent = Helpers.FindVisualChild<ContentPresenter>(ownerTemplatedUIElement);
 
 			// get the control template from the content presenter
-			DataTemplate controlTemplate = (DataTemplate)templateParent.ContentTemplate;
+			DataTemplate controlTemplate = templateParent.ContentTemplate;
 
 			// get UI element representing expandable menu
 			// and cast the result to the correct content type
-			var elementInControlTemplate = ((UIElement)(controlTemplate.FindName(childUIElementNameWithinOwnerTemplate, templateParent)));
-
 			// Null when no element with that name exists in the template.
-			return elementInControlTemplate;
+			return (UIElement)controlTemplate.FindName(childUIElementNameWithinOwnerTemplate, templateParent);
 		}
 
 		#endregion //Visual Op
@@ -715,8 +713,7 @@ namespace obdaLor.Model.Common
 						ushort DomainRole = (ushort)ManObj["DomainRole"];
 						// DomainRole 0 and 2 are standalone workstation and server. Every other
 						// role counts as joined to a domain.
-						bool IsDomainMember = ((DomainRole == 0) || (DomainRole == 2)) == false;
-						return IsDomainMember;
+						return ((DomainRole == 0) || (DomainRole == 2)) == false;
 					}
 				}
 				catch
@@ -739,8 +736,7 @@ namespace obdaLor.Model.Common
 					using (ManagementObject ManObj = new ManagementObject(string.Format("Win32_ComputerSystem.Name='{0}'", NetworkBrowser.FullComputerName())))
 					{
 						ManObj.Get();
-						string domainName = ManObj["Domain"].ToString();
-						return domainName;
+						return ManObj["Domain"].ToString();
 					}
 				}
 				catch
@@ -761,8 +757,7 @@ namespace obdaLor.Model.Common
 						ManObj.Get();
 						// Any failure reading the name returns empty, which makes NetworkMachines
 						// return an empty list.
-						string workgroupName = ManObj["Workgroup"].ToString();
-						return workgroupName;
+						return ManObj["Workgroup"].ToString();
 					}
 				}
 				catch

@@ -211,8 +211,7 @@ namespace obdaLor.Model.Common
                 System.Reflection.Assembly assembly = System.Reflection.Assembly.GetEntryAssembly();
                 System.Reflection.AssemblyName assemblyName = assembly.GetName();
                 Version ver = assemblyName.Version;
-                int vInt =  ver.Build;
-                return vInt.ToString() + "." + ver.Revision.ToString();  
+                return ver.Build.ToString() + "." + ver.Revision.ToString();  
             }
         }
 
