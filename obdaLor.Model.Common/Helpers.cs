@@ -640,9 +640,9 @@ namespace obdaLor.Model.Common
 					using (DirectoryEntry myDirEnt = new DirectoryEntry("LDAP://" + domainName))
 					{
 						myDirEnt.Children.SchemaFilter.Add("computer");
-						foreach (DirectoryEntry myExchSrver in myDirEnt.Children)
+						foreach (DirectoryEntry computerEntry in myDirEnt.Children)
 						{
-							string machineName = myExchSrver.Name;
+							string machineName = computerEntry.Name;
 							// A bare entry name gets the domain appended. For example, "PC01" in
 							// "corp.local" becomes "PC01.corp.local".
 							if (machineName.Contains(domainName) == false)
@@ -681,9 +681,9 @@ namespace obdaLor.Model.Common
 					using (DirectoryEntry myDirEnt = new DirectoryEntry("WinNT://" + workgroupName))
 					{
 						myDirEnt.Children.SchemaFilter.Add("computer");
-						foreach (DirectoryEntry myExchSrver in myDirEnt.Children)
+						foreach (DirectoryEntry computerEntry in myDirEnt.Children)
 						{
-							list.Add(myExchSrver.Name);
+							list.Add(computerEntry.Name);
 						}
 					}
 					return list;

@@ -17,14 +17,14 @@ namespace obdaLor.Model.Common
         public static System.Collections.Generic.Dictionary<string, object> ClassProperties(string sClass) 
         {
             System.Collections.Generic.Dictionary<string, object> dict = new System.Collections.Generic.Dictionary<string, object>();
-            ManagementClass win32Processor = new ManagementClass(sClass);
+            ManagementClass managementClass = new ManagementClass(sClass);
 
-            if (win32Processor == null)
+            if (managementClass == null)
             {
                 return dict;
             }
 
-            PropertyDataCollection properties = win32Processor.SystemProperties;
+            PropertyDataCollection properties = managementClass.SystemProperties;
 
             foreach (PropertyData property in properties)
             {
@@ -41,19 +41,19 @@ namespace obdaLor.Model.Common
 
         public static void ClassInterface(string mClass)
         {
-            ManagementClass win32Processor = new ManagementClass(mClass);
-            MethodDataCollection methods = win32Processor.Methods;
+            ManagementClass managementClass = new ManagementClass(mClass);
+            MethodDataCollection methods = managementClass.Methods;
             foreach (MethodData method in methods)
             {
               
             }
-            PropertyDataCollection properties = win32Processor.Properties;
+            PropertyDataCollection properties = managementClass.Properties;
             foreach (PropertyData property in properties)
             {
               
             }
-            QualifierDataCollection QualifierDataCollection = win32Processor.Qualifiers;
-            foreach (QualifierData qualifierData in QualifierDataCollection)
+            QualifierDataCollection qualifiers = managementClass.Qualifiers;
+            foreach (QualifierData qualifierData in qualifiers)
             {
             
             }
