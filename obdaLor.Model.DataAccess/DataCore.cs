@@ -532,7 +532,7 @@ namespace obdaLor.Model.DataAccess
             return Database.SetPageImageDataBytes(dataBytes, pageNumber);
         }
 
-        public BitmapImage GetPagetBitmapImage(string pageNumber)
+        public BitmapImage GetPageBitmapImage(string pageNumber)
         {
             byte[] imageBytes = ImageBytes(pageNumber);
 
@@ -618,7 +618,7 @@ namespace obdaLor.Model.DataAccess
 
             // The sort runs after the merge, so archive-only mailings take their place in the same
             // order as current ones.
-            documentsMailingList.Sort(new Comparison<Mailing>(Mailing.DecendingSort));
+            documentsMailingList.Sort(new Comparison<Mailing>(Mailing.DescendingSort));
 
             return documentsMailingList;
         }

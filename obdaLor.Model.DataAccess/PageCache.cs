@@ -44,28 +44,28 @@ namespace obdaLor.Model.DataAccess
                     Load();
                 }
 
-                List<string> sections = new List<string>();
+                List<string> letters = new List<string>();
 
                 foreach (PageCacheItem item in this)
                 {
                     // Takes the uppercased first character of each title as the index letter. An
                     // empty title throws here.
-                    if (!sections.Contains(item.Title.ToUpper().Substring(0, 1)))
+                    if (!letters.Contains(item.Title.ToUpper().Substring(0, 1)))
                     {
-                        sections.Add(item.Title.ToUpper().Substring(0, 1));
+                        letters.Add(item.Title.ToUpper().Substring(0, 1));
                     }
                 }
 
-                sections.Sort();
+                letters.Sort();
 
-                return sections;
+                return letters;
             }
         }
 
         // Constructors
-        public PageCache(SqlCeData.Database _database)
+        public PageCache(SqlCeData.Database database)
         {
-            this._database = _database;
+            this._database = database;
         }
 
         // Methods
@@ -75,11 +75,11 @@ namespace obdaLor.Model.DataAccess
             // step with the database.
             this.Clear();
 
-            List<SqlCeData.Database.Documents.DocumentItem> _documents = _database.Pages();
+            List<SqlCeData.Database.Documents.DocumentItem> documents = _database.Pages();
 
             PageCacheItem pageCacheItem;
 
-            foreach (SqlCeData.Database.Documents.DocumentItem item in _documents)
+            foreach (SqlCeData.Database.Documents.DocumentItem item in documents)
             {
                 pageCacheItem = new PageCacheItem();
                 pageCacheItem.Comment = item.Comment;
@@ -182,13 +182,13 @@ namespace obdaLor.Model.DataAccess
 
         public List<string> SectionPageList(string section)
         {
-             List<string> titles = new List<string>();
+             List<string> pages = new List<string>();
 
              // This is the only lookup that guards against a null or blank argument. The others
              // throw on null because they call ToUpper on the argument.
              if (section == null || section.Trim() == string.Empty)
              {
-                 return titles;
+                 return pages;
              }
 
              if (this.Count == 0)
@@ -203,15 +203,15 @@ namespace obdaLor.Model.DataAccess
           
             foreach (PageCacheItem item in items)
             {
-                if(!titles.Contains(item.Number))
+                if(!pages.Contains(item.Number))
                 {
-                    titles.Add(item.Number);
+                    pages.Add(item.Number);
                 }
             }
 
-            titles.Sort();
+            pages.Sort();
 
-            return titles;
+            return pages;
         }
 
         public List<string> IndexPageTitles(string indexLetter)

@@ -27,7 +27,7 @@ namespace obdaLor.Model.DataContract
         /// <summary>
         /// Newest mailing first.
         /// </summary>
-        public static int DecendingSort(Mailing x, Mailing y)
+        public static int DescendingSort(Mailing x, Mailing y)
         {
             return y.CompareTo(x);
         }

@@ -905,7 +905,7 @@ namespace obdaLor.Model.DataAccess.SqlCeData
                 #endregion
 
                 #region FindCommand at document level
-                private SqlCeCommand FindCommand___(string keyword)
+                private SqlCeCommand FindDocumentLevelCommand(string keyword)
                 {
                     SqlCeCommand command = new SqlCeCommand();
                     command.Connection = _conn;
@@ -932,7 +932,7 @@ namespace obdaLor.Model.DataAccess.SqlCeData
                 #endregion
 
                 #region FindCommand at page level
-                private SqlCeCommand FindCommand________(string keyword)
+                private SqlCeCommand FindPageLevelCommand(string keyword)
                 {
                     SqlCeCommand command = new SqlCeCommand();
                     command.Connection = _conn;

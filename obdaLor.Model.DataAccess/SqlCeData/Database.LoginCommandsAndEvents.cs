@@ -362,7 +362,7 @@ namespace obdaLor.Model.DataAccess.SqlCeData
 
                         System.Data.SqlServerCe.SqlCeResultSet resultSet = getUsersCommand.ExecuteResultSet(System.Data.SqlServerCe.ResultSetOptions.Scrollable);
 
-                        List<LoginUser> Users = new List<LoginUser>();
+                        List<LoginUser> users = new List<LoginUser>();
 
                         while (resultSet.Read())
                         {
@@ -374,12 +374,12 @@ namespace obdaLor.Model.DataAccess.SqlCeData
                             user.LoginDate = resultSet.GetDateTime(resultSet.GetOrdinal("LoginDate"));
                             user.PingDate = resultSet.GetDateTime(resultSet.GetOrdinal("PingDate"));
 
-                            Users.Add(user);
+                            users.Add(user);
                         }
 
                         resultSet.Close();
 
-                        return Users;
+                        return users;
                     }
                     finally
                     {

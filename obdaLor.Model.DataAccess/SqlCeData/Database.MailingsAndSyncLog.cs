@@ -730,10 +730,10 @@ namespace obdaLor.Model.DataAccess.SqlCeData
             /// <summary>
             /// All sync-log commands share the Content pool connection obtained from the engine.
             /// </summary>
-            public SyncLog(Engine _databaseEngine)
+            public SyncLog(Engine databaseEngine)
             {
-                this._databaseEngine = _databaseEngine;
-                _commands = new SyncLog.Commands(_databaseEngine);
+                this._databaseEngine = databaseEngine;
+                _commands = new SyncLog.Commands(databaseEngine);
             }
 
             public bool Insert(SyncLogItem item)

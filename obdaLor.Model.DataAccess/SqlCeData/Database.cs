@@ -307,10 +307,10 @@ namespace obdaLor.Model.DataAccess.SqlCeData
                 // PropertyChanged is raised either way.
                 if (!this._lastUpdate.HasValue)
                 {
-                    object lastSucccessDate = this._settings.RestoreSystemSetting(SystemSettings.Setting.SynchronizeLastSuccessfulDate);
-                    if (lastSucccessDate != null)
+                    object lastSuccessDate = this._settings.RestoreSystemSetting(SystemSettings.Setting.SynchronizeLastSuccessfulDate);
+                    if (lastSuccessDate != null)
                     {
-                        this._lastUpdate = (DateTime)lastSucccessDate;
+                        this._lastUpdate = (DateTime)lastSuccessDate;
                     }
                     else
                     {
@@ -973,7 +973,7 @@ namespace obdaLor.Model.DataAccess.SqlCeData
                     throw new Exception("Price region mismatch. The page being imported does not belong to the current price region.");
                 }
 
-                string page_description = page.CoreDocumentProperties.Description;
+                string pageDescription = page.CoreDocumentProperties.Description;
 
                 // The date is taken from the last comma-separated keyword; for keywords "a,b,c"
                 // the date part is "c", and a list with no comma gives the whole string.
@@ -1023,7 +1023,7 @@ namespace obdaLor.Model.DataAccess.SqlCeData
                 pageItem.Section = section;
                 pageItem.Title = title;
                 pageItem.Page = page.PageNumber;
-                pageItem.Comment = page_description;
+                pageItem.Comment = pageDescription;
                 pageItem.Date = datePart;
                 pageItem.Mailing = mailing;
                 pageItem.MailingDate = mailingDate;
