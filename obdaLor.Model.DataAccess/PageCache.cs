@@ -534,22 +534,18 @@ namespace obdaLor.Model.DataAccess
         {
             try
             {
-                string sectionID = "";
-
                 if (service == Service.EPIS)
                 {
                     // Pads to four digits and keeps the first two, so "512" becomes "0512" and
                     // gives "05", and "1234" gives "12". A page longer than four characters is not
                     // padded and just gives its own first two characters.
                     page = page.PadLeft(4, '0');
-                    sectionID = page.Substring(0, 2);
-                    return sectionID;
+                    return page.Substring(0, 2);
                 }
 
                 if (service == Service.DGA)
                 {
-                    sectionID = page.ToUpper().Substring(0, 1);
-                    return sectionID;
+                    return page.ToUpper().Substring(0, 1);
                 }
 
                 if (service == Service.CET)
@@ -559,20 +555,17 @@ namespace obdaLor.Model.DataAccess
                     // characters throws here.
                     string number = page.Substring(1, 3);
                     number = number.PadLeft(4, '0');
-                    sectionID = number.ToUpper().Substring(0, 2);
-                    return sectionID;
+                    return number.ToUpper().Substring(0, 2);
                 }
 
                 if (service == Service.GitPictures)
                 {
-                    sectionID = page.ToUpper().Substring(0, 1);
-                    return sectionID;
+                    return page.ToUpper().Substring(0, 1);
                 }
 
                 if (service == Service.Supplements)
                 {
-                    sectionID = page.ToUpper().Substring(0, 1);
-                    return sectionID;
+                    return page.ToUpper().Substring(0, 1);
                 }
 
                 // Services not listed above are rejected. Any failure in the branches above, such

@@ -340,9 +340,7 @@ namespace obdaLor.Model.DataAccess.SqlCeData
                                 resultSet.Read();
                                 // This cast expects ImageData to hold bytes. A NULL value makes
                                 // the cast throw, and the catch then returns an empty array.
-                                byte[] imageBytes = (byte[])resultSet[0];
-
-                                return imageBytes;
+                                return (byte[])resultSet[0];
                             }
                             else
                             {

@@ -706,8 +706,7 @@ namespace obdaLor.Model.DataAccess.SqlCeData
                 try
                 {
                     ms.Seek(0, System.IO.SeekOrigin.Begin);
-                    var obj = bf.Deserialize(ms);
-                    return obj;
+                    return bf.Deserialize(ms);
                 }
                 catch
                 {

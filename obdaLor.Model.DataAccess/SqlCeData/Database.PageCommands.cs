@@ -659,8 +659,7 @@ namespace obdaLor.Model.DataAccess.SqlCeData
                                 // match.
                                 result.Read();
 
-                                byte[] bytes = (byte[])result[0];
-                                return bytes;
+                                return (byte[])result[0];
                             }
                             else
                                 return new byte[0];
@@ -700,8 +699,7 @@ namespace obdaLor.Model.DataAccess.SqlCeData
                             {
                                 result.Read();
 
-                                byte[] bytes = (byte[])result[0];
-                                return bytes;
+                                return (byte[])result[0];
                             }
                             else
                                 return new byte[0];

@@ -49,17 +49,17 @@ namespace obdaLor.Model.DataAccess.SqlCeData
                             // returns an empty list.
                             SyncLogItem item = new SyncLogItem()
                             {
-                                FileDate = (DateTime)rs.GetDateTime( rs.GetOrdinal( "FileDate" ) ),
+                                FileDate = rs.GetDateTime( rs.GetOrdinal( "FileDate" ) ),
                                 Flag = (SyncLogItem.SyncLogItemFlag)rs.GetInt32( rs.GetOrdinal( "Result" ) ),
-                                MailingDate = (DateTime)rs.GetDateTime( rs.GetOrdinal( "MailingDate" ) ),
-                                MailingNumber = (string)rs.GetString( rs.GetOrdinal( "MailingNumber" ) ),
-                                PageComment = (string)rs.GetString( rs.GetOrdinal( "PageComment" ) ),
-                                PageDate = (string)rs.GetString( rs.GetOrdinal( "PageDate" ) ),
-                                PageNumber = (string)rs.GetString( rs.GetOrdinal( "PageNumber" ) ),
-                                PageTitle = (string)rs.GetString( rs.GetOrdinal( "Title" ) ),
-                                ReplacementDate = (string)rs.GetString( rs.GetOrdinal( "ReplacementDate" ) ),
-                                Section = (string)rs.GetString( rs.GetOrdinal( "Section" ) ),
-                                SyncDate = (DateTime)rs.GetDateTime( rs.GetOrdinal( "SyncDate" ) ),
+                                MailingDate = rs.GetDateTime( rs.GetOrdinal( "MailingDate" ) ),
+                                MailingNumber = rs.GetString( rs.GetOrdinal( "MailingNumber" ) ),
+                                PageComment = rs.GetString( rs.GetOrdinal( "PageComment" ) ),
+                                PageDate = rs.GetString( rs.GetOrdinal( "PageDate" ) ),
+                                PageNumber = rs.GetString( rs.GetOrdinal( "PageNumber" ) ),
+                                PageTitle = rs.GetString( rs.GetOrdinal( "Title" ) ),
+                                ReplacementDate = rs.GetString( rs.GetOrdinal( "ReplacementDate" ) ),
+                                Section = rs.GetString( rs.GetOrdinal( "Section" ) ),
+                                SyncDate = rs.GetDateTime( rs.GetOrdinal( "SyncDate" ) ),
                             };
                             syncItems.Add( item );
                         }

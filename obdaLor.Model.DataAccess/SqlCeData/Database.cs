@@ -822,8 +822,7 @@ namespace obdaLor.Model.DataAccess.SqlCeData
         /// <returns>True on successful insert; False otherwise.</returns>
         public bool InsertPageImage(PageItem pageItem)
         {
-            bool result = this._pageImages.Insert(pageItem);
-            return result;
+            return this._pageImages.Insert(pageItem);
         }
 
         /// <summary>
@@ -867,8 +866,7 @@ namespace obdaLor.Model.DataAccess.SqlCeData
         /// <returns>True on successful insert; False otherwise.</returns>
         public bool UpdatePageImage(PageItem pageItem)
         {
-            bool result = this._pageImages.Update(pageItem);
-            return result;
+            return this._pageImages.Update(pageItem);
         }
 
         /// <summary>
