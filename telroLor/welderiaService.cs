@@ -186,9 +186,9 @@ namespace telroLor
                 DocumentServices.OnDataCoreLoaded += OnDataCoreLoaded;
                 DocumentServices.OnDataCoreRefreshed += OnDataCoreRefreshed;
                 DocumentServices.OnCheckedPriceUpdateAvailable += OnPriceUpdateAvailable;
-                DocumentServices.OnPriceUpdateProgress += DocumentServicesImplementation_OnPriceUpdateProgress;
-                DocumentServices.OnPriceUpdateCompleted += DocumentServicesImplementation_OnPriceUpdateCompleted;
-                DocumentServices.OnPriceUpdateAborted += DocumentServicesImplementation_OnPriceUpdateAborted;
+                DocumentServices.OnPriceUpdateProgress += DocumentServices_OnPriceUpdateProgress;
+                DocumentServices.OnPriceUpdateCompleted += DocumentServices_OnPriceUpdateCompleted;
+                DocumentServices.OnPriceUpdateAborted += DocumentServices_OnPriceUpdateAborted;
                 DocumentServices.OnRemoteConnectionsTestCompleted += DocumentServices_OnRemoteConnectionsTestCompleted;
 
                 // hoop up settings change event handling for all host activities
@@ -896,7 +896,7 @@ namespace telroLor
         /// The price update progress notification event trigger handler.
         /// </summary>
         /// <param name="e">The event argument</param>
-        private void DocumentServicesImplementation_OnPriceUpdateProgress(PriceUpdateProgressEventArgs e)
+        private void DocumentServices_OnPriceUpdateProgress(PriceUpdateProgressEventArgs e)
         {
             try
             {
@@ -925,7 +925,7 @@ namespace telroLor
         /// The price update aborted notification event trigger handler.
         /// </summary>
         /// <param name="e">The event argument</param>
-        private void DocumentServicesImplementation_OnPriceUpdateAborted(PriceUpdateProgressEventArgs e)
+        private void DocumentServices_OnPriceUpdateAborted(PriceUpdateProgressEventArgs e)
         {
 
             try
@@ -943,7 +943,7 @@ namespace telroLor
         /// The price update completion notification event trigger handler.
         /// </summary>
         /// <param name="e">The event argument</param>
-        private void DocumentServicesImplementation_OnPriceUpdateCompleted(PriceUpdateProgressEventArgs e)
+        private void DocumentServices_OnPriceUpdateCompleted(PriceUpdateProgressEventArgs e)
         {
             try
             {
