@@ -39,7 +39,7 @@ namespace obdaLor.Model.HostService
             set { _serviceTcpHostPort = value; }
         }
 
-        public static HostTransport ServiceHostHttpTransport
+        public static HostTransport ServiceHostTransport
         {
             get { return _serviceHostTransport; }
             set { _serviceHostTransport = value; }
@@ -47,11 +47,11 @@ namespace obdaLor.Model.HostService
 
         public static string NetServiceAddress(string machineName)
         {
-            if (ServiceHostHttpTransport == HostTransport.Http)
+            if (ServiceHostTransport == HostTransport.Http)
             {
                 return NetHttpServiceAddress(machineName, _serviceHttpHostPort);
             }
-            if (ServiceHostHttpTransport == HostTransport.Tcp)
+            if (ServiceHostTransport == HostTransport.Tcp)
             {
                 return NetTcpServiceAddress(machineName, _serviceTcpHostPort);
             }
@@ -60,14 +60,12 @@ namespace obdaLor.Model.HostService
 
         public static string NetHttpServiceAddress(string machineName, int port)
         {
-            var address = string.Format("http://{0}:{1}/{2}", machineName, port, ServiceEndpointName);
-            return address;
+            return string.Format("http://{0}:{1}/{2}", machineName, port, ServiceEndpointName);
         }
 
         public static string NetTcpServiceAddress(string machineName, int port)
         {
-            var address = string.Format("net.tcp://{0}:{1}/{2}", machineName, port, ServiceEndpointName);
-            return address;
+            return string.Format("net.tcp://{0}:{1}/{2}", machineName, port, ServiceEndpointName);
         }
 
         public static EndpointAddress NetServiceEndpoint(string machineName)
@@ -101,7 +99,7 @@ namespace obdaLor.Model.HostService
         {
             get
             {
-                var wsHttpDocumentServiceBinding = new NetTcpBinding
+                var netTcpDocumentServiceBinding = new NetTcpBinding
                 {
                     Security = { Mode = SecurityMode.None },
                     CloseTimeout = DefaultTimeout,
@@ -110,12 +108,12 @@ namespace obdaLor.Model.HostService
                     SendTimeout = DefaultTimeout,
                     MaxReceivedMessageSize = 512000
                 };
-                wsHttpDocumentServiceBinding.ReaderQuotas.MaxArrayLength = (int)wsHttpDocumentServiceBinding.MaxReceivedMessageSize;
+                netTcpDocumentServiceBinding.ReaderQuotas.MaxArrayLength = (int)netTcpDocumentServiceBinding.MaxReceivedMessageSize;
                 // Mono's NetTcpBinding has no ReliableSession (null); on .NET it is switched off.
-                if (wsHttpDocumentServiceBinding.ReliableSession != null)
-                    wsHttpDocumentServiceBinding.ReliableSession.Enabled = false;
+                if (netTcpDocumentServiceBinding.ReliableSession != null)
+                    netTcpDocumentServiceBinding.ReliableSession.Enabled = false;
 
-                return wsHttpDocumentServiceBinding;
+                return netTcpDocumentServiceBinding;
 
             }
         }
@@ -150,7 +148,7 @@ namespace obdaLor.Model.HostService
         {
             return NetHttpDocumentServiceChannelFactory(hostMachineName, _serviceHttpHostPort);
         }
-        public static DuplexChannelFactory<IDocumentServicesNotificationsPublisherContract> NetTcDocumentServiceChannelFactory(string hostMachineName)
+        public static DuplexChannelFactory<IDocumentServicesNotificationsPublisherContract> NetTcpDocumentServiceChannelFactory(string hostMachineName)
         {
             return NetTcpDocumentServiceChannelFactory(hostMachineName, _serviceTcpHostPort);
         }

@@ -54,13 +54,11 @@ namespace obdaLor.Model.HostService
         {
             if (port < 1)
             {
-                string obj0 = String.Format("net.tcp://{0}:{1}/{2}", machineName, _tcpServiceHostPort, ServiceEndpointName);
-                return obj0;
+                return String.Format("net.tcp://{0}:{1}/{2}", machineName, _tcpServiceHostPort, ServiceEndpointName);
             }
             else
             {
-                string obj1 = String.Format("net.tcp://{0}:{1}/{2}", machineName, port, ServiceEndpointName);
-                return obj1;
+                return String.Format("net.tcp://{0}:{1}/{2}", machineName, port, ServiceEndpointName);
             }
 
         }
@@ -74,8 +72,7 @@ namespace obdaLor.Model.HostService
         }
         public static string NetHttpServiceAddress(string machineName, int port)
         {
-            string obj0 = String.Format("http://{0}:{1}/{2}", machineName, port, ServiceEndpointName);
-            return obj0;
+            return String.Format("http://{0}:{1}/{2}", machineName, port, ServiceEndpointName);
         }
         public static NetTcpBinding NetTcpDocumentServiceBinding
         {
@@ -171,33 +168,24 @@ namespace obdaLor.Model.HostService
 
         public static ChannelFactory<IDocumentServicesContract> NetTcpDocumentServiceChannelFactory(string hostMachineName)
         {
-            ChannelFactory<IDocumentServicesContract> cf;
-
-            cf = new ChannelFactory<IDocumentServicesContract>(NetTcpDocumentServiceBinding, NetTcpServiceAddress(hostMachineName));
-            return cf;
+            return new ChannelFactory<IDocumentServicesContract>(NetTcpDocumentServiceBinding, NetTcpServiceAddress(hostMachineName));
         }
         public static ChannelFactory<IDocumentServicesContract> NetHttpDocumentServiceChannelFactory(string hostMachineName)
         {
             if (hostMachineName == String.Empty) return null;
 
-            ChannelFactory<IDocumentServicesContract> cf;
-            cf = new ChannelFactory<IDocumentServicesContract>(WSHttpDocumentServiceBinding, NetHttpServiceAddress(hostMachineName));
-            return cf;
+            return new ChannelFactory<IDocumentServicesContract>(WSHttpDocumentServiceBinding, NetHttpServiceAddress(hostMachineName));
         }
 
         public static ChannelFactory<IDocumentServicesContract> NetTcpDocumentServiceChannelFactory(string hostMachineName, int port)
         {
             if (hostMachineName == String.Empty) return null;
 
-            ChannelFactory<IDocumentServicesContract> cf;
-            cf = new ChannelFactory<IDocumentServicesContract>(NetTcpDocumentServiceBinding, NetTcpServiceAddress(hostMachineName, port));
-            return cf;
+            return new ChannelFactory<IDocumentServicesContract>(NetTcpDocumentServiceBinding, NetTcpServiceAddress(hostMachineName, port));
         }
         public static ChannelFactory<IDocumentServicesContract> NetHttpDocumentServiceChannelFactory(string hostMachineName, int port)
         {
-            ChannelFactory<IDocumentServicesContract> cf;
-            cf = new ChannelFactory<IDocumentServicesContract>(WSHttpDocumentServiceBinding, NetHttpServiceAddress(hostMachineName, port));
-            return cf;
+            return new ChannelFactory<IDocumentServicesContract>(WSHttpDocumentServiceBinding, NetHttpServiceAddress(hostMachineName, port));
         }
 
         public static IDocumentServicesContract TcpDocumentServiceClient(string hostMachineName)
@@ -274,9 +262,9 @@ namespace obdaLor.Model.HostService
                 else if (Host.State == CommunicationState.Created) Host.Open();
                 else if (Host.State == CommunicationState.Closing) return false; // let it close first
             }
-            catch (AddressAlreadyInUseException engA)
+            catch (AddressAlreadyInUseException ex)
             {
-                throw new Exception(String.Format("Application is already running at {0}.", hostAddress), engA);
+                throw new Exception(String.Format("Application is already running at {0}.", hostAddress), ex);
             }
             catch (Exception ex)
             {
@@ -294,9 +282,9 @@ namespace obdaLor.Model.HostService
                 Host = NetHttpDocumentServiceHost(hostAddress, hostBinding);
                 Host.Open();
             }
-            catch (AddressAlreadyInUseException engA)
+            catch (AddressAlreadyInUseException ex)
             {
-                throw new Exception(String.Format("Application is already running at {0}.", hostAddress), engA);
+                throw new Exception(String.Format("Application is already running at {0}.", hostAddress), ex);
             }
             catch (Exception ex)
             {
