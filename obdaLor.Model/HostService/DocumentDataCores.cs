@@ -143,7 +143,7 @@ namespace obdaLor.Model.HostService {
         public static List<SubscriptionContract> SubscriptionContracts {
             get {
                 for (int i = 0; i < _SubscriptionContracts.Count; i++) {
-                    _SubscriptionContracts[i] = RefreshSubscriptionContractFormDatabase(_SubscriptionContracts[i]);
+                    _SubscriptionContracts[i] = RefreshSubscriptionContractFromDatabase(_SubscriptionContracts[i]);
                 }
                 return _SubscriptionContracts;
             }
@@ -158,10 +158,10 @@ namespace obdaLor.Model.HostService {
             if (lIndex == -1) {
                 return null;
             }
-            return RefreshSubscriptionContractFormDatabase(_SubscriptionContracts[lIndex]);
+            return RefreshSubscriptionContractFromDatabase(_SubscriptionContracts[lIndex]);
         }
 
-        public static SubscriptionContract RefreshSubscriptionContractFormDatabase(SubscriptionContract sub) {
+        public static SubscriptionContract RefreshSubscriptionContractFromDatabase(SubscriptionContract sub) {
             try {
                 if (sub == null) {
                     return null;
@@ -743,8 +743,7 @@ namespace obdaLor.Model.HostService {
         public static void InitDataCoreSubscriptions() {
             SubscriptionContracts.Clear();
 
-            foreach (DataCore dataCore in DataCores) {
-                DataCore core = dataCore;
+            foreach (DataCore core in DataCores) {
                 var contract = new SubscriptionContract();
                 
                 try {
@@ -1213,8 +1212,7 @@ namespace obdaLor.Model.HostService {
                     return DataCores[index];
                 }
 
-                bool bTest = newCore.Database.CanConnect;
-                if (bTest) {
+                if (newCore.Database.CanConnect) {
                     DataCores.Add(newCore);
 
                     index = DataCores.IndexOf(newCore);
@@ -1236,10 +1234,9 @@ namespace obdaLor.Model.HostService {
                     return newCore;
                 }
 
-                object exception = newCore.Database.TryConnect();
+                Exception exception = newCore.Database.TryConnect();
                 if (exception != null) {
-                    var ex = (Exception) exception;
-                    throw ex;
+                    throw exception;
                 }
                 return null;
             }
