@@ -235,7 +235,7 @@ namespace obdaLor.Model.HostService
                     // This line is outside the inner try, so a page without a number attribute
                     // escapes this method and lands in the caller's catch instead of getting the
                     // per-page message.
-                    string pageItemNumber = ((string)(pageItemLinqItem.Attribute("number").Value)).ToString(); //could cause an exception..
+                    string pageItemNumber = pageItemLinqItem.Attribute("number").Value; //could cause an exception..
                     try
                     {
                         PageItem pageItem = new PageItem();
@@ -263,8 +263,7 @@ namespace obdaLor.Model.HostService
                     }
                     catch (Exception e)
                     {
-                        Exception ex = new Exception(String.Format("Could not form a proper pending page item for {0}.{1}{2}", pageItemNumber, Environment.NewLine, e.Message));
-                        LastError = ex;
+                        LastError = new Exception(String.Format("Could not form a proper pending page item for {0}.{1}{2}", pageItemNumber, Environment.NewLine, e.Message));
                         // The first malformed page stops the loop; the pages read before it stay
                         // in _checklistPages.
                         return false;
@@ -561,7 +560,7 @@ namespace obdaLor.Model.HostService
                 // pages attempted; if cancellation is seen before the third page, counter is 3
                 // while two pages ran.
                 counter = i + 1;
-                SyncLogItem curSynLogItem = this._pendingPages[i];
+                SyncLogItem curSyncLogItem = this._pendingPages[i];
 
                 // Cancellation is checked only between pages; the page in progress always
                 // finishes.
@@ -574,7 +573,7 @@ namespace obdaLor.Model.HostService
                     DataCore.LastUpdate = DateTime.Now;
                     try
                     {
-                        actionComplete = await RunNextPageItemAsync(curSynLogItem);
+                        actionComplete = await RunNextPageItemAsync(curSyncLogItem);
                     }
                     catch
                     {
@@ -586,24 +585,24 @@ namespace obdaLor.Model.HostService
                         _errorCount++;
                         // Failures without an UpdateException, such as a null item or an empty
                         // page number, are counted but raise no progress event.
-                        if (curSynLogItem.UpdateException != null)
+                        if (curSyncLogItem.UpdateException != null)
                         {
                             DocumentServices.RaiseOnPriceUpdateProgress(new PriceUpdateProgressEventArgs
                             {
                                 MachineName = Common.Helpers.NetworkBrowser.FullComputerName(),
                                 OrderNumber = DataCore.OrderNum.ToString(),
-                                PageSection = curSynLogItem.Section,
-                                PageComment = curSynLogItem.PageComment,
-                                PageDate = curSynLogItem.PageDate,
-                                PageTitle = curSynLogItem.PageTitle,
-                                PageReplacementDate = curSynLogItem.ReplacementDate,
-                                PageNumber = curSynLogItem.PageNumber,
-                                EffectiveDate = curSynLogItem.EffectiveDate,
+                                PageSection = curSyncLogItem.Section,
+                                PageComment = curSyncLogItem.PageComment,
+                                PageDate = curSyncLogItem.PageDate,
+                                PageTitle = curSyncLogItem.PageTitle,
+                                PageReplacementDate = curSyncLogItem.ReplacementDate,
+                                PageNumber = curSyncLogItem.PageNumber,
+                                EffectiveDate = curSyncLogItem.EffectiveDate,
                                 Count = _pendingPages.Count,
                                 Counter = counter,
                                 Completed = false,
-                                Error = curSynLogItem.UpdateException,
-                                Message = curSynLogItem.UpdateExceptionDescription
+                                Error = curSyncLogItem.UpdateException,
+                                Message = curSyncLogItem.UpdateExceptionDescription
                             });
                         }
                     }
@@ -620,13 +619,13 @@ namespace obdaLor.Model.HostService
                             {
                                 MachineName = Common.Helpers.NetworkBrowser.FullComputerName(),
                                 OrderNumber = DataCore.OrderNum.ToString(),
-                                PageSection = curSynLogItem.Section,
-                                PageComment = curSynLogItem.PageComment,
-                                PageDate = curSynLogItem.PageDate,
-                                PageTitle = curSynLogItem.PageTitle,
-                                PageReplacementDate = curSynLogItem.ReplacementDate,
-                                PageNumber = curSynLogItem.PageNumber,
-                                EffectiveDate = curSynLogItem.EffectiveDate,
+                                PageSection = curSyncLogItem.Section,
+                                PageComment = curSyncLogItem.PageComment,
+                                PageDate = curSyncLogItem.PageDate,
+                                PageTitle = curSyncLogItem.PageTitle,
+                                PageReplacementDate = curSyncLogItem.ReplacementDate,
+                                PageNumber = curSyncLogItem.PageNumber,
+                                EffectiveDate = curSyncLogItem.EffectiveDate,
                                 Count = _pendingPages.Count,
                                 Counter = counter,
                                 Completed = false
@@ -827,10 +826,10 @@ namespace obdaLor.Model.HostService
                                         pendingSyncLogItem.UpdateException = new Exception(string.Format(Utils.GetResourceString(284), pendingSyncLogItem.PageNumber));
                                     }
                                 }
-                                catch (Exception ex3)
+                                catch (Exception ex)
                                 {
                                     var m = new List<string>();
-                                    Utils.ExpandExceptionMsg(ref m, ex3);
+                                    Utils.ExpandExceptionMsg(ref m, ex);
                                     var tm = "";
                                     foreach (var em in m)
                                     {
@@ -871,10 +870,10 @@ namespace obdaLor.Model.HostService
 
                         return true;
                     }
-                    catch (Exception nexc)
+                    catch (Exception ex)
                     {
                         var m = new List<string>();
-                        Utils.ExpandExceptionMsg(ref m, nexc);
+                        Utils.ExpandExceptionMsg(ref m, ex);
                         var tm = "";
                         foreach (var em in m)
                         {
