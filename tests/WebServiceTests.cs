@@ -59,11 +59,11 @@ namespace tests
             registered.sMachineID = "MID-1";
             WebService.AddPaidOrder(registered);
             Assert.Equal(_license, welderiaWCFServiceClient.GetLicenseFromMachineID("MID-1"));
-            Assert.Empty(welderiaWCFServiceClient.UnactivedOrders(_license));
+            Assert.Empty(welderiaWCFServiceClient.UnactivatedOrders(_license));
 
             Assert.True(welderiaWCFServiceClient.ResetMachineID(_license, 402));
             Assert.Equal("", welderiaWCFServiceClient.OrderInfo(_license, 402).sMachineID);
-            Assert.Single(welderiaWCFServiceClient.UnactivedOrders(_license));
+            Assert.Single(welderiaWCFServiceClient.UnactivatedOrders(_license));
         }
 
         [Fact]

@@ -587,7 +587,7 @@ namespace obdaLor.Models {
                     if (license == string.Empty) return false;
                     try {
                         if (!welderiaWCFServiceClient.Ping()) return false;
-                        List<ServiceOrder> unactivatedOrders = welderiaWCFServiceClient.UnactivedOrders(license);
+                        List<ServiceOrder> unactivatedOrders = welderiaWCFServiceClient.UnactivatedOrders(license);
                         foreach (ServiceOrder order in unactivatedOrders) {
                             int idx = InstalledSubscriptions.FindSubscriptionIndex(order.iNumber);
                             // Orders already present in InstalledSubscriptions are skipped. Only

@@ -111,8 +111,7 @@ public class welderiaWCFServiceClient
     private static IwelderiaServiceClient GetInterface()
     {
         // Clients are always built on the basic HTTP binding and the current EndpointAddress.
-        IwelderiaServiceClient _client = new IwelderiaServiceClient(welderiaWCFServiceClient.GetBasicBinding, new EndpointAddress(EndpointAddress));
-        return _client;
+        return new IwelderiaServiceClient(welderiaWCFServiceClient.GetBasicBinding, new EndpointAddress(EndpointAddress));
     }
 
     private static bool Open(out IwelderiaServiceClient _client)
@@ -535,7 +534,7 @@ public class welderiaWCFServiceClient
         }
     }
 
-    public static List<ServiceOrder> UnactivedOrders(string license)
+    public static List<ServiceOrder> UnactivatedOrders(string license)
     {
         if (string.IsNullOrEmpty(license))
             return new List<ServiceOrder>();
