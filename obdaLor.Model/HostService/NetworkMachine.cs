@@ -133,8 +133,7 @@ namespace obdaLor.Model.HostService
                     // The designer overrides this property's default to true for FrameworkElement,
                     // so its default value tells the designer apart from a running program. Any
                     // failure is treated as not being in design mode.
-                    bool isDesignMode = (bool)DependencyPropertyDescriptor.FromProperty(prop, typeof(FrameworkElement)).Metadata.DefaultValue;
-                    return isDesignMode;
+                    return (bool)DependencyPropertyDescriptor.FromProperty(prop, typeof(FrameworkElement)).Metadata.DefaultValue;
                 }
                 catch
                 {

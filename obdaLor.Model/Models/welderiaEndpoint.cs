@@ -516,8 +516,7 @@ namespace obdaLor.Models {
         private async Task<List<SubscriptionContract>> SubscriptionContractsAsync() {
             // The synchronous service call runs on the thread pool via TaskEx.Run, so the caller's
             // thread is not blocked.
-            var contracts = await TaskEx.Run(new Func<List<SubscriptionContract>>(SubscriptionContracts));
-            return contracts;
+            return await TaskEx.Run(new Func<List<SubscriptionContract>>(SubscriptionContracts));
         }
 
         /// <summary>
@@ -615,8 +614,7 @@ namespace obdaLor.Models {
         public byte[] GetPagePackageBytes(int orderNum, string page) {
             IDocumentServicesContract client = HostServiceFactory.TcpDocumentServiceClient(MachineName, WindowsServiceDocumentServicesPort);
             try {
-                byte[] bytes = client.PackageRawBytes(orderNum, page);
-                return bytes;
+                return client.PackageRawBytes(orderNum, page);
             } catch {
                 return new byte[0];
             } finally {
@@ -630,18 +628,15 @@ namespace obdaLor.Models {
         /// </summary>
         public async Task<byte[]> GetUpdatePagePackageBytesAsync(int orderNum, string section, string page) {
             var packageDelegate = (Func<byte[]>)delegate {
-                byte[] bytes = GetUpdatePagePackageBytes(orderNum, section, page);
-                return bytes;
+                return GetUpdatePagePackageBytes(orderNum, section, page);
             };
-            byte[] result = await TaskEx.Run(packageDelegate);
-            return result;
+            return await TaskEx.Run(packageDelegate);
         }
 
         public byte[] GetUpdatePagePackageBytes(int orderNum, string section, string page) {
             IDocumentServicesContract client = HostServiceFactory.TcpDocumentServiceClient(MachineName, WindowsServiceDocumentServicesPort);
             try {
-                byte[] bytes = client.ChecklistPendingPagePackage(orderNum, section, page);
-                return bytes;
+                return client.ChecklistPendingPagePackage(orderNum, section, page);
             } catch {
                 return new byte[0];
             } finally {
@@ -653,8 +648,7 @@ namespace obdaLor.Models {
             var subscriptionDelegate = (Func<welderiaSubscription>)delegate {
                 return GetSubscription(orderNum);
             };
-            welderiaSubscription subscription = await TaskEx.Run(subscriptionDelegate);
-            return subscription;
+            return await TaskEx.Run(subscriptionDelegate);
         }
 
         /// <summary>
@@ -721,11 +715,9 @@ namespace obdaLor.Models {
 
         public async Task<welderiaSubscriptions> welderiaSubscriptionsAsync() {
             var contractsDelegate = (Func<welderiaSubscriptions>)delegate {
-                welderiaSubscriptions list = welderiaSubscriptions();
-                return list;
+                return welderiaSubscriptions();
             };
-            welderiaSubscriptions contracts = await TaskEx.Run(contractsDelegate);
-            return contracts;
+            return await TaskEx.Run(contractsDelegate);
         }
 
         /// <summary>
@@ -806,8 +798,7 @@ namespace obdaLor.Models {
                     RaisePropertyChanged("ServiceHostedLocalDrives");
                 }
             };
-            bool success = await TaskEx.Run(drivesDelegate);
-            return success;
+            return await TaskEx.Run(drivesDelegate);
         }
 
         /// <summary>
@@ -906,8 +897,7 @@ namespace obdaLor.Models {
             Func<SubscriptionContract> subscriptionContractDelegate = delegate {
                 IDocumentServicesContract client = HostServiceFactory.TcpDocumentServiceClient(MachineName, WindowsServiceDocumentServicesPort);
                 try {
-                    SubscriptionContract subscriptionContract = client.SubscriptionContract(orderNumber);
-                    return subscriptionContract;
+                    return client.SubscriptionContract(orderNumber);
                 }
                 catch {
                     return null;
@@ -1000,8 +990,7 @@ namespace obdaLor.Models {
             };
             try {
                 LastException = null;
-                bool reachable = await TaskEx.Run(pingDelegate);
-                return reachable;
+                return await TaskEx.Run(pingDelegate);
             }
             catch (Exception ex) {
                 LastException = ex;
