@@ -790,7 +790,7 @@ namespace obdaLor.Model.HostService
             {
                 try
                 {
-                    // DebugIgnore always fails the page, with the page number in the message.
+                    // Debugging always fails the page, with the page number in the message.
                     if (pendingSyncLogItem.Flag == SyncLogItem.SyncLogItemFlag.Debugging)
                     {
                         throw new Exception(string.Format("Debugging. Page {0}",pendingSyncLogItem.PageNumber));
